@@ -1,0 +1,74 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Markup;
+
+namespace TorleTor.CommonUtil
+{
+	public static class DoubleExtension
+	{
+		/// <summary>
+		/// Tolerance is inclusive: with the default 1E-06, exactly 1E-06 counts as zero.
+		/// </summary>
+		public static bool IsAlmostZero(this double value, double dTol = 1E-06)
+		{
+			return Math.Abs(value) <= dTol;
+		}
+
+		public static bool AlmostEquals(this double value1, double value2, double dTol = 1E-06)
+		{
+			return (value2 - value1).IsAlmostZero(dTol);
+		}
+
+		/// <summary>
+		/// Returns 0 within tolerance, otherwise -1 or 1. For example, 1.0000005 compared with 1.0
+		/// gives 0.
+		/// </summary>
+		public static int Compare(this double value1, double value2, double dTol = 1E-06)
+		{
+			if (value1.AlmostEquals(value2, dTol))
+			{
+				return 0;
+			}
+			return (value1 < value2) ? (-1) : 1;
+		}
+
+		public static int GetSign(this double value, double dTol)
+		{
+			if (value.IsAlmostZero(dTol))
+			{
+				return 0;
+			}
+			return (value < 0.0) ? (-1) : 1;
+		}
+
+		/// <summary>
+		/// Adds 0.5 and truncates toward zero above -1000, so 2.5 gives 3, but -2.5 gives -2 and
+		/// -2.7 gives -2. At -1000 and below it subtracts 0.5, so -1000.5 gives -1001.
+		/// </summary>
+		public static int Round(this double value)
+		{
+			if (value > -1000.0)
+			{
+				return (int)(value + 0.5);
+			}
+			return (int)(value - 0.5);
+		}
+	}
+	public static class EnumTool
+	{
+		/// <summary>
+		/// Reads only attributes declared on the field itself (inherit false). Falls back to the
+		/// member name.
+		/// </summary>
+		public static string GetDescriptionByName<T>(this T enumItemName)
+		{
+			DescriptionAttribute[] array = (DescriptionAttribute[])enumItemName.GetType().GetField(enumItemName.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), inherit: false);
+			if (array != null && array.Length != 0)
+			{
+				return array[0].Description;
+			}
+			return enumItemName.ToString();
+		}
+	}
+}
