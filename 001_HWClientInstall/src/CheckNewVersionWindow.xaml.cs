@@ -28,12 +28,12 @@ namespace HWClientInstall
         }
 
         /// <summary>
-        /// Asks for the product's new version and its local installs without showing the window.
+        /// Asks for the product's newest version and its local installs without showing the window.
         /// A version name other than curVersion counts as new. False when the request fails.
         /// </summary>
         public bool CheckNewVersion_Silent()
         {
-            if (!InstallProcess.PreparInstallInfo(_productId, _curVersion, _allOldVersions, _newVersion, true))
+            if (!InstallProcess.PreparInstallInfo(_productId, "", _allOldVersions, _newVersion, true))
             {
                 return false;
             }

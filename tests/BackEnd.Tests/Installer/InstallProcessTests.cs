@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HWClientInstall;
+using HWInstallProcess;
+using HWInstallProcess.api.rest;
+using HWServer;
+using Xunit;
+
+namespace BackEnd.Tests.Installer
+{
+    /// <summary>
+    /// The installer's start (command line) and preparation, against the HWServer stand-in. In the
+    /// "Registry" collection: the server setting is static and local installs are read through
+    /// RevitTool's cache.
+    /// </summary>
+    [Collection("Registry")]
+    public class InstallProcessTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "hwclientinstall_" + Guid.NewGuid().ToString("N"));
+
+        public InstallProcessTests()
+        {
+            // The installer logs beside its exe; under the test host that is Mono's own folder.
+            Directory.CreateDirectory(_dir);
+            typeof(LogTool).GetField("_rootPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, _dir);
+        }
+
+        public void Dispose()
+        {
+            typeof(LogTool).GetField("_rootPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Directory.Delete(_dir, true);
+        }
+
+        [Theory]
+        [InlineData("", "eInstall", "")]
+        [InlineData("other", "eInstall", "")]
+        [InlineData("update 3 2.0.0 2.1.0 1 127.0.0.1:81 u1", "eUpdate", "3 2.0.0 2.1.0 1 0 127.0.0.1:81 u1  0")]
+        [InlineData("update 3 2.0.0 2.1.0 0 \"\" \"\"", "eUpdate", "3 2.0.0 2.1.0 0 0 common.vendor.example youke  0")]
+        [InlineData("update 3 2.0.0 2.1.0 1 s", "eOther", "")]
+        [InlineData("update x 2.0.0 2.1.0 1 s u1", "eOther", "")]
+        [InlineData("update 4 2.0.0 2.1.0 1 s u1", "eOther", "")]
+        [InlineData("update 3 \"\" 2.1.0 1 s u1", "eOther", "")]
+        [InlineData("update 3 2.0.0 \"\" 1 s u1", "eOther", "")]
+        [InlineData("patchupdate 2 3.0.0 5 1234 u1", "ePatchUpdate", "2 3.0.0  0 0  u1 5 1234")]
+        [InlineData("patchupdate 2 3.0.0 5 0 \"\"", "ePatchUpdate", "2 3.0.0  0 0  youke 5 0")]
+        [InlineData("patchupdate 2 3.0.0 5 1234", "eOther", "")]
+        [InlineData("patchupdate 7 3.0.0 5 1234 u1", "eOther", "")]
+        [InlineData("patchupdate 2 3.0.0 \"\" 1234 u1", "eOther", "")]
+        [InlineData("uninstall 6", "eUninstall", "0   0 6    0")]
+        [InlineData("uninstall", "eOther", "")]
+        [InlineData("uninstall 6 7", "eOther", "")]
+        [InlineData("uninstall abc", "eOther", "")]
+        public void GetExeMode_ReadsEachModeAndRefusesBadCommandLines(string commandLine, string mode, string values)
+        {
+            string[] args = commandLine == "" ? new string[0] : commandLine.Split(' ').Select(a => a == "\"\"" ? "" : a).ToArray();
+            var exeType = InstallProcess.GetExeMode(args, out int updateProductId, out string curVersion, out string maxVersionCanUse, out int bSilent, out int uninstallProductId
+                                            , out string hwServer, out string userid, out string smallVer, out int processId);
+            Assert.Equal(mode, exeType.ToString());
+            if (values != "")
+            {
+                Assert.Equal(values, string.Join(" ", updateProductId, curVersion, maxVersionCanUse, bSilent, uninstallProductId, hwServer, userid, smallVer, processId));
+            }
+        }
+
+        [Fact]
+        public void PreparAllInfos_GetsEachPublishedProductAndSkipsTheOthers()
+        {
+            foreach (var package in new[] { @"2\3.0.9.zip", @"2\3.0.10.zip", @"3\2.0.0.zip" })
+            {
+                string path = Path.Combine(_dir, "soft", package.Replace('\\', Path.DirectorySeparatorChar));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, new byte[100]);
+            }
+            var server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = _dir, Encrypt = true });
+            server.Start();
+            try
+            {
+                SoftPublishVersionRestProxy._serverDomainName = "127.0.0.1:" + new Uri(server.BaseUrl).Port;
+
+                var mainOnly = new List<InstallVersionInfo>();
+                Assert.True(InstallProcess.PreparAllInfos(2, "", false, mainOnly));
+                Assert.Equal("2 3.0.10", mainOnly.Single()._iProductId + " " + mainOnly[0]._newVersion._versionName);
+
+                // 5, 8 and 6 have nothing published: skipped, and still true.
+                var all = new List<InstallVersionInfo>();
+                Assert.True(InstallProcess.PreparAllInfos(2, "", true, all));
+                Assert.Equal(new[] { 2, 3 }, all.Select(p => p._iProductId));
+            }
+            finally
+            {
+                server.Stop();
+                SoftPublishVersionRestProxy._serverDomainName = "common.vendor.example";
+            }
+        }
+
+        [Fact]
+        public void ApplyForNewVersionFromLocal_RefusesAnUnknownProduct()
+        {
+            Assert.False(InstallProcess.ApplyForNewVersionFromLocal(7, new NewVersionInfo()));
+        }
+
+        [Theory]
+        [InlineData("", true, true)]
+        [InlineData("11", true, false)]
+        [InlineData("10", false, false)]
+        [InlineData("00", false, true)]
+        public void UninstallProduct_AllAndNoneSelected(string checks, bool all, bool none)
+        {
+            var products = checks.Select(c => new UninstallProduct(3, "建模大师(机电)", new List<ClientVersionInfo>()) { BIsCheck = c == '1' }).ToList();
+            Assert.Equal(all, UninstallProduct.IsAllSelect(products));
+            Assert.Equal(none, UninstallProduct.IsNontSelect(products));
+        }
+    }
+}
