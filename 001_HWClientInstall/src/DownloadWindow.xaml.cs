@@ -49,22 +49,21 @@ namespace HWClientInstall
             var downLoadPercent = (int)(downLoadPrecentagePrecise * 100);
             this.downStatus.Text = string.Concat("已下载：", downLoadPercent.ToString(), "% （", speed, "）");
 
-            //下载进度结束
-            if (downloadSize == downloadTotalSize)
+            //下载进度结束，安装到所选目录
+            if (downloadSize != downloadTotalSize)
             {
-                this.downStatus.Text = "下载完成，正在安装";
-                var isSuccess = await HWInstallProcess.HWInstallTool.InstallVersionsAsync(
-                    InstallProgram._destPathDic, allInstallInfos, false, false);
-                if (!isSuccess)
-                {
-                    MessageBox.Show("安装失败");
-                    this.Close();
-                    return;
-                }
-
-                this.DialogResult = true;
-                this.Close();
+                return;
             }
+            this.downStatus.Text = "下载完成，正在安装";
+            if (await HWInstallProcess.HWInstallTool.InstallVersionsAsync(InstallProgram._destPathDic, allInstallInfos, false, false))
+            {
+                this.DialogResult = true;
+            }
+            else
+            {
+                MessageBox.Show("安装失败");
+            }
+            this.Close();
         }
 
         private void cancelBtn_Click(object sender, RoutedEventArgs e)
