@@ -23,9 +23,9 @@ namespace TorleTor.PathTool
 					string[] array = directories;
 					foreach (string text in array)
 					{
-						// The last segment after '\\' is the subfolder name, so "C:\\a\\b" becomes
-						// "b".
-						string[] array2 = text.Split('\\');
+						// The last segment after the platform's separator is the subfolder name, so
+						// "C:\\a\\b" (or "/a/b") becomes "b".
+						string[] array2 = text.Split(Path.DirectorySeparatorChar);
 						string fileName = array2[array2.Length - 1];
 						string text2 = Path.Combine(destFolderName, fileName);
 						if (!Directory.Exists(text2))
