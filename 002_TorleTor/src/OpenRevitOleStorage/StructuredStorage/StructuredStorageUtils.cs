@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,16 +18,13 @@ namespace TorleTor.OpenRevitOleStorage.StructuredStorage
 		{
 			try
 			{
-				CompoundFile cf = new CompoundFile(filePath);
-				try
+				using (RootStorage root = RootStorage.OpenRead(filePath))
+				using (CfbStream stream = root.OpenStream("BasicFileInfo"))
+				using (MemoryStream data = new MemoryStream())
 				{
-					byte[] data = cf.RootStorage.GetStream("BasicFileInfo").GetData();
-					Match match = Regex.Match(Encoding.Unicode.GetString(data), "(?:Format: |Autodesk Revit )(20\\d\\d)");
+					stream.CopyTo(data);
+					Match match = Regex.Match(Encoding.Unicode.GetString(data.ToArray()), "(?:Format: |Autodesk Revit )(20\\d\\d)");
 					return match.Success ? match.Groups[1].Value : "";
-				}
-				finally
-				{
-					cf.Close();
 				}
 			}
 			catch (Exception)
