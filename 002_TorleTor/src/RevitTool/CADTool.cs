@@ -109,9 +109,9 @@ namespace TorleTor.RevitTool
                     //CAD的版本信息
                     if (strItem.Length > 1)
                     {
-                        // Only subkeys whose name starts with 'R' are treated as release keys; all
-                        // other subkeys are skipped.
-                        if (strItem[0].Equals('R'))
+                        // Only subkeys whose name starts with 'R' (in either case, as registry names
+                        // ignore case) are treated as release keys; all other subkeys are skipped.
+                        if (char.ToUpper(strItem[0]).Equals('R'))
                         {
                             string strCADInfofullKeyPath = strAutoCADProductKey + "\\" + strItem;
                             RegistryKey cadInfoClsid = Registry.LocalMachine.OpenSubKey(strCADInfofullKeyPath);
