@@ -1,4 +1,5 @@
 using JalviRix.bean;
+using JalviRix.common;
 using JalviRix.core.sync;
 using System;
 using System.Collections.Concurrent;
@@ -66,6 +67,8 @@ namespace JalviRix
                 // Each client gets its own domain so that the static HWFileSyncGlobalSetting
                 // values exist once per client instead of once per process.
                 AppDomain newAppDomain = AppDomain.CreateDomain(friendlyAppName);
+                // Callbacks from the new domain run here and find it by its name.
+                AppDomainHelper.Register(friendlyAppName, newAppDomain);
                 // These keys must match the GetData names read in
                 // InitFileSyncGlobalSettingInNewAppDomain.
                 newAppDomain.SetData("fileSyncBusinessHandler", fileSyncBusinessHandler);// 设定文件同步结果处理器
@@ -75,6 +78,7 @@ namespace JalviRix
                 newAppDomain.SetData("maxErrorRetry", maxErrorRetry);// 设定出错重传次数
                 newAppDomain.SetData("httpProxy", httpProxy);// 设定http代理信息
                 newAppDomain.SetData("friendlyAppName", friendlyAppName);// 设定应用程序域名称
+                newAppDomain.SetData(AppDomainHelper.DefaultAppDomainDataKey, AppDomain.CurrentDomain);// 设定运行业务处理器的应用程序域
 
                 // Runs inside the new domain before the client is created, so the global settings
                 // are already in place when HWFileSyncClient is instantiated.

@@ -1,5 +1,4 @@
 using JalviRix.core.sync.bean;
-using HWNewtonsoft.Json;
 using RestSharp;
 using System;
 

@@ -11,7 +11,6 @@ using JalviRix.core.sync.strategy;
 using JalviRix.core.sync.token;
 using JalviRix.core.sync.token.aliyun;
 using JalviRix.core.sync.util;
-using HWNewtonsoft.Json;
 using log4net;
 using System;
 using System.Collections.Concurrent;

@@ -173,7 +173,7 @@ namespace JalviRix.core.sync.service
                     uok = false;
 
                     //貌似已经锁定 了，提示用户
-                    HWLockInfo lockerInfo = applyOneUploadLockerResult.lockerInfo;
+                    HWSyncFileUploadLockerInfo lockerInfo = applyOneUploadLockerResult.lockerInfo;
 
                     var errorReason = applyOneUploadLockerResult.message;
                     var fs = HWFailureLevel.FAULT;

@@ -175,9 +175,9 @@ namespace HWFile.download.core.task {
                     }
                 } else {
 
-                    // This relies on Path.GetFullPath above having turned every / into \.
-                    // Otherwise no separator is found here.
-                    int lastSepratorPos = localPath2SaveFile.LastIndexOf("\\");
+                    // Path.GetFullPath above has turned the path into the platform's form, so its
+                    // last separator (\ on Windows, / elsewhere) ends the folder.
+                    int lastSepratorPos = localPath2SaveFile.LastIndexOf(Path.DirectorySeparatorChar);
 
                     String dirsOnly = localPath2SaveFile.Substring(0, lastSepratorPos);
 

@@ -14,7 +14,6 @@ using log4net;
 using log4net.Config;
 
 using JalviRix.common;
-using JalviRix.core.api.impl.tool;
 using JalviRix.core.sync.bean;
 using JalviRix.core.sync.token.aliyun;
 using JalviRix.bean;
