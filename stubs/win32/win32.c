@@ -104,19 +104,19 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     return n;
 }
 
-/* Sets key=val in section: replaces the value, or adds the key at the end of the section, or
- * adds the section at the end of the file (created when absent). A NULL val deletes the key, a
- * NULL key deletes the section. Returns nonzero on success. */
+/* Sets key=val in section: replaces the value (the key keeps its name as written), or adds the
+ * key after the section's last line, or adds the section at the end of the file (created when
+ * absent). Returns nonzero on success. */
 long WritePrivateProfileString(const char *section, const char *key, const char *val, const char *path)
 {
-    long len = 0, pos, end, insertAt = -1, keyStart = -1, keyEnd = -1, secStart = -1, secEnd = -1;
-    char *data, *line, *name, *v;
+    long len = 0, pos, end, insertAt = -1, keyStart = -1, keyEnd = -1;
+    char *data, *line, *name, *v, *keyName = NULL;
     int inSection = 0, ok;
     FILE *f;
-    if (!section || !path) return 0;
+    if (!section || !key || !val || !path) return 0;
     data = read_all(path, &len);
     if (!data) data = calloc(1, 1);
-    for (pos = 0; pos < len; pos = end)
+    for (pos = 0; pos < len && keyStart < 0; pos = end)
     {
         end = pos;
         while (end < len && data[end] != '\n') end++;
@@ -124,45 +124,33 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
         line = strndup(data + pos, end - pos);
         if ((name = section_of(line)) != NULL)
         {
-            if (inSection) { free(line); break; }
             inSection = strcasecmp(name, section) == 0;
-            if (inSection) { secStart = pos; insertAt = end; }
+            if (inSection) insertAt = end;
         }
-        else if (inSection)
+        else if (inSection && *trim(line))
         {
-            /* A key goes after the section's last line that is not blank. */
-            if (*trim(line)) insertAt = end;
-            if (key && keyStart < 0 && (name = key_of(line, &v)) != NULL && strcasecmp(name, key) == 0)
+            insertAt = end;
+            if ((name = key_of(line, &v)) != NULL && strcasecmp(name, key) == 0)
             {
                 keyStart = pos;
                 keyEnd = end;
+                keyName = strdup(name);
             }
         }
         free(line);
-        if (inSection) secEnd = end;
     }
     f = fopen(path, "wb");
-    if (!f) { free(data); return 0; }
-    if (!key)
-    {
-        /* Drops the whole section, when it is there. */
-        if (secStart >= 0) { fwrite(data, 1, secStart, f); fwrite(data + secEnd, 1, len - secEnd, f); }
-        else fwrite(data, 1, len, f);
-    }
-    else if (keyStart >= 0)
+    if (!f) { free(data); free(keyName); return 0; }
+    if (keyStart >= 0)
     {
         fwrite(data, 1, keyStart, f);
-        if (val) fprintf(f, "%s=%s%s", key, val, data[keyEnd - 1] == '\n' ? (keyEnd >= 2 && data[keyEnd - 2] == '\r' ? "\r\n" : "\n") : "");
+        fprintf(f, "%s=%s%s", keyName, val, data[keyEnd - 1] != '\n' ? "" : keyEnd >= 2 && data[keyEnd - 2] == '\r' ? "\r\n" : "\n");
         fwrite(data + keyEnd, 1, len - keyEnd, f);
     }
-    else if (!val)
-    {
-        fwrite(data, 1, len, f);
-    }
-    else if (secStart >= 0)
+    else if (insertAt >= 0)
     {
         fwrite(data, 1, insertAt, f);
-        if (insertAt > 0 && data[insertAt - 1] != '\n') fputs("\r\n", f);
+        if (data[insertAt - 1] != '\n') fputs("\r\n", f);
         fprintf(f, "%s=%s\r\n", key, val);
         fwrite(data + insertAt, 1, len - insertAt, f);
     }
@@ -174,6 +162,7 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
     }
     ok = fclose(f) == 0;
     free(data);
+    free(keyName);
     return ok;
 }
 
