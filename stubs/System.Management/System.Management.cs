@@ -248,32 +248,29 @@ namespace System.Management
         }
 
         /// <summary>
+        /// The paths of the entries in a folder such as /sys/block, in name order.
+        /// </summary>
+        private static IEnumerable<string> Entries(string folder)
+        {
+            string dir = PathOf(folder);
+            return Directory.Exists(dir)
+                ? Directory.GetDirectories(dir).Select(d => folder + "/" + Path.GetFileName(d)).OrderBy(d => d, StringComparer.Ordinal)
+                : Enumerable.Empty<string>();
+        }
+
+        /// <summary>
         /// The block devices backed by hardware (those with a "device" entry; not loop, zram or
         /// device-mapper devices).
         /// </summary>
         private static List<ManagementObject> DiskDrives()
         {
-            List<ManagementObject> items = new List<ManagementObject>();
-            string blockDir = PathOf("/sys/block");
-            if (!Directory.Exists(blockDir))
-            {
-                return items;
-            }
-            foreach (string dir in Directory.GetDirectories(blockDir).OrderBy(d => d, StringComparer.Ordinal))
-            {
-                string name = Path.GetFileName(dir);
-                string sys = "/sys/block/" + name;
-                if (!Directory.Exists(Path.Combine(dir, "device")))
-                {
-                    continue;
-                }
-                items.Add(Make("DeviceID", "/dev/" + name,
+            return Entries("/sys/block").Where(sys => Directory.Exists(PathOf(sys + "/device")))
+                .Select(sys => Make("DeviceID", "/dev/" + Path.GetFileName(sys),
                     "Model", Read(sys + "/device/model"),
                     "SerialNumber", Read(sys + "/device/serial") ?? Read(sys + "/serial"),
                     "Manufacturer", Read(sys + "/device/vendor"),
-                    "MediaType", Read(sys + "/removable") == "1" ? "Removable Media" : "Fixed hard disk media"));
-            }
-            return items;
+                    "MediaType", Read(sys + "/removable") == "1" ? "Removable Media" : "Fixed hard disk media"))
+                .ToList();
         }
 
         /// <summary>
@@ -317,26 +314,16 @@ namespace System.Management
         /// </summary>
         private static List<ManagementObject> VideoControllers()
         {
-            List<ManagementObject> items = new List<ManagementObject>();
-            string pciDir = PathOf("/sys/bus/pci/devices");
-            if (!Directory.Exists(pciDir))
-            {
-                return items;
-            }
-            foreach (string dir in Directory.GetDirectories(pciDir).OrderBy(d => d, StringComparer.Ordinal))
-            {
-                string sys = "/sys/bus/pci/devices/" + Path.GetFileName(dir);
-                if (!(Read(sys + "/class") ?? "").StartsWith("0x03"))
-                {
-                    continue;
-                }
-                string vendor = (Read(sys + "/vendor") ?? "").Replace("0x", "").ToUpperInvariant();
-                string device = (Read(sys + "/device") ?? "").Replace("0x", "").ToUpperInvariant();
-                items.Add(Make("Name", "PCI\\VEN_" + vendor + "&DEV_" + device,
+            return Entries("/sys/bus/pci/devices").Where(sys => (Read(sys + "/class") ?? "").StartsWith("0x03"))
+                .Select((sys, i) => Make("Name", "PCI\\VEN_" + Id(sys + "/vendor") + "&DEV_" + Id(sys + "/device"),
                     "DriverVersion", Read(sys + "/driver/module/version"),
-                    "DeviceID", "VideoController" + (items.Count + 1)));
-            }
-            return items;
+                    "DeviceID", "VideoController" + (i + 1)))
+                .ToList();
+        }
+
+        private static string Id(string path)
+        {
+            return (Read(path) ?? "").Replace("0x", "").ToUpperInvariant();
         }
 
         /// <summary>
