@@ -7,7 +7,8 @@ using Ini = TorleTor.IniTool.IniTool;
 
 namespace BackEnd.Tests.TorleTorWin
 {
-    /// <summary>INI files through kernel32's profile calls (the win32 stand-in under Mono).</summary>
+    /// <summary>INI files through kernel32's profile calls (the win32 stand-in under Mono). HWPathUtility's root path is a static cache.</summary>
+    [Collection("Registry")]
     public class IniAndServerTests
     {
         [Fact]
