@@ -689,14 +689,6 @@ namespace JalviRix.core.sync.service
                 }
 
 
-                if (serverFileVersionLatestReference == null)
-                {
-                    funResult = false;
-                    msg = "程序错误：服务器上还不存在该文件，不能下载。";
-                    return funResult;
-                }
-
-
 
 
                 #endregion
