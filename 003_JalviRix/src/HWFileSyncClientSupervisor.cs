@@ -49,7 +49,8 @@ namespace JalviRix
                     throw new Exception("参数错误：friendlyAppName、syncRoot、localFileConfigRoot和fileSyncBusinessHandler都不能为空！");
                 }
                 // A name is only added after a successful start, so a name whose start failed can
-                // be used again.
+                // be used again. It is checked as it is kept: trimmed.
+                friendlyAppName = friendlyAppName.Trim();
                 if (friendlyAppNameCollection.Contains(friendlyAppName))
                 {
                     throw new Exception("参数错误：指定的参数【friendlyAppName】的值【" + friendlyAppName + "】已经存在，该参数值在一个进程里不允许重复！");
@@ -62,8 +63,6 @@ namespace JalviRix
                 }
 
 
-                friendlyAppName = friendlyAppName.Trim();
-                
                 // Each client gets its own domain so that the static HWFileSyncGlobalSetting
                 // values exist once per client instead of once per process.
                 AppDomain newAppDomain = AppDomain.CreateDomain(friendlyAppName);
