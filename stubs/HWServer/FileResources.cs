@@ -13,7 +13,7 @@ namespace HWServer
         /// <summary>
         /// 数据目录中的文件，支持 Range: bytes=a-b / bytes=a-
         /// </summary>
-        [HWResource("GET", "files/{*relPath}")]
+        [HWResource("GET", "files/{*relPath}", Plain = true)]
         private object DownloadFile(HWServerRequest request)
         {
             HttpListenerResponse response = request.Context.Response;
@@ -65,7 +65,7 @@ namespace HWServer
         /// multipart/form-data 上传，存为 数据目录/relPath（relPath 为空或以/结尾时补上表单里的文件名），
         /// 回 HWFileUploadResult，hash 为所存字节的MD5（小写十六进制）
         /// </summary>
-        [HWResource("POST", "files/{*relPath}")]
+        [HWResource("POST", "files/{*relPath}", Plain = true)]
         private object UploadFile(HWServerRequest request)
         {
             HttpListenerRequest httpRequest = request.Context.Request;

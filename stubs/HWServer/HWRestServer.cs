@@ -40,6 +40,8 @@ namespace HWServer
     {
         public string Verb { get; private set; }
         public string Path { get; private set; }
+        /// <summary>为true时即使服务器要求加密也接受明文请求（/s/info、文件、OSS回调）</summary>
+        public bool Plain { get; set; }
 
         public HWResourceAttribute(string verb, string path)
         {
@@ -131,6 +133,7 @@ namespace HWServer
             public string Verb;
             public string[] Segments;
             public MethodInfo Method;
+            public bool Plain;
         }
 
         private readonly List<Route> routes = new List<Route>();
@@ -149,7 +152,7 @@ namespace HWServer
             {
                 foreach (HWResourceAttribute resource in method.GetCustomAttributes<HWResourceAttribute>())
                 {
-                    routes.Add(new Route { Verb = resource.Verb, Segments = resource.Path.Trim('/').Split('/'), Method = method });
+                    routes.Add(new Route { Verb = resource.Verb, Segments = resource.Path.Trim('/').Split('/'), Method = method, Plain = resource.Plain });
                 }
             }
         }
@@ -243,7 +246,8 @@ namespace HWServer
         {
             string rawUrl = request.Context.Request.RawUrl.TrimStart('/');
             // 加密的资源：hwapi=<URL安全Base64的RSA密文>
-            if (rawUrl.StartsWith(HWServerSecurity.REQUEST_URL_PREFIX))
+            bool encrypted = rawUrl.StartsWith(HWServerSecurity.REQUEST_URL_PREFIX);
+            if (encrypted)
             {
                 rawUrl = security.DecryptRequestURL(rawUrl.Substring(HWServerSecurity.REQUEST_URL_PREFIX.Length)).TrimStart('/');
             }
@@ -269,6 +273,10 @@ namespace HWServer
                 if (route.Verb != request.Verb)
                 {
                     continue;
+                }
+                if (Options.Encrypt && !route.Plain && !encrypted)
+                {
+                    throw new HWServerFault("NoPermission", "服务器要求加密请求，资源【" + rawUrl + "】的请求未加密", "403");
                 }
                 foreach (var pair in values)
                 {
@@ -354,7 +362,7 @@ namespace HWServer
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
-        [HWResource("GET", "s/info")]
+        [HWResource("GET", "s/info", Plain = true)]
         private object GetServerInfo(HWServerRequest request)
         {
             return new { serverTime = Now(), needEncryptRequest = Options.Encrypt, publicKey4URLSafe = security.PublicKey4URLSafe };

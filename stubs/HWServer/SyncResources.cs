@@ -180,7 +180,7 @@ namespace HWServer
         /// <summary>
         /// OSS上传成功后的回调（表单体），记录并原样回显
         /// </summary>
-        [HWResource("POST", "sync/callback")]
+        [HWResource("POST", "sync/callback", Plain = true)]
         private object UploadCallback(HWServerRequest request)
         {
             var fields = new Dictionary<string, string>();
