@@ -269,6 +269,8 @@ namespace JalviRix.core.rest
 
             //2.设置date参数序列化格式，DateTimeFormat是用来在QueryParameter序列化成url的字符串时格式化时间变量的时候的--统一格式化为：yyyy-MM-dd HH:mm:ss 哈希令牌有关的验证出错的原理
             request.DateFormat = DEFAULT_DATE_PARAMETER_FORMAT;
+            //2.1加密请求体时用request.JsonSerializer序列化，RestSharp 106.10之后不再默认设置它
+            request.JsonSerializer = new RestSharp.Serialization.Json.JsonSerializer();
 
             //2.2请求头中添加一个随机串，用于加强安全性
             request.AddHeader("X-Requested-With", X_REQUESTED_WITH);
