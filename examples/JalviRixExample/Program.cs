@@ -5,13 +5,14 @@ using JalviRix.core.download.bean;
 using JalviRix.core.sync.bean;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace JalviRixExample
 {
     /// <summary>
     /// 像宿主程序那样使用JalviRix：一次REST调用、一次上传（GaltariaLocal）和一次下载。
-    /// 用法：JalviRixExample.exe &lt;serverUrl&gt; [fileToUpload]
+    /// 用法：JalviRixExample.exe &lt;serverUrl&gt; [fileToUpload]，或同步模式（见SyncExample）
     /// </summary>
     class Program
     {
@@ -23,6 +24,10 @@ namespace JalviRixExample
                 return 1;
             }
             string server = args[0].TrimEnd('/') + "/";
+            if (args.Length > 1 && args[1] == "sync")
+            {
+                return SyncExample.Run(server, args.Skip(2).ToArray());
+            }
             string file = args.Length > 1 ? args[1] : MakeSampleFile();
 
             // REST：查询本机的CDN状态
