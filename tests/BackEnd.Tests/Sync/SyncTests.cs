@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BackEnd.Tests.Server;
+using BackEnd.Tests.TorleTorTests;
+using Xunit;
+
+namespace BackEnd.Tests.Sync
+{
+    /// <summary>
+    /// File sync runs the client in an AppDomain of its own, which under Mono can only load the library from a program's
+    /// own default domain (PLATFORM.md): each host here is the JalviRix example started as a separate mono process, in
+    /// sync mode, against the HWServer stand-in; the Aliyun OSS stand-in keeps its bucket under this test's folder.
+    /// </summary>
+    public class SyncTests : IDisposable
+    {
+        private const long Size = 3500000; // 4 chunks of the 1 MB .rvt strategy
+        private readonly TempDir temp = new TempDir();
+        private readonly StandIn server = new StandIn(encrypt: true);
+        private readonly byte[] original = new byte[Size];
+        private string dir { get { return temp.Path; } }
+
+        public SyncTests()
+        {
+            new Random().NextBytes(original);
+            Directory.CreateDirectory(Path.Combine(dir, "A", "f1"));
+            File.WriteAllBytes(Path.Combine(dir, "A", "f1", "model.rvt"), original);
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            temp.Dispose();
+        }
+
+        /// <summary>Runs one host (A or B) with its own sync root on file f1 and returns what it printed.</summary>
+        private string Host(string host, params string[] steps)
+        {
+            string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "JalviRixExample", "bin",
+                new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "JalviRixExample.exe"));
+            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe, server.Server.BaseUrl, "sync", Path.Combine(dir, host), Path.Combine(dir, host + "cfg"), "u" + host, "f1", "model.rvt" }.Concat(steps).Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["ALIYUN_OSS_STUB_ROOT"] = Path.Combine(dir, "oss");
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (Process p = Process.Start(psi))
+            {
+                p.ErrorDataReceived += (s, e) => { };
+                p.BeginErrorReadLine();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000), output);
+                Assert.Contains("startup: True", output);
+                return output;
+            }
+        }
+
+        private string Bucket(string tail) { return Directory.GetFiles(Path.Combine(dir, "oss", "hwsync"), "*", SearchOption.AllDirectories).FirstOrDefault(f => f.Replace('\\', '/').EndsWith(tail)); }
+
+        private string Md5(byte[] bytes) { using (var md5 = System.Security.Cryptography.MD5.Create()) return BitConverter.ToString(md5.ComputeHash(bytes)); }
+
+        [Fact]
+        public void UploadThenEditSendsOnlyTheChangedChunk()
+        {
+            string saved = Path.Combine(dir, "saved", "copy.rvt");
+            string a = Host("A", "check", "init", "check", "up", "attach:a.txt", "open:edit", "edit:1500000", "waitup", "check", "saveas:" + saved, "cleanup");
+            // Before InitLocalSyncFileMeta every call is refused with its message; then the server has no version yet.
+            Assert.Contains("exist: False False", a.Substring(0, a.IndexOf("init:")));
+            Assert.Contains("InitLocalSyncFileMeta", a.Substring(0, a.IndexOf("init:")));
+            Assert.Contains("server version: True -1", a);
+            // The first version sends all four chunks; the edit (seen by the EDIT watcher) sends chunk 1 only.
+            Assert.Equal(2, a.Split('\n').Count(l => l.StartsWith("callback: up ok")));
+            foreach (int i in new[] { 0, 1, 2, 3 }) Assert.NotNull(Bucket("/fc/idx" + i + "/v1.rws"));
+            Assert.NotNull(Bucket("/fc/idx1/v2.rws"));
+            Assert.Null(Bucket("/fc/idx0/v2.rws"));
+            Assert.NotNull(Bucket("/sfv/v2.rws"));
+            Assert.NotNull(Bucket("/attach/a.txt"));
+            Assert.Contains("latest: True True", a);
+            Assert.Contains("local version: True 2", a);
+            Assert.Contains("changed: True False", a);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "A", "f1", "model.rvt")), File.ReadAllBytes(saved));
+            Assert.Contains("cleanup: readonly=True", a);
+        }
+
+        [Fact]
+        public void SecondHostDownloadsExportsAndSendsItsEditBack()
+        {
+            Host("A", "init", "up");
+            string export = Path.Combine(dir, "export");
+            string b = Host("B", "init", "check", "down", "check", "open:edit", "edit:2500000", "waitup", "export:1:" + export);
+            Assert.Contains("exist: True False", b);
+            Assert.Contains("callback: down ok v1", b);
+            Assert.Contains("file: " + Md5(original), b);
+            Assert.Contains("callback: up ok", b);
+            Assert.Equal(original, File.ReadAllBytes(Directory.GetFiles(export).Single()));
+            string a = Host("A", "init", "down", "check");
+            Assert.Contains("callback: down ok v2", a);
+            Assert.Contains("local version: True 2", a);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "B", "f1", "model.rvt")), File.ReadAllBytes(Path.Combine(dir, "A", "f1", "model.rvt")));
+        }
+
+        [Fact]
+        public void LockCancelAndRefusals()
+        {
+            string a = Host("A", "badstart", "init", "cancelup", "up", "sleep:5200", "up", "lock");
+            // An empty name, a name in use (even padded) and a handler without [Serializable] of its own start nothing.
+            Assert.Contains("badstart: False False False False", a);
+            Assert.Contains("callback: up failed FAULT The operation was canceled.", a);
+            Assert.Contains("callback: up ok", a);
+            Assert.Contains("lock: True", a);
+            string b = Host("B", "init", "canceldown", "down", "sleep:5200", "down", "up", "hold", "check", "down");
+            Assert.Contains("callback: down failed FAULT The operation was canceled.", b);
+            Assert.Contains("callback: down ok v1", b);
+            // A holds the global upload lock: B's upload is refused with the holder's name.
+            Assert.Contains("callback: up failed FAULT", b);
+            Assert.Contains("uA", b.Substring(b.IndexOf("callback: up failed")));
+            Assert.Contains("locked: True True", b);
+            Assert.Contains("callback: down failed FAULT", b.Substring(b.IndexOf("locked:")));
+        }
+    }
+}
