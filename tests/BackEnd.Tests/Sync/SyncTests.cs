@@ -66,6 +66,7 @@ namespace BackEnd.Tests.Sync
             // Before InitLocalSyncFileMeta every call is refused with its message; then the server has no version yet.
             Assert.Contains("exist: False False", a.Substring(0, a.IndexOf("init:")));
             Assert.Contains("InitLocalSyncFileMeta", a.Substring(0, a.IndexOf("init:")));
+            Assert.Contains("init: True True", a);
             Assert.Contains("server version: True -1", a);
             // The first version sends all four chunks; the edit (seen by the EDIT watcher) sends chunk 1 only.
             Assert.Equal(2, a.Split('\n').Count(l => l.StartsWith("callback: up ok")));
