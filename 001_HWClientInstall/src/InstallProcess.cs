@@ -368,7 +368,7 @@ namespace HWClientInstall
                 string appDirectory = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\GaltaRiaProgram\install";
                 if (!Directory.Exists(appDirectory))
                 {
-                    HWInstallTool.CreateDirectoryWithFullControl(appDirectory);
+                    TorleTor.PathTool.HWPathUtility.CreateDirectoryWithFullControl(appDirectory);
                 }
                 string destFilePath = Path.Combine(appDirectory, "uninstall.exe");
                 string currentExePath = Process.GetCurrentProcess().MainModule.FileName;

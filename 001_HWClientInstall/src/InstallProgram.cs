@@ -87,7 +87,7 @@ namespace HWClientInstall
                 // exist.
                 if (!Directory.Exists(commonConfigDir))
                 {
-                    HWInstallTool.CreateDirectoryWithFullControl(commonConfigDir);
+                    HWPathUtility.CreateDirectoryWithFullControl(commonConfigDir);
                 }
                 IniTool.WritePrivateProfileString("InstallDir", "Path", _destPathDic, strIniFile);
 

@@ -4,7 +4,6 @@ using TorleTor;
 using System.Windows.Controls;
 using HWInstallProcess;
 using System.Windows.Interop;
-using HWInstallProcess.Model;
 using System.Linq;
 
 namespace HWClientInstall
