@@ -55,10 +55,6 @@ namespace HWServer
         // The requested version of the product, or its newest one when none is asked for.
         private FileInfo FindSoftPackage(SoftPublishRequest request)
         {
-            if (request == null)
-            {
-                throw new HWServerFault("WarnNotice", "缺少请求参数", "400");
-            }
             var dir = new DirectoryInfo(Path.Combine(Options.DataFolder, "soft", request.productId.ToString()));
             Version v;
             var packages = dir.Exists ? dir.GetFiles("*.zip").Where(f => Version.TryParse(Path.GetFileNameWithoutExtension(f.Name), out v)).ToList() : new System.Collections.Generic.List<FileInfo>();
@@ -74,7 +70,7 @@ namespace HWServer
 
         private object RecordSoftReport(string kind, SoftPublishRequest request)
         {
-            if (request == null || string.IsNullOrEmpty(request.versionName) || string.IsNullOrEmpty(request.hardwareCode))
+            if (string.IsNullOrEmpty(request.versionName) || string.IsNullOrEmpty(request.hardwareCode))
             {
                 throw new HWServerFault("WarnNotice", "缺少请求参数", "400");
             }

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using HWInstallProcess;
+using HWInstallProcess.api.rest;
+using HWServer;
+using Xunit;
+
+namespace BackEnd.Tests.Install
+{
+    /// <summary>
+    /// The installer's server jobs against the HWServer stand-in. In the "Registry" collection because
+    /// SoftPublishVersionRestProxy._serverDomainName is a static setting.
+    /// </summary>
+    [Collection("Registry")]
+    public class HWInstallNetServiceTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "hwserver_" + Guid.NewGuid().ToString("N"));
+        private readonly HWRestServer _server;
+
+        public HWInstallNetServiceTests()
+        {
+            Publish(2, "3.0.9", 30000);
+            Publish(2, "3.0.10", 50000);
+            Publish(3, "2.0.0", 20000);
+            File.WriteAllText(Path.Combine(_dir, "soft", "2", "3.0.10.json"), "{\"title\":\"V3.0.10\",\"content\":\"<p>notes</p>\",\"minRevitVersion\":2016,\"maxRevitVersion\":2020}");
+            _server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = _dir, Encrypt = true });
+            _server.Start();
+            SoftPublishVersionRestProxy._serverDomainName = "127.0.0.1:" + new Uri(_server.BaseUrl).Port;
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+            SoftPublishVersionRestProxy._serverDomainName = "common.vendor.example";
+            Directory.Delete(_dir, true);
+            if (Directory.Exists(Path.Combine(Path.GetTempPath(), "HWClientInstall")))
+            {
+                Directory.Delete(Path.Combine(Path.GetTempPath(), "HWClientInstall"), true);
+            }
+        }
+
+        private void Publish(int productId, string version, int size)
+        {
+            var bytes = new byte[size];
+            new Random(size).NextBytes(bytes);
+            Directory.CreateDirectory(Path.Combine(_dir, "soft", productId.ToString()));
+            File.WriteAllBytes(Path.Combine(_dir, "soft", productId.ToString(), version + ".zip"), bytes);
+        }
+
+        private static InstallVersionInfo NewVersion(int productId, string requestVersion = "")
+        {
+            var info = new InstallVersionInfo(productId);
+            Assert.True(HWInstallNetService.ApplyForNewVersionFromServer(productId, requestVersion, "u1", info._newVersion));
+            return info;
+        }
+
+        [Fact]
+        public void ApplyForNewVersionFromServer_GivesNewestOrRequestedPackage()
+        {
+            var newest = NewVersion(2)._newVersion;
+            string zip = Path.Combine(_dir, "soft", "2", "3.0.10.zip");
+            Assert.Equal("3.0.10", newest._versionName);
+            Assert.Equal("建模大师(建筑)", newest._productName);
+            Assert.Equal(new FileInfo(zip).Length, newest._fileSize);
+            Assert.Equal(BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(zip))).Replace("-", "").ToLower(), newest._applyFileHash);
+            Assert.Equal("<p>notes</p>", newest._applyContent);
+            Assert.Equal(new[] { 2016, 2020 }, new[] { newest._minRevitVersion, newest._maxRevitVersion });
+
+            Assert.Equal("3.0.9", NewVersion(2, "3.0.9")._newVersion._versionName);
+            Assert.False(HWInstallNetService.ApplyForNewVersionFromServer(5, "", "u1", new NewVersionInfo()));
+        }
+
+        [Fact]
+        public async Task DownloadFiles_TwoPackagesReachTheTotalOnce()
+        {
+            var infos = new List<InstallVersionInfo> { NewVersion(2), NewVersion(3) };
+            Assert.True(HWInstallNetService.ApplyDownloadUrl(infos));
+            var calls = new List<long[]>();
+            Assert.True(await HWInstallNetService.DownloadFiles(infos, (list, size, total, speed, remain) => calls.Add(new[] { size, total })));
+
+            Assert.Equal(70000, calls.Last()[1]);
+            Assert.Single(calls, c => c[0] == c[1]);
+            Assert.Equal(calls.Last()[1], calls.Last()[0]);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "soft", "3", "2.0.0.zip")), File.ReadAllBytes(infos[1]._newVersion._downloadZipLocalPath));
+        }
+
+        [Fact]
+        public async Task DownloadFiles_RefusesAWrongHash()
+        {
+            var infos = new List<InstallVersionInfo> { NewVersion(3) };
+            Assert.True(HWInstallNetService.ApplyDownloadUrl(infos));
+            infos[0]._newVersion._applyFileHash = new string('0', 32);
+            var calls = new List<string>();
+            Assert.False(await HWInstallNetService.DownloadFiles(infos, (list, size, total, speed, remain) => calls.Add(size + "/" + total + " " + speed)));
+            Assert.Equal("0/20000 下载失败", calls.Last());
+            Assert.Equal("", infos[0]._newVersion._downloadZipLocalPath);
+        }
+
+        [Fact]
+        public void Reports_ArriveAtTheServer()
+        {
+            var proxy = new SoftPublishVersionRestProxy();
+            Assert.True(proxy.reportInstallClient(2, "3.0.10", "HW01"));
+            Assert.True(proxy.reportUpdateClient(3, "u1", "2.0.0", "HW01"));
+            var lines = File.ReadAllLines(Path.Combine(_dir, "soft", "reports.txt"));
+            Assert.Equal(2, lines.Length);
+            Assert.Contains("\"kind\":\"install\",\"productId\":2,\"userId\":null,\"versionName\":\"3.0.10\",\"hardwareCode\":\"HW01\"", lines[0]);
+            Assert.Contains("\"kind\":\"update\",\"productId\":3,\"userId\":\"u1\",\"versionName\":\"2.0.0\"", lines[1]);
+        }
+    }
+}
