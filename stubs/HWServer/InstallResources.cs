@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace HWServer
 {
@@ -17,17 +18,17 @@ namespace HWServer
         [HWResource("POST", "soft/publish/version/apply")]
         object ApplySoftPublishVersion(HWServerRequest req)
         {
-            var request = req.Body<SoftPublishRequest>();
+            var request = req.Body<JObject>();
             var package = FindSoftPackage(request);
             string notesFile = Path.ChangeExtension(package.FullName, ".json");
-            var version = File.Exists(notesFile) ? JsonConvert.DeserializeObject<SoftPublishVersion>(File.ReadAllText(notesFile)) : new SoftPublishVersion();
-            version.versionName = Path.GetFileNameWithoutExtension(package.Name);
-            version.fileKey = "soft/" + request.productId + "/" + package.Name;
-            version.fileSize = package.Length;
+            var version = File.Exists(notesFile) ? JObject.Parse(File.ReadAllText(notesFile)) : new JObject();
+            version["versionName"] = Path.GetFileNameWithoutExtension(package.Name);
+            version["fileKey"] = "soft/" + request["productId"] + "/" + package.Name;
+            version["fileSize"] = package.Length;
             using (var md5 = MD5.Create())
             using (var stream = package.OpenRead())
             {
-                version.fileHash = string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
+                version["fileHash"] = string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
             }
             return version;
         }
@@ -35,72 +36,55 @@ namespace HWServer
         [HWResource("POST", "soft/publish/download/apply")]
         object ApplySoftDownloadUrl(HWServerRequest req)
         {
-            var request = req.Body<SoftPublishRequest>();
+            var request = req.Body<JObject>();
             var package = FindSoftPackage(request);
-            return new { url = BaseUrl + "files/soft/" + request.productId + "/" + Uri.EscapeDataString(package.Name) };
+            return new { url = BaseUrl + "files/soft/" + request["productId"] + "/" + Uri.EscapeDataString(package.Name) };
         }
 
         [HWResource("POST", "soft/publish/report/install")]
         object ReportInstallClient(HWServerRequest req)
         {
-            return RecordSoftReport("install", req.Body<SoftPublishRequest>());
+            return RecordSoftReport("install", req.Body<JObject>());
         }
 
         [HWResource("POST", "soft/publish/report/update")]
         object ReportUpdateClient(HWServerRequest req)
         {
-            return RecordSoftReport("update", req.Body<SoftPublishRequest>());
+            return RecordSoftReport("update", req.Body<JObject>());
         }
 
         // The requested version of the product, or its newest one when none is asked for.
-        private FileInfo FindSoftPackage(SoftPublishRequest request)
+        private FileInfo FindSoftPackage(JObject request)
         {
-            var dir = new DirectoryInfo(Path.Combine(Options.DataFolder, "soft", request.productId.ToString()));
+            string productId = (string)request["productId"];
+            string versionName = (string)request["versionName"];
+            var dir = new DirectoryInfo(Path.Combine(Options.DataFolder, "soft", productId ?? ""));
             Version v;
             var packages = dir.Exists ? dir.GetFiles("*.zip").Where(f => Version.TryParse(Path.GetFileNameWithoutExtension(f.Name), out v)).ToList() : new System.Collections.Generic.List<FileInfo>();
-            var package = string.IsNullOrEmpty(request.versionName)
+            var package = string.IsNullOrEmpty(versionName)
                 ? packages.OrderByDescending(f => Version.Parse(Path.GetFileNameWithoutExtension(f.Name))).FirstOrDefault()
-                : packages.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f.Name) == request.versionName);
+                : packages.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f.Name) == versionName);
             if (package == null)
             {
-                throw new HWServerFault("WarnNotice", "产品" + request.productId + "没有发布版本" + request.versionName, "404");
+                throw new HWServerFault("WarnNotice", "产品" + productId + "没有发布版本" + versionName, "404");
             }
             return package;
         }
 
-        private object RecordSoftReport(string kind, SoftPublishRequest request)
+        private object RecordSoftReport(string kind, JObject request)
         {
-            if (string.IsNullOrEmpty(request.versionName) || string.IsNullOrEmpty(request.hardwareCode))
+            if (string.IsNullOrEmpty((string)request["versionName"]) || string.IsNullOrEmpty((string)request["hardwareCode"]))
             {
                 throw new HWServerFault("WarnNotice", "缺少请求参数", "400");
             }
-            string line = JsonConvert.SerializeObject(new { kind, request.productId, request.userId, request.versionName, request.hardwareCode, time = DateTime.Now });
+            request["kind"] = kind;
+            request["time"] = DateTime.Now;
             lock (reportLocker)
             {
                 Directory.CreateDirectory(Path.Combine(Options.DataFolder, "soft"));
-                File.AppendAllText(Path.Combine(Options.DataFolder, "soft", "reports.txt"), line + Environment.NewLine);
+                File.AppendAllText(Path.Combine(Options.DataFolder, "soft", "reports.txt"), request.ToString(Formatting.None) + Environment.NewLine);
             }
             return new { success = true, msg = "" };
-        }
-
-        private class SoftPublishRequest
-        {
-            public int productId { get; set; }
-            public string versionName { get; set; }
-            public string userId { get; set; }
-            public string hardwareCode { get; set; }
-        }
-
-        private class SoftPublishVersion
-        {
-            public string versionName { get; set; }
-            public string title { get; set; }
-            public string content { get; set; }
-            public string fileKey { get; set; }
-            public string fileHash { get; set; }
-            public long fileSize { get; set; }
-            public int minRevitVersion { get; set; }
-            public int maxRevitVersion { get; set; }
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using HWInstallProcess;
 using HWInstallProcess.api.rest;
 using HWServer;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BackEnd.Tests.Install
@@ -106,10 +107,9 @@ namespace BackEnd.Tests.Install
             var proxy = new SoftPublishVersionRestProxy();
             Assert.True(proxy.reportInstallClient(2, "3.0.10", "HW01"));
             Assert.True(proxy.reportUpdateClient(3, "u1", "2.0.0", "HW01"));
-            var lines = File.ReadAllLines(Path.Combine(_dir, "soft", "reports.txt"));
-            Assert.Equal(2, lines.Length);
-            Assert.Contains("\"kind\":\"install\",\"productId\":2,\"userId\":null,\"versionName\":\"3.0.10\",\"hardwareCode\":\"HW01\"", lines[0]);
-            Assert.Contains("\"kind\":\"update\",\"productId\":3,\"userId\":\"u1\",\"versionName\":\"2.0.0\"", lines[1]);
+            var reports = File.ReadAllLines(Path.Combine(_dir, "soft", "reports.txt")).Select(JObject.Parse).ToList();
+            Assert.Equal(new[] { "install 2  3.0.10 HW01", "update 3 u1 2.0.0 HW01" },
+                reports.Select(r => r["kind"] + " " + r["productId"] + " " + r["userId"] + " " + r["versionName"] + " " + r["hardwareCode"]));
         }
     }
 }
