@@ -103,6 +103,9 @@ namespace HWInstallProcess
             return Task.Run(() =>
             {
                 long finishedSize = 0;
+                //下载线程在DownPlus返回后仍可能送来进度，返回后的进度不再转发
+                object reportLocker = new object();
+                bool bFileDone = false;
                 try
                 {
                     foreach (var info in infos)
@@ -120,15 +123,26 @@ namespace HWInstallProcess
                         FileDownError error = null;
                         var progress = new DownloadProgress(r =>
                         {
-                            error = r.fileDownError ?? error;
-                            //整个下载的最后一次回调留到全部校验之后
-                            if (r.fileDownError == null && finishedSize + r.fileSize4HasDownloaded < totalSize)
+                            lock (reportLocker)
                             {
-                                report(finishedSize + r.fileSize4HasDownloaded, r.speed, r.remainTime);
+                                error = r.fileDownError ?? error;
+                                //整个下载的最后一次回调留到全部校验之后
+                                if (!bFileDone && r.fileDownError == null && finishedSize + r.fileSize4HasDownloaded < totalSize)
+                                {
+                                    report(finishedSize + r.fileSize4HasDownloaded, r.speed, r.remainTime);
+                                }
                             }
                         });
-                        if (!HWFileDownloadClient.GetInstance().DownPlus(fileDownInfo, localPath, progress, CancellationToken.None)
-                            || error != null || !File.Exists(localPath))
+                        lock (reportLocker)
+                        {
+                            bFileDone = false;
+                        }
+                        bool bDown = HWFileDownloadClient.GetInstance().DownPlus(fileDownInfo, localPath, progress, CancellationToken.None);
+                        lock (reportLocker)
+                        {
+                            bFileDone = true;
+                        }
+                        if (!bDown || error != null || !File.Exists(localPath))
                         {
                             throw new Exception("下载失败：" + fileDownInfo.URL + (error == null ? "" : " " + error.message));
                         }
