@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Threading.Tasks;
+using System.Threading;
 using HWInstallProcess;
 using HWInstallProcess.api.rest;
 using HWServer;
@@ -75,13 +75,31 @@ namespace BackEnd.Tests.Install
             Assert.False(HWInstallNetService.ApplyForNewVersionFromServer(5, "", "u1", new NewVersionInfo()));
         }
 
+        /// <summary>
+        /// The callbacks run on the caller's thread context; xunit's posts them to the thread pool, out
+        /// of order, so the downloads here run with none and call back in order on the download thread.
+        /// </summary>
+        private static bool DownloadWithoutUIThread(List<InstallVersionInfo> infos, Action<List<InstallVersionInfo>, long, long, string, string> callback)
+        {
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return HWInstallNetService.DownloadFiles(infos, callback).Result;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
         [Fact]
-        public async Task DownloadFiles_TwoPackagesReachTheTotalOnce()
+        public void DownloadFiles_TwoPackagesReachTheTotalOnce()
         {
             var infos = new List<InstallVersionInfo> { NewVersion(2), NewVersion(3) };
             Assert.True(HWInstallNetService.ApplyDownloadUrl(infos));
             var calls = new List<long[]>();
-            Assert.True(await HWInstallNetService.DownloadFiles(infos, (list, size, total, speed, remain) => calls.Add(new[] { size, total })));
+            Assert.True(DownloadWithoutUIThread(infos, (list, size, total, speed, remain) => calls.Add(new[] { size, total })));
 
             Assert.Equal(70000, calls.Last()[1]);
             Assert.Single(calls, c => c[0] == c[1]);
@@ -90,13 +108,13 @@ namespace BackEnd.Tests.Install
         }
 
         [Fact]
-        public async Task DownloadFiles_RefusesAWrongHash()
+        public void DownloadFiles_RefusesAWrongHash()
         {
             var infos = new List<InstallVersionInfo> { NewVersion(3) };
             Assert.True(HWInstallNetService.ApplyDownloadUrl(infos));
             infos[0]._newVersion._applyFileHash = new string('0', 32);
             var calls = new List<string>();
-            Assert.False(await HWInstallNetService.DownloadFiles(infos, (list, size, total, speed, remain) => calls.Add(size + "/" + total + " " + speed)));
+            Assert.False(DownloadWithoutUIThread(infos, (list, size, total, speed, remain) => calls.Add(size + "/" + total + " " + speed)));
             Assert.Equal("0/20000 下载失败", calls.Last());
             Assert.Equal("", infos[0]._newVersion._downloadZipLocalPath);
         }
