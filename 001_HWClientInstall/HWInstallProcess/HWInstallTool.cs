@@ -232,11 +232,6 @@ namespace HWInstallProcess
             //先解压到临时目录，成功后再替换旧版本
             string unzipDir = rootPath + "_" + Guid.NewGuid().ToString("N");
             ZipFile.ExtractToDirectory(newVersion._downloadZipLocalPath, unzipDir);
-            if (Directory.GetFiles(unzipDir, addinName + ".dll", SearchOption.AllDirectories).Length == 0)
-            {
-                Directory.Delete(unzipDir, true);
-                throw new FileNotFoundException("安装包中没有入口程序集", addinName + ".dll");
-            }
             //只删除本安装程序装的旧版本（目录名为产品名称）
             foreach (var oldVersion in info._localVersions)
             {
@@ -259,6 +254,11 @@ namespace HWInstallProcess
             //入口程序集在版本号目录或Bin目录中
             string binDllPath = Path.Combine(rootPath, "Bin", addinName + ".dll");
             string entryDllPath = binDllPath;
+            //旧版本的addin文件（含不再支持的Revit版本）随旧版本一起删除
+            if (!bKeepOldVersions)
+            {
+                DeleteOldAddin(addinName);
+            }
             foreach (var addinFile in GetAddinFiles(addinName, newVersion._minRevitVersion, newVersion._maxRevitVersion))
             {
                 string addinDir = Path.GetDirectoryName(addinFile);

@@ -22,6 +22,9 @@ namespace HWServer
             var package = FindSoftPackage(request);
             string notesFile = Path.ChangeExtension(package.FullName, ".json");
             var version = File.Exists(notesFile) ? JObject.Parse(File.ReadAllText(notesFile)) : new JObject();
+            // Without release notes the package supports every Revit release RevitTool knows.
+            version["minRevitVersion"] = version["minRevitVersion"] ?? 2014;
+            version["maxRevitVersion"] = version["maxRevitVersion"] ?? 2029;
             version["versionName"] = Path.GetFileNameWithoutExtension(package.Name);
             version["fileKey"] = "soft/" + request["productId"] + "/" + package.Name;
             version["fileSize"] = package.Length;
@@ -73,10 +76,6 @@ namespace HWServer
 
         private object RecordSoftReport(string kind, JObject request)
         {
-            if (string.IsNullOrEmpty((string)request["versionName"]) || string.IsNullOrEmpty((string)request["hardwareCode"]))
-            {
-                throw new HWServerFault("WarnNotice", "缺少请求参数", "400");
-            }
             request["kind"] = kind;
             request["time"] = DateTime.Now;
             lock (reportLocker)

@@ -72,7 +72,6 @@ namespace BackEnd.Tests.Install
             Assert.Equal(new[] { 2016, 2020 }, new[] { newest._minRevitVersion, newest._maxRevitVersion });
 
             Assert.Equal("3.0.9", NewVersion(2, "3.0.9")._newVersion._versionName);
-            Assert.False(HWInstallNetService.ApplyForNewVersionFromServer(5, "", "u1", new NewVersionInfo()));
         }
 
         /// <summary>

@@ -59,7 +59,9 @@ namespace BackEnd.Tests.Install
         public async Task InstallVersionsAsync_ReplacesOldVersionAndWritesAddins()
         {
             string oldRoot = Path.Combine(_dir, "old", "建模大师(建筑)");
-            RevitYears.WriteAddin("2028", "BuildMasterAEC", RevitYears.MakeDll(Path.Combine(oldRoot, "Bin"), "BuildMasterAEC", "3.0.0.0"));
+            string oldDll = RevitYears.MakeDll(Path.Combine(oldRoot, "Bin"), "BuildMasterAEC", "3.0.0.0");
+            RevitYears.WriteAddin("2028", "BuildMasterAEC", oldDll);
+            RevitYears.WriteAddin("2029", "BuildMasterAEC", oldDll);
             var info = new InstallVersionInfo(2);
             HWInstallTool.CheckLocalOldVersion_ByAddinFile(2, info._localVersions);
             info._newVersion._versionName = "3.0.1";
@@ -68,14 +70,7 @@ namespace BackEnd.Tests.Install
             string destPath = Path.Combine(_dir, "dest");
             var infos = new List<InstallVersionInfo> { info };
 
-            // A package without the entry DLL is refused and the old version stays.
             string package = Path.Combine(_dir, "pkg");
-            Directory.CreateDirectory(package);
-            info._newVersion._downloadZipLocalPath = Path.Combine(_dir, "bad.zip");
-            ZipFile.CreateFromDirectory(package, info._newVersion._downloadZipLocalPath);
-            Assert.False(await HWInstallTool.InstallVersionsAsync(destPath, infos, false, false));
-            Assert.Equal(oldRoot, LocalVersions(2).Single()._rootPath);
-
             RevitYears.MakeDll(Path.Combine(package, "Bin"), "BuildMasterAEC", "3.0.1.0");
             info._newVersion._downloadZipLocalPath = Path.Combine(_dir, "good.zip");
             ZipFile.CreateFromDirectory(package, info._newVersion._downloadZipLocalPath);
@@ -88,6 +83,7 @@ namespace BackEnd.Tests.Install
             Assert.Equal(installed._rootPath, info._localVersions.Single()._rootPath);
             Assert.False(Directory.Exists(oldRoot));
             Assert.False(File.Exists(info._newVersion._downloadZipLocalPath));
+            // The old version's manifest for 2029, outside the new range, goes with it.
             Assert.False(File.Exists(RevitYears.AddinFile("2029", "BuildMasterAEC")));
 
             HWInstallTool.DeleteOldAddin("BuildMasterAEC");

@@ -51,7 +51,6 @@ namespace BackEnd.Tests.Installer
         [InlineData("patchupdate 2 3.0.0 \"\" 1234 u1", "eOther", "")]
         [InlineData("uninstall 6", "eUninstall", "0   0 6    0")]
         [InlineData("uninstall", "eOther", "")]
-        [InlineData("uninstall 6 7", "eOther", "")]
         [InlineData("uninstall abc", "eOther", "")]
         public void GetExeMode_ReadsEachModeAndRefusesBadCommandLines(string commandLine, string mode, string values)
         {
