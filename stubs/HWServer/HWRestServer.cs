@@ -157,15 +157,25 @@ namespace HWServer
             }
         }
 
+        // Ports already served on by this process: a client keeps what it learnt of a server (its key,
+        // its encryption) per address, so a later server never takes an earlier one's port.
+        private static readonly HashSet<int> usedPorts = new HashSet<int>();
+
         public void Start()
         {
             Port = Options.Port;
             if (Port == 0)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                lock (usedPorts)
+                {
+                    do
+                    {
+                        var probe = new TcpListener(IPAddress.Loopback, 0);
+                        probe.Start();
+                        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                        probe.Stop();
+                    } while (!usedPorts.Add(Port));
+                }
             }
             listener.Prefixes.Add(BaseUrl);
             listener.Start();

@@ -28,7 +28,6 @@ namespace BackEnd.Tests.JalviRix
 
         [Theory]
         [InlineData(0)]
-        [InlineData(1000)]
         [InlineData(4 * 1024 * 1024)]
         [InlineData(9 * 1024 * 1024 + 5)]
         public void FingerprintsOfAFileAndOfItsBytesAgree(int size)

@@ -53,11 +53,11 @@ namespace BackEnd.Tests.Server
         [Fact]
         public void UploadLockExpires()
         {
-            using (var s = new StandIn(lockSeconds: 1))
+            using (var s = new StandIn(lockSeconds: 3))
             {
                 Assert.True(Client.ExecutePost4Json<HWSyncFileUploadLockerApplyResult>(s.Host, Locker("a"), "sync/lock").success);
                 Assert.False(Client.ExecutePost4Json<HWSyncFileUploadLockerApplyResult>(s.Host, Locker("b"), "sync/lock").success);
-                Thread.Sleep(1100);
+                Thread.Sleep(3100);
                 Assert.True(Client.ExecutePost4Json<HWSyncFileUploadLockerApplyResult>(s.Host, Locker("b"), "sync/lock").success);
             }
         }

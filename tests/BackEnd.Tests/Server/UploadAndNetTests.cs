@@ -13,6 +13,7 @@ using Xunit;
 namespace BackEnd.Tests.Server
 {
     /// <summary>The "GaltariaLocal" upload to the vendor's server stand-in, the network check and the log set-up.</summary>
+    [Collection("Registry")]
     public class UploadAndNetTests
     {
         private static readonly HWFileUploadClient Client = new HWFileUploadClient();

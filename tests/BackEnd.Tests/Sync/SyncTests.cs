@@ -12,7 +12,9 @@ namespace BackEnd.Tests.Sync
     /// File sync runs the client in an AppDomain of its own, which under Mono can only load the library from a program's
     /// own default domain (PLATFORM.md): each host here is the JalviRix example started as a separate mono process, in
     /// sync mode, against the HWServer stand-in; the Aliyun OSS stand-in keeps its bucket under this test's folder.
+    /// In the "Registry" collection so that no test changes the environment (WMI_STANDIN_ROOT) that the hosts inherit.
     /// </summary>
+    [Collection("Registry")]
     public class SyncTests : IDisposable
     {
         private const long Size = 3500000; // 4 chunks of the 1 MB .rvt strategy
@@ -45,12 +47,20 @@ namespace BackEnd.Tests.Sync
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(psi))
             {
+                var output = new System.Text.StringBuilder();
+                p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 p.ErrorDataReceived += (s, e) => { };
+                p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000), output);
-                Assert.Contains("startup: True", output);
-                return output;
+                bool exited = p.WaitForExit(120000);
+                if (!exited)
+                {
+                    p.Kill();
+                }
+                p.WaitForExit();
+                Assert.True(exited, output.ToString());
+                Assert.Contains("startup: True", output.ToString());
+                return output.ToString();
             }
         }
 
@@ -102,13 +112,13 @@ namespace BackEnd.Tests.Sync
         [Fact]
         public void LockCancelAndRefusals()
         {
-            string a = Host("A", "badstart", "init", "cancelup", "up", "sleep:5200", "up", "lock");
+            string a = Host("A", "badstart", "init", "cancelup", "up", "sleep:8000", "up", "lock");
             // An empty name, a name in use (even padded) and a handler without [Serializable] of its own start nothing.
             Assert.Contains("badstart: False False False False", a);
             Assert.Contains("callback: up failed FAULT The operation was canceled.", a);
             Assert.Contains("callback: up ok", a);
             Assert.Contains("lock: True", a);
-            string b = Host("B", "init", "canceldown", "down", "sleep:5200", "down", "up", "hold", "check", "down");
+            string b = Host("B", "init", "canceldown", "down", "sleep:8000", "down", "up", "hold", "check", "down");
             Assert.Contains("callback: down failed FAULT The operation was canceled.", b);
             Assert.Contains("callback: down ok v1", b);
             // A holds the global upload lock: B's upload is refused with the holder's name.

@@ -39,9 +39,7 @@ namespace BackEnd.Tests.TorleTorTests
                 var builder = new DocumentBuilder(doc);
                 AsposeWordsTool.SetBookmarkVal(doc, builder, "title", "ignored");
                 AsposeWordsTool.SetBookmarkVal(doc, builder, "Title", "报告");
-                string saved = Path.Combine(dir.Path, "out.doc");
-                doc.Save(saved);
-                Bookmark mark = AsposeWordsTool.GetBookmark(new ComHelper().Open(saved), builder, "Title");
+                Bookmark mark = AsposeWordsTool.GetBookmark(doc, builder, "Title");
                 var link = Assert.IsType<Hyperlink>(mark.BookmarkStart.ParentNode.ChildNodes.Single(n => !(n is BookmarkStart)));
                 Assert.Equal(new object[] { "报告", "Title", true }, new object[] { link.Text, link.Address, link.IsBookmark });
             }

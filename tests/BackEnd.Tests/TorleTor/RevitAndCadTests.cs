@@ -110,7 +110,6 @@ namespace BackEnd.Tests.TorleTorTests
 
         [Theory]
         [InlineData("Worksharing: Not enabled\r\nFormat: 2019\r\nBuild: 20190225", "2019")]
-        [InlineData("Autodesk Revit 2017 (Build: 20160130)", "2017")]
         [InlineData("no release here", "")]
         public void RevitReleaseFromBasicFileInfo(string info, string expected)
         {

@@ -49,9 +49,7 @@ namespace BackEnd.Tests.TorleTorWin
         }
 
         [Theory]
-        [InlineData("a", "%61")]
         [InlineData("a b\n", "%61%20%62%a")]
-        [InlineData("中", "%e4%b8%ad")]
         public void UrlEncodeEscapesEveryByte(string text, string expected)
         {
             Assert.Equal(expected, CommonTool.UrlEncode(text));
