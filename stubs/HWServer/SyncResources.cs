@@ -41,11 +41,6 @@ namespace HWServer
 
         private readonly Dictionary<string, LockerInfo> lockers = new Dictionary<string, LockerInfo>();
 
-        /// <summary>
-        /// OSS上传回调收到的参数，按到达先后
-        /// </summary>
-        public List<Dictionary<string, string>> Callbacks { get; } = new List<Dictionary<string, string>>();
-
         [HWResource("GET", "sync/lock/{fileId}")]
         private object GetLocker(HWServerRequest request)
         {
@@ -178,7 +173,7 @@ namespace HWServer
         }
 
         /// <summary>
-        /// OSS上传成功后的回调（表单体），记录并原样回显
+        /// OSS上传成功后的回调（表单体），原样回显
         /// </summary>
         [HWResource("POST", "sync/callback", Plain = true)]
         private object UploadCallback(HWServerRequest request)
@@ -188,10 +183,6 @@ namespace HWServer
             {
                 string[] kv = part.Split(new[] { '=' }, 2);
                 fields[WebUtility.UrlDecode(kv[0])] = kv.Length > 1 ? WebUtility.UrlDecode(kv[1]) : "";
-            }
-            lock (Callbacks)
-            {
-                Callbacks.Add(fields);
             }
             var answer = new Dictionary<string, string>(fields);
             answer["Status"] = "OK";
