@@ -105,7 +105,6 @@ namespace HWInstallProcess
                 long finishedSize = 0;
                 //下载线程在DownPlus返回后仍可能送来进度，返回后的进度不再转发
                 object reportLocker = new object();
-                bool bFileDone = false;
                 try
                 {
                     foreach (var info in infos)
@@ -121,6 +120,7 @@ namespace HWInstallProcess
                             FingerprintCalculator = new HWFileFingerprintCalculator4StandardMD5()
                         };
                         FileDownError error = null;
+                        bool bFileDone = false;
                         var progress = new DownloadProgress(r =>
                         {
                             lock (reportLocker)
@@ -133,10 +133,6 @@ namespace HWInstallProcess
                                 }
                             }
                         });
-                        lock (reportLocker)
-                        {
-                            bFileDone = false;
-                        }
                         bool bDown = HWFileDownloadClient.GetInstance().DownPlus(fileDownInfo, localPath, progress, CancellationToken.None);
                         lock (reportLocker)
                         {
