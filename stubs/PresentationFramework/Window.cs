@@ -1,6 +1,7 @@
 // Stand-in for WPF's window types (PresentationFramework), which Mono lacks. A method that names a
-// window (OpenRevitFile's version picker) can then be compiled and run up to the window; no window
-// is shown here: ShowDialog answers at once as if the user had closed it.
+// window (OpenRevitFile's version picker, CheckCefSharp's warning) can then be compiled and run up to
+// the window. A window's constructor (InitializeComponent) needs WPF and is not run here, so the
+// windows themselves (SelectRevitVersion, CheckCefSharpUI) are read through the code.
 namespace System.Windows
 {
     public class Window
@@ -29,6 +30,14 @@ namespace System.Windows.Interop
 namespace System.Windows.Controls
 {
     public class ListBox
+    {
+    }
+
+    public class Label
+    {
+    }
+
+    public class Button
     {
     }
 }

@@ -1,6 +1,7 @@
 /*
- * Stand-in for Windows' kernel32 INI calls (GetPrivateProfileString, WritePrivateProfileString)
- * and wininet's InternetGetConnectedState on machines that are not Windows. Mono sends the
+ * Stand-in for Windows' kernel32 INI calls (GetPrivateProfileString, WritePrivateProfileString),
+ * wininet's InternetGetConnectedState and Shcore's SetProcessDpiAwareness on machines that are not
+ * Windows. Mono sends the
  * product's DllImports here through the dllmap files beside the assemblies (*.dll.config).
  * Strings arrive as UTF-8 (the imports name no CharSet). Built with gcc by ../WindowsHost.targets.
  */
@@ -183,4 +184,11 @@ int InternetGetConnectedState(int *flags, int reserved)
     }
     if (flags) *flags = up ? 0x02 : 0x20;
     return up;
+}
+
+/* The display setting has nothing to change here: a level from 0 to 2 is taken with S_OK (0),
+ * any other with E_INVALIDARG. */
+int SetProcessDpiAwareness(int level)
+{
+    return level >= 0 && level <= 2 ? 0 : (int)0x80070057;
 }

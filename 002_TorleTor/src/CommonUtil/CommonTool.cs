@@ -27,8 +27,7 @@ namespace TorleTor.CommonUtil
 		}
 
 		/// <summary>
-		/// Every UTF-8 byte is escaped, even letters. Bytes below 0x10 get one hex digit, so 0x0A
-		/// becomes "%a", not "%0a".
+		/// Every UTF-8 byte is escaped, even letters, as two hex digits.
 		/// </summary>
 		public static string UrlEncode(string str)
 		{
@@ -36,7 +35,7 @@ namespace TorleTor.CommonUtil
 			byte[] bytes = Encoding.UTF8.GetBytes(str);
 			for (int i = 0; i < bytes.Length; i++)
 			{
-				stringBuilder.Append("%" + Convert.ToString(bytes[i], 16));
+				stringBuilder.Append("%" + bytes[i].ToString("x2"));
 			}
 			return stringBuilder.ToString();
 		}

@@ -56,9 +56,9 @@ namespace BackEnd.Tests.TorleTorWin
                 try
                 {
                     Win32Utils.SetProcessDpiAwareness();
-                    // Windows 10 goes on to Shcore.dll, which only Windows has.
+                    // Windows 10 goes on to Shcore.dll (the win32 stand-in here).
                     machine.File(Path.Combine("etc", "os-release"), "PRETTY_NAME=\"Microsoft Windows 10 Pro\"\n");
-                    Assert.Throws<DllNotFoundException>(() => Win32Utils.SetProcessDpiAwareness());
+                    Win32Utils.SetProcessDpiAwareness();
                 }
                 finally
                 {

@@ -49,10 +49,18 @@ namespace BackEnd.Tests.TorleTorWin
         }
 
         [Theory]
-        [InlineData("a b\n", "%61%20%62%a")]
+        [InlineData("a b\n", "%61%20%62%0a")]
         public void UrlEncodeEscapesEveryByte(string text, string expected)
         {
             Assert.Equal(expected, CommonTool.UrlEncode(text));
+        }
+
+        [Fact]
+        public void CefSharpCheckPassesWithoutACefSharpFolderBesideTheHost()
+        {
+            Assert.True(CheckCefSharp.Check(null, "p"));
+            Assert.True(CheckCefSharp.Check("2019.1", "p"));
+            Assert.True(CheckCefSharp.Check("2019.2", "p"));
         }
 
         [Fact]
