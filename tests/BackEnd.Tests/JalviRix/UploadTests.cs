@@ -55,9 +55,9 @@ namespace BackEnd.Tests.JalviRix
             return "ak:sign:" + policy.Replace('+', '-').Replace('/', '_');
         }
 
-        private string AliyunToken(string key)
+        private string AliyunToken(string key, string cburl = null)
         {
-            string json = JsonConvert.SerializeObject(new { ossep = "oss-cn-hangzhou.aliyuncs.com", akid = "id", aks = "secret", st = "sts", bk = bucket, fk = key, n2ccmd5 = true });
+            string json = JsonConvert.SerializeObject(new { ossep = "oss-cn-hangzhou.aliyuncs.com", akid = "id", aks = "secret", st = "sts", bk = bucket, fk = key, n2ccmd5 = true, cburl, cbb4url = cburl == null ? null : "key=${object}" });
             return HttpUtility.UrlEncode(Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
         }
 
@@ -91,6 +91,12 @@ namespace BackEnd.Tests.JalviRix
             HWFileUploadProgress last = progress.Reports[progress.Reports.Count - 1];
             Assert.True(last.IsFinished && last.IsSuccess);
             Assert.Equal(100, last.ProgressPercentage);
+
+            // The transfer reaches 100 %, then the callback's POST is refused: the last report is a failure.
+            progress = new Recorder();
+            Assert.ThrowsAny<Exception>(() => HWFileUploadClient.GetInstance().upload("Aliyun", AliyunToken("dir/c.bin", "http://127.0.0.1:1/cb"), "dir/c.bin", file, progress, CancellationToken.None));
+            last = progress.Reports[progress.Reports.Count - 1];
+            Assert.True(last.IsFinished && !last.IsSuccess);
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JalviRix;
@@ -25,7 +26,7 @@ namespace BackEnd.Tests.Server
         {
             using (var s = new StandIn())
             {
-                var bytes = new byte[150000];
+                var bytes = new byte[3000000];
                 new Random(7).NextBytes(bytes);
                 string file = Path.Combine(s.Data.Path, "local.rvt");
                 File.WriteAllBytes(file, bytes);
@@ -40,9 +41,14 @@ namespace BackEnd.Tests.Server
                     HWFileUploadResult result = Client.upload("GaltariaLocal", url, "k", file, reports, CancellationToken.None);
                     Assert.True(result.success);
                     Assert.Equal(new HWFileFingerprintCalculator4StandardMD5().Calculate(file), result.hash);
+                    var cancelled = new CancellationTokenSource();
+                    cancelled.Cancel();
+                    Assert.ThrowsAny<Exception>(() => Client.upload("GaltariaLocal", s.Server.BaseUrl + "files/up/cancelled.rvt", "k", file, null, cancelled.Token));
+                    Assert.False(File.Exists(Path.Combine(s.Data.Path, "up", "cancelled.rvt")));
                 }
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(s.Data.Path, "up", "model.rvt")));
                 Assert.Equal(100, reports.Values[reports.Values.Count - 1]);
+                Assert.True(reports.Values.Distinct().Count() > 2);
             }
         }
 

@@ -18,6 +18,7 @@ namespace BackEnd.Tests.Sync
     public class SyncTests : IDisposable
     {
         private const long Size = 3500000; // 4 chunks of the 1 MB .rvt strategy
+        private const string Model = "MODEL.RVT"; // Windows file names ignore case
         private readonly TempDir temp = new TempDir();
         private readonly StandIn server = new StandIn(encrypt: true);
         private readonly byte[] original = new byte[Size];
@@ -27,7 +28,7 @@ namespace BackEnd.Tests.Sync
         {
             new Random().NextBytes(original);
             Directory.CreateDirectory(Path.Combine(dir, "A", "f1"));
-            File.WriteAllBytes(Path.Combine(dir, "A", "f1", "model.rvt"), original);
+            File.WriteAllBytes(Path.Combine(dir, "A", "f1", Model), original);
         }
 
         public void Dispose()
@@ -41,7 +42,7 @@ namespace BackEnd.Tests.Sync
         {
             string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "JalviRixExample", "bin",
                 new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "JalviRixExample.exe"));
-            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe, server.Server.BaseUrl, "sync", Path.Combine(dir, host), Path.Combine(dir, host + "cfg"), "u" + host, "f1", "model.rvt" }.Concat(steps).Select(a => "\"" + a + "\"")))
+            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe, server.Server.BaseUrl, "sync", Path.Combine(dir, host), Path.Combine(dir, host + "cfg"), "u" + host, "f1", Model }.Concat(steps).Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["ALIYUN_OSS_STUB_ROOT"] = Path.Combine(dir, "oss");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -88,8 +89,13 @@ namespace BackEnd.Tests.Sync
             Assert.Contains("latest: True True", a);
             Assert.Contains("local version: True 2", a);
             Assert.Contains("changed: True False", a);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "A", "f1", "model.rvt")), File.ReadAllBytes(saved));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "A", "f1", Model)), File.ReadAllBytes(saved));
             Assert.Contains("cleanup: readonly=True", a);
+            // A chunk changed in the bucket fails the download with the fingerprint message.
+            byte[] chunk = File.ReadAllBytes(Bucket("/fc/idx0/v1.rws"));
+            chunk[0] ^= 1;
+            File.WriteAllBytes(Bucket("/fc/idx0/v1.rws"), chunk);
+            Assert.Contains("callback: down failed FAULT 索引为【0】的块的指纹比较失败！", Host("B", "init", "down"));
         }
 
         [Fact]
@@ -106,7 +112,7 @@ namespace BackEnd.Tests.Sync
             string a = Host("A", "init", "down", "check");
             Assert.Contains("callback: down ok v2", a);
             Assert.Contains("local version: True 2", a);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "B", "f1", "model.rvt")), File.ReadAllBytes(Path.Combine(dir, "A", "f1", "model.rvt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "B", "f1", Model)), File.ReadAllBytes(Path.Combine(dir, "A", "f1", Model)));
         }
 
         [Fact]

@@ -187,6 +187,7 @@ namespace JalviRix.core.upload
 				logger.Error("上传失败：", ex);
                 fileUploadProgress.Message = "上传失败：" + ex.Message;
                 fileUploadProgress.IsFinished = true;
+                fileUploadProgress.IsSuccess = false;
                 HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
                 throw ex;
 			}

@@ -107,33 +107,18 @@ namespace JalviRix.core.upload
                         fileUploadProgress.Message = "上传操作被取消";
                         fileUploadProgress.IsFinished = true;
                         HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
-                        cancel.ThrowIfCancellationRequested();
-                    }
-                };
-                webClient.UploadFileCompleted += (sender, e) =>
-                {
-                    try {
-                        string respJson = Encoding.UTF8.GetString(e.Result);
-                        logger.Info("上传完成，响应为：\r\n" + respJson);
-                        HWFileUploadResult result = HWJsonUtil.Deserialize<HWFileUploadResult>(respJson);
-                        fileUploadProgress.Message = "上传成功";
-                        fileUploadProgress.IsFinished = true;
-                        fileUploadProgress.IsSuccess = true;
-                        fileUploadProgress.ProgressPercentage = 100;
-                        fileUploadProgress.Hash = result.hash;
-                        HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
-                    } catch (Exception ex) {
-                        logger.Error("上传失败：", ex);
-                        fileUploadProgress.Message = "上传发生错误：" + ex.Message;
-                        fileUploadProgress.IsFinished = true;
-                        HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
-                        throw ex;
+                        webClient.CancelAsync();
                     }
                 };
                 string url = upToken;
-                // UploadFile with "POST" sends the file as multipart/form-data and blocks until
-                // the response body has been read.
-                byte[] responseArray = webClient.UploadFile(new Uri(url), "POST", fileFullPath);
+                // UploadFileTaskAsync with "POST" sends the file as multipart/form-data, raising the
+                // progress as bytes go; the wait ends once the response body has been read, or
+                // when the token cancels the upload.
+                byte[] responseArray;
+                System.Threading.Tasks.Task<byte[]> uploadTask = webClient.UploadFileTaskAsync(new Uri(url), "POST", fileFullPath);
+                using (cancel.Register(webClient.CancelAsync)) {
+                    responseArray = uploadTask.GetAwaiter().GetResult();
+                }
                 // The response must be JSON matching HWFileUploadResult. success, message and hash
                 // are taken from the server exactly as sent.
                 fileUploadResult = HWJsonUtil.Deserialize<HWFileUploadResult>(Encoding.UTF8.GetString(responseArray));

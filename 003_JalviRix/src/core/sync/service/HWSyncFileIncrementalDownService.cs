@@ -997,7 +997,6 @@ namespace JalviRix.core.sync.service
                                 b出错 = false;
                                 msg = "索引为【" + i + "】的块的指纹比较失败！";
                                 logger.Error(msg);
-                                msg = result4ServerFileChunk.msg;
                                 result.success = b出错;
                                 result.msg = msg;
                                 return result;
@@ -1360,7 +1359,6 @@ namespace JalviRix.core.sync.service
 
                                 msg = "索引为【" + i + "】的块的指纹比较失败！";
                                 logger.Error(msg);
-                                msg = result4ServerFileChunk.msg;
                                 result.success = b出错;
                                 result.msg = msg;
                                 return result;

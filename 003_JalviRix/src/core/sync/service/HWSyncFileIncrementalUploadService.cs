@@ -311,7 +311,7 @@ namespace JalviRix.core.sync.service
                 
 
                 //获取用户自定义存储的扩展名里的分块大小配置
-                string fileExtentionName = localFileInfo.Extension;
+                string fileExtentionName = localFileInfo.Extension.ToLower();
                 HWFileChunkStrategy defaultFileChunkStrategy = null;
 
                 if (!HWFileChunkStrategyCache.GetDefaultChunkStrategy(fileExtentionName, out defaultFileChunkStrategy, out msg))
