@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using HWInstallProcess;
 
@@ -9,11 +8,10 @@ namespace HWClientInstall
     /// One product in UninstallWindow's checkbox list, with the local versions that uninstalling
     /// it removes.
     /// </summary>
-    public class UninstallProduct : INotifyPropertyChanged
+    public class UninstallProduct
     {
         public int _iProductId;
         public List<ClientVersionInfo> _oldVersions;
-        private bool _bIsCheck = false;
 
         public UninstallProduct(int productId, string productName, List<ClientVersionInfo> oldVersions)
         {
@@ -22,22 +20,15 @@ namespace HWClientInstall
             _oldVersions = oldVersions;
         }
 
-        public event PropertyChangedEventHandler PropertyChanged;
-
         /// <summary>
         /// 勾选框显示的产品名
         /// </summary>
         public string ProductName { get; private set; }
 
-        public bool BIsCheck
-        {
-            get { return _bIsCheck; }
-            set
-            {
-                _bIsCheck = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("BIsCheck"));
-            }
-        }
+        /// <summary>
+        /// 勾选框的状态，由勾选框的双向绑定写入
+        /// </summary>
+        public bool BIsCheck { get; set; }
 
         /// <summary>
         /// True when every product is checked, and so for an empty list.

@@ -24,12 +24,12 @@ namespace HWServer
         /// <summary>是否要求客户端加密请求（/s/info 的 needEncryptRequest），并加密响应</summary>
         public bool Encrypt { get; set; }
         /// <summary>全局上传锁的有效期（秒）</summary>
-        public int LockSeconds { get; set; } = 120;
+        public const int LockSeconds = 120;
         /// <summary>令牌的 lifeCycle4Minutes</summary>
-        public int TokenMinutes { get; set; } = 15;
-        public bool CdnEnabled { get; set; }
-        public string Bucket { get; set; } = "hwsync";
-        public string OssEndpoint { get; set; } = "oss-cn-local.aliyuncs.com";
+        public const int TokenMinutes = 15;
+        public const bool CdnEnabled = false;
+        public const string Bucket = "hwsync";
+        public const string OssEndpoint = "oss-cn-local.aliyuncs.com";
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ using System.Threading;
 namespace HWServer
 {
     /// <summary>
-    /// 启动：HWServer.exe &lt;port&gt; &lt;dataFolder&gt; [encrypt] [--lock-seconds=N] [--token-minutes=N] [--cdn] [--bucket=NAME] [--ossep=ENDPOINT]
+    /// 启动：HWServer.exe &lt;port&gt; &lt;dataFolder&gt; [encrypt]
     /// </summary>
     class Program
     {
@@ -14,20 +14,14 @@ namespace HWServer
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: HWServer.exe <port> <dataFolder> [encrypt] [--lock-seconds=N] [--token-minutes=N] [--cdn] [--bucket=NAME] [--ossep=ENDPOINT]");
+                Console.Error.WriteLine("usage: HWServer.exe <port> <dataFolder> [encrypt]");
                 return 1;
             }
             var options = new HWServerOptions { Port = int.Parse(args[0]), DataFolder = args[1] };
             for (int i = 2; i < args.Length; i++)
             {
                 string arg = args[i];
-                string value = arg.Contains("=") ? arg.Substring(arg.IndexOf('=') + 1) : null;
                 if (arg == "encrypt") options.Encrypt = true;
-                else if (arg == "--cdn") options.CdnEnabled = true;
-                else if (arg.StartsWith("--lock-seconds=")) options.LockSeconds = int.Parse(value);
-                else if (arg.StartsWith("--token-minutes=")) options.TokenMinutes = int.Parse(value);
-                else if (arg.StartsWith("--bucket=")) options.Bucket = value;
-                else if (arg.StartsWith("--ossep=")) options.OssEndpoint = value;
                 else
                 {
                     Console.Error.WriteLine("unknown argument: " + arg);

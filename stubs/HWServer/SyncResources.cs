@@ -112,7 +112,7 @@ namespace HWServer
         [HWResource("GET", "sync/cdn/{hardwareCode}")]
         private object GetCDNStatus(HWServerRequest request)
         {
-            return new { enabled = Options.CdnEnabled, hardwareCode = request.Params["hardwareCode"] };
+            return new { enabled = HWServerOptions.CdnEnabled, hardwareCode = request.Params["hardwareCode"] };
         }
 
         /// <summary>
@@ -133,13 +133,13 @@ namespace HWServer
             }
             var token = new Dictionary<string, object>
             {
-                ["ossep"] = Options.OssEndpoint,
-                ["ossbd"] = "https://" + Options.Bucket + "." + Options.OssEndpoint,
-                ["ossucd"] = "https://" + Options.Bucket + "." + Options.OssEndpoint,
+                ["ossep"] = HWServerOptions.OssEndpoint,
+                ["ossbd"] = "https://" + HWServerOptions.Bucket + "." + HWServerOptions.OssEndpoint,
+                ["ossucd"] = "https://" + HWServerOptions.Bucket + "." + HWServerOptions.OssEndpoint,
                 ["akid"] = "STS." + Guid.NewGuid().ToString("N"),
                 ["aks"] = Guid.NewGuid().ToString("N"),
                 ["st"] = Guid.NewGuid().ToString("N"),
-                ["bk"] = Options.Bucket,
+                ["bk"] = HWServerOptions.Bucket,
                 ["rootKey"] = "hw" + HWServerSecurity.Md5Hex(apply.fileId),
             };
             if (UPLOAD_TOKEN_KINDS.Contains(kind))
@@ -162,7 +162,7 @@ namespace HWServer
                 ["success"] = true,
                 ["error"] = null,
                 ["tokenCode"] = tokenCode,
-                ["lifeCycle4Minutes"] = Options.TokenMinutes,
+                ["lifeCycle4Minutes"] = HWServerOptions.TokenMinutes,
                 ["createTimeInServer"] = Now(),
             };
             if (kind == "attach-upload")
@@ -205,7 +205,7 @@ namespace HWServer
         private LockerInfo CurrentLocker(string fileId)
         {
             LockerInfo holder;
-            if (lockers.TryGetValue(fileId, out holder) && Now() - holder.applyTime < Options.LockSeconds * 1000L)
+            if (lockers.TryGetValue(fileId, out holder) && Now() - holder.applyTime < HWServerOptions.LockSeconds * 1000L)
             {
                 return holder;
             }

@@ -6,7 +6,7 @@ namespace JalviRix.common
     /// <summary>
     /// 应用程序域工具。
     /// 文件同步客户端运行在HWFileSyncClientSupervisor新建的应用程序域里，宿主的业务处理器运行在新建它的应用程序域里。
-    /// Works from what the supervisor records, so it needs no COM walk of the process's domains.
+    /// 依据监管器登记的应用程序域工作，无需通过COM遍历进程中的应用程序域。
     /// </summary>
     internal static class AppDomainHelper
     {

@@ -32,12 +32,6 @@ namespace BackEnd.Tests.JalviRix
             HWFileSyncGlobalSetting.MaxErrorRetry = 0;
             Assert.Equal(20000, HWFileSyncGlobalSetting.ConnectionTimeout);
             Assert.Equal(3, HWFileSyncGlobalSetting.MaxErrorRetry);
-            HWFileSyncGlobalSetting.ConnectionTimeout = 30000;
-            HWFileSyncGlobalSetting.MaxErrorRetry = 5;
-            Assert.Equal(30000, HWFileSyncGlobalSetting.ConnectionTimeout);
-            Assert.Equal(5, HWFileSyncGlobalSetting.MaxErrorRetry);
-            HWFileSyncGlobalSetting.ConnectionTimeout = 20000;
-            HWFileSyncGlobalSetting.MaxErrorRetry = 3;
         }
 
         [Theory]

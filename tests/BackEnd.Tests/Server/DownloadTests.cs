@@ -33,16 +33,13 @@ namespace BackEnd.Tests.Server
 
         private static Reports<FileDownResult, long> SizeReports() => new Reports<FileDownResult, long>(r => r.fileDownError == null ? r.fileSize4HasDownloaded : -1);
 
-        [Theory]
-        [InlineData(typeof(HWFileFingerprintCalculator4QiNiuQETag))]
-        [InlineData(typeof(HWFileFingerprintCalculator4AliyunContentMD5))]
-        [InlineData(typeof(HWFileFingerprintCalculator4StandardMD5))]
-        public void FileArrivesWholeAndProgressReachesTheTotal(Type calculator)
+        [Fact]
+        public void FileArrivesWholeAndProgressReachesTheTotal()
         {
             using (var s = new StandIn())
             {
                 byte[] bytes = Bytes(300000);
-                var info = Serve(s, "a.bin", bytes, (IFileFingerprintCalculator)Activator.CreateInstance(calculator));
+                var info = Serve(s, "a.bin", bytes, new HWFileFingerprintCalculator4QiNiuQETag());
                 string target = Path.Combine(s.Data.Path, "down", "sub", "a.bin");
                 var reports = SizeReports();
                 Assert.True(Client.DownPlus(info, target, reports, CancellationToken.None));

@@ -11,9 +11,9 @@ namespace BackEnd.Tests.Server
         public TempDir Data { get; } = new TempDir();
         public HWRestServer Server { get; }
 
-        public StandIn(bool encrypt = false, int lockSeconds = 120)
+        public StandIn(bool encrypt = false)
         {
-            Server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = Data.Path, Encrypt = encrypt, LockSeconds = lockSeconds });
+            Server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = Data.Path, Encrypt = encrypt });
             Server.Start();
         }
 

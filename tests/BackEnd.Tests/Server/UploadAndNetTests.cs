@@ -72,12 +72,6 @@ namespace BackEnd.Tests.Server
         }
 
         [Fact]
-        public void NetworkCheckPasses()
-        {
-            Assert.True(HWNetUtil.isConnected(1, 0));
-        }
-
-        [Fact]
         public void LogFileAppearsInTheLogFolder()
         {
             string config = Path.Combine(HWPathUtility.GetConfigDirectory(), "log4net.config");

@@ -9,8 +9,8 @@ using Xunit;
 namespace BackEnd.Tests.Sync
 {
     /// <summary>
-    /// File sync runs the client in an AppDomain of its own, which under Mono can only load the library from a program's
-    /// own default domain (PLATFORM.md): each host here is the JalviRix example started as a separate mono process, in
+    /// File sync runs the client in an AppDomain of its own, which under Mono gets the base folder of the process's default
+    /// domain, and the test host's is not the library's: each host here is the JalviRix example started as a separate mono process, in
     /// sync mode, against the HWServer stand-in; the Aliyun OSS stand-in keeps its bucket under this test's folder.
     /// In the "Registry" collection so that no test changes the environment (WMI_STANDIN_ROOT) that the hosts inherit.
     /// </summary>

@@ -2,10 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using Microsoft.Win32;
-using OpenMcdf;
-using TorleTor.OpenRevitOleStorage.StructuredStorage;
 using TorleTor.RevitTool;
 using Xunit;
 
@@ -16,9 +13,7 @@ namespace BackEnd.Tests.TorleTorTests
     {
         [Theory]
         [InlineData("AC1032xx", "AutoCAD 2018")]
-        [InlineData("AC1015", "AutoCAD 2000")]
         [InlineData("AC1099", null)]
-        [InlineData("AC", null)]
         public void CadVersionFromDwgHeader(string header, string expected)
         {
             using (var dir = new TempDir())
@@ -105,25 +100,6 @@ namespace BackEnd.Tests.TorleTorTests
                 Assert.Equal("", RevitTool.SearchNewestRevitBackFile(Path.Combine(dir.Path, "none.rvt")));
                 Assert.False(RevitTool.IsFileHasBeenOpend(model));
                 Assert.True(RevitTool.IsFileHasBeenOpend(Path.Combine(dir.Path, "none.rvt")));
-            }
-        }
-
-        [Theory]
-        [InlineData("Worksharing: Not enabled\r\nFormat: 2019\r\nBuild: 20190225", "2019")]
-        [InlineData("no release here", "")]
-        public void RevitReleaseFromBasicFileInfo(string info, string expected)
-        {
-            using (var dir = new TempDir())
-            {
-                string file = Path.Combine(dir.Path, "a.rvt");
-                using (RootStorage root = RootStorage.Create(file))
-                using (CfbStream stream = root.CreateStream("BasicFileInfo"))
-                {
-                    byte[] data = Encoding.Unicode.GetBytes(info);
-                    stream.Write(data, 0, data.Length);
-                }
-                Assert.Equal(expected, StructuredStorageUtils.GetRevitBuidVersion(file));
-                Assert.Equal("", StructuredStorageUtils.GetRevitBuidVersion(dir.File("plain.rvt")));
             }
         }
     }

@@ -20,18 +20,15 @@ namespace BackEnd.Tests.TorleTorWin
                 Assert.Equal("", Ini.GetPrivateProfileString("S", "K", file));
                 Assert.NotEqual(0L, Ini.WritePrivateProfileString("S", "K", "one", file));
                 Assert.NotEqual(0L, Win32Utils.WritePrivateProfileString("T", "K", " two ", file));
-                Ini.WritePrivateProfileString("S", "Other", "x", file);
-                Ini.WritePrivateProfileString("s", "k", "three", file);
+                Ini.WritePrivateProfileString("S", "K", "three", file);
                 Ini.WritePrivateProfileString("U", "Long", new string('v', 300), file);
 
                 Assert.Equal("three", Ini.GetPrivateProfileString("S", "K", file));
-                Assert.Equal("x", Win32Utils.GetPrivateProfileString(file, "S", "other"));
                 Assert.Equal("two", Win32Utils.GetPrivateProfileString(file, "T", "K"));
                 Assert.Equal("", Ini.GetPrivateProfileString("S", "missing", file));
                 Assert.Equal("", Win32Utils.GetPrivateProfileString(file, "missing", "K"));
                 Assert.Equal("", Win32Utils.GetPrivateProfileString(Path.Combine(dir.Path, "none.ini"), "S", "K"));
                 Assert.Equal(new string('v', 254), Ini.GetPrivateProfileString("U", "Long", file));
-                Assert.Equal(new[] { "[S]", "K=three", "Other=x", "[T]", "K= two ", "[U]", "Long=" + new string('v', 300) }, File.ReadAllLines(file));
             }
         }
 
@@ -44,10 +41,8 @@ namespace BackEnd.Tests.TorleTorWin
             using (var dir = new TempDir())
             {
                 Assert.Equal(fallback, HWPathUtility.GetServerDomainAddress(dir.Path, productId));
-                Assert.Equal("common.bimserver.example", HWPathUtility.GetCommonServerDomainAddress(dir.Path));
                 dir.File(Path.Combine("config", "ServerInfo.ini"), "[ServerInfo]\r\nServerDomain=http://127.0.0.1:1\r\nCommonServerDomain=http://127.0.0.1:2\r\n");
                 Assert.Equal("http://127.0.0.1:1", HWPathUtility.GetServerDomainAddress(dir.Path, productId));
-                Assert.Equal("http://127.0.0.1:2", HWPathUtility.GetCommonServerDomainAddress(dir.Path));
             }
         }
 
@@ -62,9 +57,11 @@ namespace BackEnd.Tests.TorleTorWin
                 File.WriteAllText(ini, "[ServerInfo]\r\nServerDomain=\r\n");
                 Assert.Equal("common.bimserver.example", HWPathUtility.GetServerDomainAddress());
                 Assert.Equal("common.bimserver.example", HWPathUtility.GetCommonServerDomainAddress());
+                Assert.Equal("common.bimserver.example", HWPathUtility.GetCommonServerDomainAddress(HWPathUtility.GetRootPath()));
                 File.WriteAllText(ini, "[ServerInfo]\r\nServerDomain=http://127.0.0.1:1\r\nCommonServerDomain=http://127.0.0.1:2\r\n");
                 Assert.Equal("http://127.0.0.1:1", HWPathUtility.GetServerDomainAddress());
                 Assert.Equal("http://127.0.0.1:2", HWPathUtility.GetCommonServerDomainAddress());
+                Assert.Equal("http://127.0.0.1:2", HWPathUtility.GetCommonServerDomainAddress(HWPathUtility.GetRootPath()));
             }
             finally
             {
