@@ -174,7 +174,7 @@ namespace HWClientInstall
                 NewVersionInfo bsNewVersion = new NewVersionInfo();
                 
                 // allBsOldVersions and bsNewVersion start empty and are read after this call.
-                if (InstallProcess.PreparInstallInfo(bs_id, "", allBsOldVersions, bsNewVersion,false))
+                if (updateProductId != bs_id && InstallProcess.PreparInstallInfo(bs_id, "", allBsOldVersions, bsNewVersion,false))
                 {
                     bool bRet = false;
                     // Product 6 is skipped only if there is exactly one local copy, it is already

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using HWClientInstall;
 using HWInstallProcess;
 using HWInstallProcess.api.rest;
@@ -61,6 +62,43 @@ namespace BackEnd.Tests.Installer
             if (values != "")
             {
                 Assert.Equal(values, string.Join(" ", updateProductId, curVersion, maxVersionCanUse, bSilent, uninstallProductId, hwServer, userid, smallVer, processId));
+            }
+        }
+
+        [Fact]
+        public void GetExeMode_RunsFromALoneCopyOfTheExe()
+        {
+            // The uninstall copy: the exe alone in a folder, run in a domain of that folder. Mono shares
+            // a loaded assembly's references among domains, so the code run there comes from a copy of
+            // this test assembly.
+            string copy = Path.Combine(_dir, "install", "uninstall.exe");
+            string host = Path.Combine(_dir, "BackEnd.Tests.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(typeof(InstallProcess).Assembly.Location, copy);
+            File.Copy(typeof(LoneExe).Assembly.Location, host);
+            var domain = AppDomain.CreateDomain("uninstall", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(copy) });
+            try
+            {
+                var lone = (LoneExe)domain.CreateInstanceFromAndUnwrap(host, typeof(LoneExe).FullName);
+                Assert.Equal("eUninstall 2", lone.GetExeMode(copy, "uninstall", "2"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private sealed class LoneExe : MarshalByRefObject
+        {
+            public string GetExeMode(string exePath, params string[] commandLine)
+            {
+                var asm = Assembly.LoadFrom(exePath);
+                // The program runs its module initializer (the embedded libraries' loader) first
+                // thing; a loaded copy runs it here.
+                RuntimeHelpers.RunModuleConstructor(asm.ManifestModule.ModuleHandle);
+                var args = new object[] { commandLine, 0, "", "", 0, 0, "", "", "", 0 };
+                var exeType = asm.GetType("HWClientInstall.InstallProcess").GetMethod("GetExeMode").Invoke(null, args);
+                return exeType + " " + args[5];
             }
         }
 
