@@ -113,9 +113,18 @@ namespace JalviRix.core.upload
                 string url = upToken;
                 // UploadFileTaskAsync with "POST" sends the file as multipart/form-data, raising the
                 // progress as bytes go; the wait ends once the response body has been read, or
-                // when the token cancels the upload.
+                // when the token cancels the upload. WebClient posts its events to the context it
+                // starts in: under HWInlineSynchronizationContext they run in order, before the end,
+                // and never wait for a caller's UI thread that is blocked here.
                 byte[] responseArray;
-                System.Threading.Tasks.Task<byte[]> uploadTask = webClient.UploadFileTaskAsync(new Uri(url), "POST", fileFullPath);
+                SynchronizationContext callerContext = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new HWInlineSynchronizationContext());
+                System.Threading.Tasks.Task<byte[]> uploadTask;
+                try {
+                    uploadTask = webClient.UploadFileTaskAsync(new Uri(url), "POST", fileFullPath);
+                } finally {
+                    SynchronizationContext.SetSynchronizationContext(callerContext);
+                }
                 using (cancel.Register(webClient.CancelAsync)) {
                     responseArray = uploadTask.GetAwaiter().GetResult();
                 }
@@ -181,6 +190,15 @@ namespace JalviRix.core.upload
             // Reported before the network check, so even the network-error report names the file.
             fileUploadProgress.Filename = Path.GetFileName(fileFullPath);
             HWFileUploadReportUtil.ReportProgress(progress, fileUploadProgress);
+        }
+
+        /// <summary>
+        /// 在投递回调的线程上立即执行回调
+        /// </summary>
+        private class HWInlineSynchronizationContext : SynchronizationContext {
+            public override void Post(SendOrPostCallback d, object state) {
+                d(state);
+            }
         }
         #endregion
         
