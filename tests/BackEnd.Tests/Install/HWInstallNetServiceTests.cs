@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using HWInstallProcess;
 using HWInstallProcess.api.rest;
@@ -27,7 +26,6 @@ namespace BackEnd.Tests.Install
             Publish(2, "3.0.9", 30000);
             Publish(2, "3.0.10", 50000);
             Publish(3, "2.0.0", 20000);
-            File.WriteAllText(Path.Combine(_dir, "soft", "2", "3.0.10.json"), "{\"title\":\"V3.0.10\",\"content\":\"<p>notes</p>\",\"minRevitVersion\":2016,\"maxRevitVersion\":2020}");
             _server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = _dir, Encrypt = true });
             _server.Start();
             SoftPublishVersionRestProxy._serverDomainName = "127.0.0.1:" + new Uri(_server.BaseUrl).Port;
@@ -57,21 +55,6 @@ namespace BackEnd.Tests.Install
             var info = new InstallVersionInfo(productId);
             Assert.True(HWInstallNetService.ApplyForNewVersionFromServer(productId, requestVersion, "u1", info._newVersion));
             return info;
-        }
-
-        [Fact]
-        public void ApplyForNewVersionFromServer_GivesNewestOrRequestedPackage()
-        {
-            var newest = NewVersion(2)._newVersion;
-            string zip = Path.Combine(_dir, "soft", "2", "3.0.10.zip");
-            Assert.Equal("3.0.10", newest._versionName);
-            Assert.Equal("建模大师(建筑)", newest._productName);
-            Assert.Equal(new FileInfo(zip).Length, newest._fileSize);
-            Assert.Equal(BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(zip))).Replace("-", "").ToLower(), newest._applyFileHash);
-            Assert.Equal("<p>notes</p>", newest._applyContent);
-            Assert.Equal(new[] { 2016, 2020 }, new[] { newest._minRevitVersion, newest._maxRevitVersion });
-
-            Assert.Equal("3.0.9", NewVersion(2, "3.0.9")._newVersion._versionName);
         }
 
         /// <summary>

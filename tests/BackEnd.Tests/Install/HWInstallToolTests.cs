@@ -58,7 +58,7 @@ namespace BackEnd.Tests.Install
         [Fact]
         public async Task InstallVersionsAsync_ReplacesOldVersionAndWritesAddins()
         {
-            string oldRoot = Path.Combine(_dir, "old", "建模大师(建筑)");
+            string oldRoot = Path.Combine(_dir, "old", HWInstallTool.ValidProductInfo[2].Item1);
             string oldDll = RevitYears.MakeDll(Path.Combine(oldRoot, "Bin"), "BuildMasterAEC", "3.0.0.0");
             RevitYears.WriteAddin("2028", "BuildMasterAEC", oldDll);
             RevitYears.WriteAddin("2029", "BuildMasterAEC", oldDll);
@@ -77,7 +77,7 @@ namespace BackEnd.Tests.Install
             Assert.True(await HWInstallTool.InstallVersionsAsync(destPath, infos, false, false));
 
             var installed = LocalVersions(2).Single();
-            Assert.Equal(Path.Combine(destPath, "建模大师(建筑)"), installed._rootPath);
+            Assert.Equal(Path.Combine(destPath, HWInstallTool.ValidProductInfo[2].Item1), installed._rootPath);
             Assert.Equal("3.0.1", installed._version);
             Assert.Equal(Path.Combine(installed._rootPath, "Bin", "BuildMasterAEC.dll"), installed._entryDllPath);
             Assert.Equal(installed._rootPath, info._localVersions.Single()._rootPath);

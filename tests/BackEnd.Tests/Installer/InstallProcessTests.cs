@@ -111,6 +111,7 @@ namespace BackEnd.Tests.Installer
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllBytes(path, new byte[100]);
             }
+            File.WriteAllText(Path.Combine(_dir, "soft", "2", "3.0.9.json"), "{\"content\":\"<p>notes</p>\",\"minRevitVersion\":2016,\"maxRevitVersion\":2020}");
             var server = new HWRestServer(new HWServerOptions { Port = 0, DataFolder = _dir, Encrypt = true });
             server.Start();
             try
@@ -118,13 +119,14 @@ namespace BackEnd.Tests.Installer
                 SoftPublishVersionRestProxy._serverDomainName = "127.0.0.1:" + new Uri(server.BaseUrl).Port;
 
                 var mainOnly = new List<InstallVersionInfo>();
-                Assert.True(InstallProcess.PreparAllInfos(2, "", false, mainOnly));
-                Assert.Equal("2 3.0.10", mainOnly.Single()._iProductId + " " + mainOnly[0]._newVersion._versionName);
+                Assert.True(InstallProcess.PreparAllInfos(2, "3.0.9", false, mainOnly));
+                Assert.Equal("2 3.0.9", mainOnly.Single()._iProductId + " " + mainOnly[0]._newVersion._versionName);
+                Assert.Equal("<p>notes</p> 2016 2020", mainOnly[0]._newVersion._applyContent + " " + mainOnly[0]._newVersion._minRevitVersion + " " + mainOnly[0]._newVersion._maxRevitVersion);
 
                 // 5, 8 and 6 have nothing published: skipped, and still true.
                 var all = new List<InstallVersionInfo>();
                 Assert.True(InstallProcess.PreparAllInfos(2, "", true, all));
-                Assert.Equal(new[] { 2, 3 }, all.Select(p => p._iProductId));
+                Assert.Equal(new[] { "2 3.0.10", "3 2.0.0" }, all.Select(p => p._iProductId + " " + p._newVersion._versionName));
             }
             finally
             {
@@ -146,7 +148,7 @@ namespace BackEnd.Tests.Installer
         [InlineData("00", false, true)]
         public void UninstallProduct_AllAndNoneSelected(string checks, bool all, bool none)
         {
-            var products = checks.Select(c => new UninstallProduct(3, "建模大师(机电)", new List<ClientVersionInfo>()) { BIsCheck = c == '1' }).ToList();
+            var products = checks.Select(c => new UninstallProduct(3, HWInstallTool.ValidProductInfo[3].Item1, new List<ClientVersionInfo>()) { BIsCheck = c == '1' }).ToList();
             Assert.Equal(all, UninstallProduct.IsAllSelect(products));
             Assert.Equal(none, UninstallProduct.IsNontSelect(products));
         }
