@@ -112,8 +112,8 @@ namespace JalviRix
             }
             else
             {
-                // A URL that is already registered returns true here without downloading anything.
-                return isDownTaskExisted;
+                // A URL that is already registered returns false: nothing is downloaded to this path.
+                return false;
             }
         }
 
@@ -215,7 +215,7 @@ namespace JalviRix
             }
             else
             {
-                return isDownTaskExisted;
+                return false;
             }
         }
 

@@ -44,7 +44,7 @@ namespace JalviRix.security
         //==静态构造方法
         static HWHTTPSecurityConfig()
         {
-            KeyValuePair<string, string> rsaKey = RSAUtil4CS.createRSAKey4DotNet(1024);
+            KeyValuePair<string, string> rsaKey = RSAUtil4CS.createRSAKey4DotNet(2048);
             clientXmlPublicKey = rsaKey.Key;
             clientXmlPrivateKey = rsaKey.Value;
             //Java格式的RSA秘钥

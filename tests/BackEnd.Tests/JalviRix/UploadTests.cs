@@ -92,6 +92,12 @@ namespace BackEnd.Tests.JalviRix
             Assert.True(last.IsFinished && last.IsSuccess);
             Assert.Equal(100, last.ProgressPercentage);
 
+            // Another program holds the file open for writing, letting others read it.
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            {
+                Assert.True(HWFileUploadClient.GetInstance().upload("Aliyun", AliyunToken("dir/d.bin"), "dir/d.bin", file, null, CancellationToken.None).success);
+            }
+
             // The transfer reaches 100 %, then the callback's POST is refused: the last report is a failure.
             progress = new Recorder();
             Assert.ThrowsAny<Exception>(() => HWFileUploadClient.GetInstance().upload("Aliyun", AliyunToken("dir/c.bin", "http://127.0.0.1:1/cb"), "dir/c.bin", file, progress, CancellationToken.None));
@@ -120,6 +126,8 @@ namespace BackEnd.Tests.JalviRix
             Assert.ThrowsAny<Exception>(() => client.upload("Aliyun", AliyunToken("k"), "k", "", null, CancellationToken.None));
             Assert.ThrowsAny<Exception>(() => client.upload("Dropbox", QiniuToken(), "k", file, null, CancellationToken.None));
             Assert.ThrowsAny<Exception>(() => client.upload("7", QiniuToken(), "k", file, null, CancellationToken.None));
+            // Qiniu refuses a put policy that names no bucket: the failure carries its answer.
+            Assert.Contains("401", Assert.ThrowsAny<Exception>(() => client.upload("QiNiu", "ak:sign:e30", "k", file, null, CancellationToken.None)).Message);
             // The Aliyun token names the only key it may upload.
             Assert.ThrowsAny<Exception>(() => client.upload("Aliyun", AliyunToken("other"), "k", file, null, CancellationToken.None));
             Assert.False(Directory.Exists(Path.Combine(OssClient.StorageRoot, bucket)));

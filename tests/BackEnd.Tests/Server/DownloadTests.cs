@@ -132,7 +132,11 @@ namespace BackEnd.Tests.Server
                 Task<bool> first = Client.DownAsyncPlus(info, Path.Combine(s.Data.Path, "f1.bin"), holding, CancellationToken.None);
                 Assert.True(holding.Reached.Wait(10000));
                 string second = Path.Combine(s.Data.Path, "f2.bin");
-                Assert.True(Client.DownPlus(info, second, null, CancellationToken.None));
+                // Nothing is written to the second path, so neither form reports success.
+                Assert.False(Client.DownPlus(info, second, null, CancellationToken.None));
+#pragma warning disable CS0612
+                Assert.False(await Client.DownAsync(new FileBasicInfo { FileUrl = info.URL, FileHash = info.Fingerprint, FileSize = info.Size, Filename = info.Filename }, second, null, CancellationToken.None));
+#pragma warning restore CS0612
                 Assert.False(File.Exists(second));
                 holding.Release.Set();
                 Assert.True(await first);

@@ -54,6 +54,8 @@ namespace BackEnd.Tests.Server
                 var ex = Assert.Throws<HWFaultException>(() => Client.ExecuteDelete4Json<HWSyncFileCDNStatus>(s.Host, "sync/nothing/{id}", P("id", "x")));
                 Assert.Equal(HWFaultName.WarnNotice, ex.FaultName);
                 Assert.Contains("sync/nothing/x", ex.FaultMessage);
+                // A 404 without the fault header (a missing file) is an error too, not empty data.
+                Assert.Throws<HWFaultException>(() => Client.ExecuteGet4Json<HWSyncFileCDNStatus>(s.Host, "files/{f}", P("f", "none.json")));
             }
         }
 

@@ -66,11 +66,11 @@ namespace JalviRix.core.common
 
                 if (newTransferredBytes > 0)
                 {
-                    this.Calculate(newTransferredBytes);
-
-                    // Stored after Calculate, so the remaining-time estimate there still uses the
-                    // previous total, not the one just reported.
+                    // Stored before Calculate, so the remaining-time estimate there uses the total
+                    // just reported.
                     this._transferredBytes = transferredBytes;
+
+                    this.Calculate(newTransferredBytes);
                 }
                 else
                 {

@@ -207,6 +207,13 @@ namespace JalviRix.core.rest
                         }
                     }
 
+                    //8.没有X-Fault-Name头的错误状态码（如404、500）同样是请求失败，不能当作成功返回空数据
+                    if (!response.IsSuccessful)
+                    {
+                        log.Error(@"【" + request.Resource + "】请求失败，响应状态码为【" + responseStatusCode + "】");
+                        throw new HWFaultException(HWFaultName.WarnNotice, "服务器响应异常，状态码为【" + (int)response.StatusCode + "】。");
+                    }
+
                     var t2s = DateTime.Now - t1;
                     log.Info("【"+request.Resource+"】请求成功，耗时【" + t2s.TotalMilliseconds + "】毫秒。");
 

@@ -119,10 +119,10 @@ namespace JalviRix.core.upload
                 long fileLength = 0;
                 //5.1计算文件md5
                 string fileContentMD5;
-                // File.Open with only a mode asks for read/write access and no sharing, so a
-                // read-only file or one held open elsewhere fails here. Hashing reads this stream
-                // to the end, so the upload opens the file again from position 0.
-                using (var inStream = File.Open(fileFullPath, FileMode.Open))
+                // Opened for reading only and shared with other readers and writers, so a
+                // read-only file or one held open elsewhere can still be uploaded. Hashing reads
+                // this stream to the end, so the upload opens the file again from position 0.
+                using (var inStream = File.Open(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // This is the Base64 MD5 digest. The same string is sent as Content-MD5 when
                     // requested, sent as the callback variable, and returned as hash and
@@ -135,7 +135,7 @@ namespace JalviRix.core.upload
                 //5.3 构建文件上传请求云资源描述信息
                 ObjectMetadata metadata = BuildUploadMetadata(n2ccmd5, fileContentMD5, cburl, cbb4url, userMetadatas);
                 //5.4 开始上传
-                using (var inStream = File.Open(fileFullPath, FileMode.Open))
+                using (var inStream = File.Open(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var putObjectRequest = new PutObjectRequest(bk, key, inStream, metadata);
                     // Cancellation is only seen when the SDK raises a transfer event. Progress is

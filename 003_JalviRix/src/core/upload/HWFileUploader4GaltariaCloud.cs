@@ -131,9 +131,10 @@ namespace JalviRix.core.upload
                 // The response must be JSON matching HWFileUploadResult. success, message and hash
                 // are taken from the server exactly as sent.
                 fileUploadResult = HWJsonUtil.Deserialize<HWFileUploadResult>(Encoding.UTF8.GetString(responseArray));
-                fileUploadProgress.Message = "上传成功";
+                // The final report follows the server's success flag.
+                fileUploadProgress.Message = fileUploadResult.success ? "上传成功" : "上传失败：" + fileUploadResult.message;
                 fileUploadProgress.IsFinished = true;
-                fileUploadProgress.IsSuccess = true;
+                fileUploadProgress.IsSuccess = fileUploadResult.success;
                 fileUploadProgress.ProgressPercentage = 100;
                 // The reported hash comes from the server, not from a local computation.
                 fileUploadProgress.Hash = fileUploadResult.hash;

@@ -163,6 +163,11 @@ namespace JalviRix.core.upload
                 };
 
                 CallRet callRet = client.PutFile(upToken, fileFullPath, key);
+                // A refused or failed put has already been reported by PutFinished; the caller
+                // gets it as an exception, as from the other uploaders.
+                if (!callRet.OK) {
+                    throw new Exception("七牛返回状态码【" + (int)callRet.StatusCode + "】：" + (callRet.Exception != null ? callRet.Exception.Message : callRet.Response), callRet.Exception);
+                }
                 // The hash is read again from the returned CallRet. These assignments run after
                 // PutFile returns and are what the caller receives.
                 QiNiuFileUploadResponse qiNiuFileUploadResponse = HWJsonUtil.Deserialize<QiNiuFileUploadResponse>(callRet.Response);

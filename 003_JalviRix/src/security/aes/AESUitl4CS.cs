@@ -78,7 +78,8 @@ namespace JalviRix.security.aes
 
                 ICryptoTransform cTransform = rDel.CreateDecryptor();
                 byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
-                return Encoding.UTF8.GetString(resultArray);
+                //去掉加密时补齐到16字节倍数的0
+                return Encoding.UTF8.GetString(resultArray).TrimEnd('\0');
             }
             catch (Exception e)
             {

@@ -232,6 +232,14 @@ namespace HWFile.download.core.task {
                 WebResponse webResponse = httpWebRequest.GetResponse();
                 long lengthFromWebResponse = webResponse.ContentLength;
 
+                // A server that ignores the Range header answers 200 with the whole file, so the
+                // bytes already on disk are dropped and the file is written from the start.
+                if (fs.Length > 0 && webResponse is HttpWebResponse && ((HttpWebResponse)webResponse).StatusCode != HttpStatusCode.PartialContent) {
+                    fs.Close();
+                    fs = new FileStream(localPath2SaveFile, FileMode.Create);
+                    currentLength4Downloaded = 0;
+                }
+
                 log.Info(fileBasicInfo.Filename + "文件的下载响应的内容长度头的取值为：" + lengthFromWebResponse);
 
                 respWebStream = webResponse.GetResponseStream();
