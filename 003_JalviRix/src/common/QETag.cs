@@ -14,7 +14,10 @@ namespace JalviRix.common
 
         private static byte[] sha1(byte[] data)
         {
-            return System.Security.Cryptography.SHA1.Create().ComputeHash(data);
+            using (System.Security.Cryptography.SHA1 sha1 = System.Security.Cryptography.SHA1.Create())
+            {
+                return sha1.ComputeHash(data);
+            }
         }
 
         private static string urlSafeBase64Encode(byte[] data)

@@ -325,11 +325,9 @@ namespace JalviRix.core.upload
             // Disposing here means the response stream can be read only once.
             using (Stream stream = putObjectResult.ResponseStream)
             {
-                byte[] buffer = new byte[4 * 1024];
-                // A single Read into a 4 * 1024 = 4096 byte buffer: at most 4096 bytes are
-                // decoded, and only what this first read returns.
-                int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                responseContent = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                // Read to the end: the callback response may be larger than 4 KB or come in
+                // several chunks.
+                responseContent = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
             return responseContent;
         }

@@ -125,6 +125,7 @@ namespace JalviRix.core.upload
                 } finally {
                     SynchronizationContext.SetSynchronizationContext(callerContext);
                 }
+                using (webClient)
                 using (cancel.Register(webClient.CancelAsync)) {
                     responseArray = uploadTask.GetAwaiter().GetResult();
                 }

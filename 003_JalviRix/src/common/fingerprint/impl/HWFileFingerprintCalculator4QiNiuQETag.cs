@@ -201,13 +201,15 @@ namespace JalviRix.common.fingerprint.impl
         }
 
         /// <summary>
-        /// A new SHA1 instance is created on each call and never disposed, which avoids sharing one
-        /// instance across threads.
+        /// A new SHA1 instance is created on each call and disposed after it, which avoids sharing
+        /// one instance across threads.
         /// </summary>
         private static byte[] sha1(byte[] data)
         {
-            SHA1 sha1 = SHA1.Create();
-            return sha1.ComputeHash(data);
+            using (SHA1 sha1 = SHA1.Create())
+            {
+                return sha1.ComputeHash(data);
+            }
         }
 
         private string urlSafeBase64Encode(byte[] data)

@@ -23,12 +23,13 @@ namespace JalviRix.common.fingerprint.impl
         {
             try
             {
-                // If ComputeHash throws, the stream is not closed before the exception leaves this
-                // method.
-                FileStream aFile = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read);
-                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                byte[] md5Code = md5.ComputeHash(aFile);
-                aFile.Close();
+                // The stream and the provider are closed even if ComputeHash throws.
+                byte[] md5Code;
+                using (FileStream aFile = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read))
+                using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
+                {
+                    md5Code = md5.ComputeHash(aFile);
+                }
 
                 StringBuilder strUFileCode = new StringBuilder();
                 for (int i = 0; i < md5Code.Length; i++)
