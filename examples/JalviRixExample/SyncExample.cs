@@ -103,6 +103,7 @@ namespace JalviRixExample
     /// 用法：JalviRixExample.exe &lt;serverUrl&gt; sync &lt;syncRoot&gt; &lt;configRoot&gt; &lt;uid&gt; &lt;fileId&gt; &lt;filename&gt; &lt;step&gt;...
     /// 步骤：check init open:edit|readonly edit:&lt;offset&gt; up waitup down export:&lt;version&gt;:&lt;dir&gt; cancelup canceldown
     /// saveas:&lt;path&gt; attach:&lt;name&gt; cleanup hold lock badstart sleep:&lt;ms&gt;
+    /// share:&lt;attachment&gt; rename:&lt;filename&gt;
     /// </summary>
     public static class SyncExample
     {
@@ -196,6 +197,15 @@ namespace JalviRixExample
                     case "sleep":
                         Thread.Sleep(int.Parse(s[1]));
                         break;
+                    case "share":
+                        // 别的程序只读打开着附件
+                        client.GetSyncAttachmentRoot(fileId, uid, out root, out msg);
+                        held = new FileStream(Path.Combine(root, s[1]), FileMode.Open, FileAccess.Read, FileShare.Read);
+                        break;
+                    case "rename":
+                        // 服务器上的文件改了名
+                        filename = s[1];
+                        goto case "init";
                 }
                 if (held == null && (s[0] == "down" || s[0] == "up" || s[0] == "waitup"))
                 {

@@ -133,5 +133,25 @@ namespace BackEnd.Tests.Sync
             Assert.Contains("locked: True True", b);
             Assert.Contains("callback: down failed FAULT", b.Substring(b.IndexOf("locked:")));
         }
+
+        [Fact]
+        public void SharedAttachmentBadManifestAndRename()
+        {
+            // An attachment another program has open for reading is still uploaded.
+            Host("A", "init", "attach:a.txt", "share:a.txt", "up");
+            Assert.NotNull(Bucket("/attach/a.txt"));
+            Host("B", "init", "down");
+            Host("A", "init", "open:edit", "edit:1500000", "waitup");
+            // A version whose chunk 0 is missing fails the download instead of keeping version 1 as version 2.
+            string sfv = Bucket("/sfv/v2.rws");
+            File.WriteAllText(sfv, File.ReadAllText(sfv).Replace("\"idx\":0,", "\"idx\":9,"));
+            string b = Host("B", "init", "down", "check");
+            Assert.Contains("callback: down failed FAULT", b);
+            Assert.Contains("local version: True 1", b);
+            // The server renamed the file: the local copy replaces a file already at the new name.
+            File.WriteAllText(Path.Combine(dir, "B", "f1", "NEW.RVT"), "old");
+            Host("B", "rename:NEW.RVT");
+            Assert.Equal(original, File.ReadAllBytes(Path.Combine(dir, "B", "f1", "NEW.RVT")));
+        }
     }
 }

@@ -135,11 +135,15 @@ namespace JalviRix.core.sync.service
                         // of case alone still causes a move.
                         if (!oldLocalFileName.Equals(filename))
                         {
-                            //检查目标文件是否存在，如果存在，则先取消只读和隐藏属性
+                            //检查目标文件是否存在，如果存在，则先取消只读和隐藏属性，不是本地文件自己（只改了大小写）时再删除它
                             if (File.Exists(localSyncFileFullName))
                             {
                                 HWFileUtil.UnReadOnly(localSyncFileFullName);
                                 HWFileUtil.UnHide(localSyncFileFullName);
+                                if (!localSyncFileFullName.Equals(oldLocalFileFullName, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    File.Delete(localSyncFileFullName);
+                                }
                             }
 
                             // The config is saved only after a successful move, so the stored

@@ -344,10 +344,16 @@ namespace JalviRix.core.sync.service
 
 
                         //比较更新，生成本地文件有差异的块路由信息以及版本信息
-                        CompareDifference4Down(serverFileVersion2Down, localFileFullnameCopy4Down,
+                        if (!CompareDifference4Down(serverFileVersion2Down, localFileFullnameCopy4Down,
                             localSyncFileMeta.fingerprintCalculator,
                             out chunkVersions_2Down,
-                            out chunkMap_2Down, out totalSize_2Down, out msg);
+                            out chunkMap_2Down, out totalSize_2Down, out msg))
+                        {
+                            b出错 = false;
+                            logger.Error("CompareDifference4Down：" + msg);
+                            downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
+                            return b出错;
+                        }
 
                         // Progress here counts only changed bytes. For example, two changed
                         // 4,194,304-byte chunks give a total of 8,388,608, not the full file size.
@@ -705,10 +711,16 @@ namespace JalviRix.core.sync.service
 
 
                         //比较更新，生成本地文件有差异的块路由信息以及版本信息
-                        CompareDifference4Down(serverFileVersion2Down, localFileFullnameCopy4Down,
+                        if (!CompareDifference4Down(serverFileVersion2Down, localFileFullnameCopy4Down,
                             localSyncFileMeta.fingerprintCalculator,
                             out chunkVersions_2Down,
-                            out chunkMap_2Down, out totalSize_2Down, out msg);
+                            out chunkMap_2Down, out totalSize_2Down, out msg))
+                        {
+                            b出错 = false;
+                            logger.Error(msg);
+                            downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
+                            return b出错;
+                        }
 
                         syncFileSumInfo = new HWSyncFileSumInfo(fileId, uid, totalSize_2Down);
                         //调用增量下载函数

@@ -452,6 +452,7 @@ namespace JalviRix.core.sync.service
                             // the same number MakeNewServerFileVersionAndUploadChunk puts on the
                             // manifest.
                             clientNeedWrite2FileServerFileVersionLatestReference.version = serverlatestVersion + 1;
+                            clientNeedWrite2FileServerFileVersionLatestReference.targetKey = "/sfv/v" + (serverlatestVersion + 1) + ".rws";
                             //取得指纹计算标准
                             IFileFingerprintCalculator localFileFingerprintCalculator = localSyncFileMeta.fingerprintCalculator;
                             clientNeedWrite2FileServerFileVersionLatestReference.fpCalculator = localFileFingerprintCalculator.GetType().Namespace + "." + localFileFingerprintCalculator.GetType().Name;

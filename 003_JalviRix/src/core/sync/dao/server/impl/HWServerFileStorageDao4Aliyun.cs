@@ -306,7 +306,7 @@ namespace JalviRix.core.sync.dao.server.impl
 
                     CheckOSSEndPoint(ossep);
 
-                    long totalBytes = new OssClient(ossep, accessKeyId, accessKeySecret, securityToken).GetObjectMetadata(bucketName, serverFileVersionKey).ContentLength;
+                    long totalBytes = new OssClient(ossep, accessKeyId, accessKeySecret, securityToken, BuildCommonClientConfiguration()).GetObjectMetadata(bucketName, serverFileVersionKey).ContentLength;
                     HWIOProgressCalculator ioProgressCalculator = new HWIOProgressCalculator(totalBytes);
                     GetObjectRequest request = new GetObjectRequest(bucketName, serverFileVersionKey);
 
@@ -568,7 +568,7 @@ namespace JalviRix.core.sync.dao.server.impl
                     //计算附件内容的MD5和大小
                     string md5 = "";
                     long totalBytes = 0;
-                    using (FileStream attachment = System.IO.File.Open(fileFullName, System.IO.FileMode.Open))
+                    using (FileStream attachment = System.IO.File.Open(fileFullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                     {
                         totalBytes = attachment.Length;
                         md5 = HWFileUtil.CalculateAliyunOSSContentMd5(attachment);
@@ -594,7 +594,7 @@ namespace JalviRix.core.sync.dao.server.impl
 
                     //加入上传进度条
                     HWIOProgressCalculator ioProgressCalculator = new HWIOProgressCalculator(totalBytes);
-                    using (FileStream attachment = System.IO.File.Open(fileFullName, System.IO.FileMode.Open))
+                    using (FileStream attachment = System.IO.File.Open(fileFullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                     {
                         //上传文件
                         PutObjectRequest request = new PutObjectRequest(bucketName, objectKey, attachment, callbackMeta);
