@@ -412,6 +412,7 @@ namespace JalviRix.core.sync.service
                         {
                             b出错 = false;
                             logger.Error("Save2File：" + msg);
+                            downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
                             return b出错;
                         }
 

@@ -132,6 +132,7 @@ namespace JalviRix.core.sync.service
                 {
                     uok = false;
                     logger.Error("获取文件上传下载锁失败");
+                    uploadCallback.DoAfterFailed.Invoke(fileId, uid, HWFailureLevel.FAULT, msg, HWFileSyncFault.Unknown);
                     return uok;
                 }
 
@@ -516,9 +517,9 @@ namespace JalviRix.core.sync.service
                 if (!addServerFileVersionResult.success)
                 {
                     uok = false;
+                    msg = addServerFileVersionResult.msg;
                     logger.Error("上传服务器版本文件失败，原因：" + msg);
                     //如果当前的服务版的令牌还可以用，但是上传的时候有些块上传失败，则稍候重试，如果重试3次都失败，则提示放弃重试
-                    msg = addServerFileVersionResult.msg;
                     uploadCallback.DoAfterFailed.Invoke(fileId, uid, HWFailureLevel.FAULT,msg,HWFileSyncFault.Unknown);
                     return uok;
                 }
@@ -1488,8 +1489,8 @@ namespace JalviRix.core.sync.service
                         if (!addServerFileChunkResult.success)
                         {
                             r = false;
-                            logger.Error("上传索引为【" + j + "】的块失败：" + msg);
                             msg = addServerFileChunkResult.msg;
+                            logger.Error("上传索引为【" + j + "】的块失败：" + msg);
                             result.success = r;
                             result.msg = msg;
                             result.serverFileVersion = serverFileVersion;

@@ -329,7 +329,11 @@ namespace JalviRix.core.sync.dao.server.impl
                         client = new OssClient(ossep, accessKeyId, accessKeySecret, securityToken, BuildCommonClientConfiguration(false));
                         logger.Info("没有启用CDN加速下载，则用OSS的EndPoint去下载服务器版本文件。");
                     }
-                    string content = new StreamReader(client.GetObject(request).Content, Encoding.UTF8).ReadToEnd();
+                    string content;
+                    using (StreamReader reader = new StreamReader(client.GetObject(request).Content, Encoding.UTF8))
+                    {
+                        content = reader.ReadToEnd();
+                    }
 
                     serverFileVersion = HWJsonUtil.Deserialize<HWServerFileVersion>(content);
                     isSuccess = true;
