@@ -82,9 +82,9 @@ namespace HWInstallProcess
         /// <summary>
         /// 后台依次下载所有安装包（按_applyFileHash的标准MD5和_fileSize校验），在调用者的线程（UI线程）上回调进度：
         /// (安装信息集, 所有文件已下载大小, 下载总大小, 下载速度, 预计剩余时间)。
-        /// 全部校验通过后才回调一次已下载大小等于总大小；失败时回调0和"下载失败"。
+        /// 全部校验通过后才回调一次已下载大小等于总大小；失败或取消时回调0和"下载失败"。
         /// </summary>
-        public static Task<bool> DownloadFiles(List<InstallVersionInfo> allInstallInfos, Action<List<InstallVersionInfo>, long, long, string, string> callback)
+        public static Task<bool> DownloadFiles(List<InstallVersionInfo> allInstallInfos, Action<List<InstallVersionInfo>, long, long, string, string> callback, CancellationToken cancel = default(CancellationToken))
         {
             var context = SynchronizationContext.Current;
             var infos = allInstallInfos.Where(p => !File.Exists(p._newVersion._downloadZipLocalPath)).ToList();
@@ -133,7 +133,7 @@ namespace HWInstallProcess
                                 }
                             }
                         });
-                        bool bDown = HWFileDownloadClient.GetInstance().DownPlus(fileDownInfo, localPath, progress, CancellationToken.None);
+                        bool bDown = HWFileDownloadClient.GetInstance().DownPlus(fileDownInfo, localPath, progress, cancel);
                         lock (reportLocker)
                         {
                             bFileDone = true;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows;
 
 namespace HWClientInstall
@@ -12,6 +13,9 @@ namespace HWClientInstall
         /// Full bar width in pixels, as in UpdateDownloadWindow.
         /// </summary>
         private const int ProgressWidth = 400;
+
+        //窗口关闭时取消下载
+        private readonly CancellationTokenSource _downloadCancel = new CancellationTokenSource();
 
         public DownloadWindow()
         {
@@ -34,7 +38,7 @@ namespace HWClientInstall
             }
             //下载文件
             HWInstallProcess.HWInstallNetService.DownloadFiles(InstallProgram._allInstallInfos,
-                this.DownloadProgress);
+                this.DownloadProgress, _downloadCancel.Token);
         }
 
         /// <summary>
@@ -44,6 +48,11 @@ namespace HWClientInstall
         public async void DownloadProgress(List<HWInstallProcess.InstallVersionInfo> allInstallInfos,
             long downloadSize, long downloadTotalSize, string speed, string remainTime)
         {
+            //窗口已关闭（取消下载）后送来的进度不再处理
+            if (_downloadCancel.IsCancellationRequested)
+            {
+                return;
+            }
             double downLoadPrecentagePrecise = (double)downloadSize / (double)downloadTotalSize;
             this.rectProcess.Width = ProgressWidth * downLoadPrecentagePrecise;
             var downLoadPercent = (int)(downLoadPrecentagePrecise * 100);
@@ -55,7 +64,12 @@ namespace HWClientInstall
                 return;
             }
             this.downStatus.Text = "下载完成，正在安装";
-            if (await HWInstallProcess.HWInstallTool.InstallVersionsAsync(InstallProgram._destPathDic, allInstallInfos, false, false))
+            var isSuccess = await HWInstallProcess.HWInstallTool.InstallVersionsAsync(InstallProgram._destPathDic, allInstallInfos, false, false);
+            if (_downloadCancel.IsCancellationRequested)
+            {
+                return;
+            }
+            if (isSuccess)
             {
                 this.DialogResult = true;
             }
@@ -84,6 +98,10 @@ namespace HWClientInstall
                 {
                     e.Cancel = true;
                 }
+            }
+            if (!e.Cancel)
+            {
+                _downloadCancel.Cancel();
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows;
 
 namespace HWClientInstall
@@ -15,6 +16,9 @@ namespace HWClientInstall
         /// MB gives 100 px.
         /// </summary>
         private const int ProgressWidth = 400;
+
+        //窗口关闭时取消下载
+        private readonly CancellationTokenSource _downloadCancel = new CancellationTokenSource();
 
         #endregion
 
@@ -36,7 +40,7 @@ namespace HWClientInstall
         {
             //下载文件
             HWInstallProcess.HWInstallNetService.DownloadFiles(InstallProgram._allInstallInfos,
-                this.DownloadProgress);
+                this.DownloadProgress, _downloadCancel.Token);
         }
 
         /// <summary>
@@ -46,6 +50,11 @@ namespace HWClientInstall
         public async void DownloadProgress(List<HWInstallProcess.InstallVersionInfo> allInstallInfos,
             long downloadSize, long downloadTotalSize, string speed, string remainTime)
         {
+            //窗口已关闭（取消下载）后送来的进度不再处理
+            if (_downloadCancel.IsCancellationRequested)
+            {
+                return;
+            }
             double downLoadPrecentagePrecise = 0;
             double processWidth = 0;
 
@@ -64,6 +73,10 @@ namespace HWClientInstall
                 this.downStatus.Text = "下载完成，正在安装";
                 var isSuccess = await HWInstallProcess.HWInstallTool.InstallVersionsAsync(
                     InstallProgram._destPathDic, allInstallInfos, false, false);
+                if (_downloadCancel.IsCancellationRequested)
+                {
+                    return;
+                }
                 // On failure DialogResult stays unset, so windowClosing asks no question.
                 if (!isSuccess)
                 {
@@ -98,6 +111,10 @@ namespace HWClientInstall
                 {
                     e.Cancel = true;
                 }
+            }
+            if (!e.Cancel)
+            {
+                _downloadCancel.Cancel();
             }
         }
         #endregion

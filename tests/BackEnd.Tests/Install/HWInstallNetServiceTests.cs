@@ -61,13 +61,13 @@ namespace BackEnd.Tests.Install
         /// The callbacks run on the caller's thread context; xunit's posts them to the thread pool, out
         /// of order, so the downloads here run with none and call back in order on the download thread.
         /// </summary>
-        private static bool DownloadWithoutUIThread(List<InstallVersionInfo> infos, Action<List<InstallVersionInfo>, long, long, string, string> callback)
+        private static bool DownloadWithoutUIThread(List<InstallVersionInfo> infos, Action<List<InstallVersionInfo>, long, long, string, string> callback, CancellationToken cancel = default(CancellationToken))
         {
             var context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
             try
             {
-                return HWInstallNetService.DownloadFiles(infos, callback).Result;
+                return HWInstallNetService.DownloadFiles(infos, callback, cancel).Result;
             }
             finally
             {
@@ -90,13 +90,20 @@ namespace BackEnd.Tests.Install
         }
 
         [Fact]
-        public void DownloadFiles_RefusesAWrongHash()
+        public void DownloadFiles_RefusesAWrongHashAndStopsWhenCancelled()
         {
             var infos = new List<InstallVersionInfo> { NewVersion(3) };
             Assert.True(HWInstallNetService.ApplyDownloadUrl(infos));
+            string hash = infos[0]._newVersion._applyFileHash;
             infos[0]._newVersion._applyFileHash = new string('0', 32);
             var calls = new List<string>();
             Assert.False(DownloadWithoutUIThread(infos, (list, size, total, speed, remain) => calls.Add(size + "/" + total + " " + speed)));
+            Assert.Equal("0/20000 下载失败", calls.Last());
+            Assert.Equal("", infos[0]._newVersion._downloadZipLocalPath);
+
+            // The download window's cancel.
+            infos[0]._newVersion._applyFileHash = hash;
+            Assert.False(DownloadWithoutUIThread(infos, (list, size, total, speed, remain) => calls.Add(size + "/" + total + " " + speed), new CancellationToken(true)));
             Assert.Equal("0/20000 下载失败", calls.Last());
             Assert.Equal("", infos[0]._newVersion._downloadZipLocalPath);
         }
