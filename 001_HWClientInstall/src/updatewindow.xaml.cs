@@ -28,7 +28,7 @@ namespace HWClientInstall
         #endregion
 
         /// <summary>
-        /// Empty means no limit; an update whose version scores higher than this is refused.
+        /// Empty means no limit; an update whose version is higher than this is refused.
         /// </summary>
         public string _maxVersionCanUse = "";
 
@@ -39,7 +39,7 @@ namespace HWClientInstall
             {
                 var iMaxVersion = GetVersionNum(_maxVersionCanUse);
                 var iNewVersion = GetVersionNum(newVersino);
-                // An equal score is allowed to update.
+                // An equal version is allowed to update.
                 if (iMaxVersion < iNewVersion)
                 {
                     HWClientInstall.Update.CannotUpdate winC = new Update.CannotUpdate();
@@ -52,22 +52,22 @@ namespace HWClientInstall
         }
 
         /// <summary>
-        /// Versions with fewer than three parts score 0, parts that fail to parse count as 0, and
-        /// parts after the third are ignored; "2.3.4" gives 2000 + 300 + 40 = 2340.
+        /// Versions with fewer than three parts give 0.0.0, parts that fail to parse count as 0, and
+        /// parts after the third are ignored; the parts compare in order, so "2.3.10" is above "2.3.9".
         /// </summary>
-        private int GetVersionNum(string strVersion)
+        private Version GetVersionNum(string strVersion)
         {
             var versinItems = strVersion.Split(new char[] { '.' });
             if (versinItems.Count() < 3)
             {
-                return 0;
+                return new Version(0, 0, 0);
             }
             var iNum1 = 0; int iNum2 = 0; int iNum3 = 0;
             int.TryParse(versinItems[0], out iNum1);
             int.TryParse(versinItems[1], out iNum2);
             int.TryParse(versinItems[2], out iNum3);
 
-            var num = iNum1 * 1000 + iNum2 * 100 + iNum3 * 10;
+            var num = new Version(iNum1, iNum2, iNum3);
             return num;
         }
 
