@@ -262,7 +262,14 @@ namespace HWClientInstall
             // changed.
             if (!isRevitRun())
             {
-                ApplyPatch(smallVersion);
+                try
+                {
+                    ApplyPatch(smallVersion);
+                }
+                catch (Exception)
+                {
+                    // Already logged; the retries below apply the patches again.
+                }
             }
 
             // Waits at least 5 s, and at most four 5-second sleeps (20 s) while Revit runs. After
@@ -362,7 +369,9 @@ namespace HWClientInstall
             }
             catch (Exception e)
             {
-                string v = e.Message;
+                // Logged, then passed on, so that the caller retries.
+                LogTool.WriteExceptionLog(e.Message);
+                throw;
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -132,6 +134,36 @@ namespace BackEnd.Tests.Installer
             {
                 server.Stop();
                 SoftPublishVersionRestProxy._serverDomainName = "common.vendor.example";
+            }
+        }
+
+        [Fact]
+        public void ApplyPatch_PassesOnALockedFileForTheRetries()
+        {
+            // Patches go beside the running exe; under the test host that is Mono's own folder.
+            string root = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string name = "hwpatch_" + Guid.NewGuid().ToString("N") + ".txt";
+            Directory.CreateDirectory(Path.Combine(root, "patchUpdate"));
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(_dir, "patch"));
+                File.WriteAllText(Path.Combine(_dir, "patch", name), "6");
+                ZipFile.CreateFromDirectory(Path.Combine(_dir, "patch"), Path.Combine(root, "patchUpdate", "1.0.0.6.zip"));
+                using (new FileStream(Path.Combine(root, name), FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    var applyPatch = typeof(InstallProgram).GetMethod("ApplyPatch", BindingFlags.NonPublic | BindingFlags.Static);
+                    var e = Assert.Throws<TargetInvocationException>(() => applyPatch.Invoke(null, new object[] { "5" }));
+                    Assert.Contains(e.InnerException.Message, File.ReadAllText(Path.Combine(_dir, "ExceptionLog.log")));
+                }
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(root, "patchUpdate"), true);
+                File.Delete(Path.Combine(root, name));
+                foreach (var extracted in Directory.GetDirectories(Path.GetTempPath()).Where(d => File.Exists(Path.Combine(d, name))))
+                {
+                    Directory.Delete(extracted, true);
+                }
             }
         }
 
