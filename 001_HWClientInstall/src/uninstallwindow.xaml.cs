@@ -158,7 +158,7 @@ namespace HWClientInstall
                     && !rootPath.Contains("翻模大师")
                     && !rootPath.Contains("族库大师"))
                     {
-                        return;
+                        continue;
                     }
 
                     // Delete errors are caught, so the loop continues with the next version.
