@@ -37,11 +37,12 @@ namespace TorleTor
 
         public static void SetProcessDpiAwareness()
         {
-            SelectQuery query = new SelectQuery("SELECT Caption FROM Win32_OperatingSystem");
+            SelectQuery query = new SelectQuery("SELECT Version FROM Win32_OperatingSystem");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-            string name = searcher.Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault().ToString();
-            // Any OS caption containing "10" counts as a match.
-            if (name != null && name.Contains("10"))
+            string name = searcher.Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Version")).FirstOrDefault()?.ToString();
+            // Shcore.dll's SetProcessDpiAwareness exists from Windows 8.1 (version 6.3) on.
+            Version version;
+            if (Version.TryParse(name, out version) && version >= new Version(6, 3))
             {
                 // Awareness can be set only once per process, so this must run before any window
                 // is created. The return code is ignored.

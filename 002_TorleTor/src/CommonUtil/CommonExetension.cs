@@ -43,12 +43,12 @@ namespace TorleTor.CommonUtil
 		}
 
 		/// <summary>
-		/// Adds 0.5 and truncates toward zero above -1000, so 2.5 gives 3, but -2.5 gives -2 and
-		/// -2.7 gives -2. At -1000 and below it subtracts 0.5, so -1000.5 gives -1001.
+		/// Rounds half away from zero: adds 0.5 to a positive value and subtracts 0.5 from a negative
+		/// one before truncating, so 2.5 gives 3, -2.5 gives -3 and -2.7 gives -3.
 		/// </summary>
 		public static int Round(this double value)
 		{
-			if (value > -1000.0)
+			if (value > 0.0)
 			{
 				return (int)(value + 0.5);
 			}

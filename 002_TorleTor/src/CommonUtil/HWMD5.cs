@@ -7,7 +7,7 @@ namespace TorleTor.CommonUtil
 	public class HWMD5
 	{
 		/// <summary>
-		/// One shared MD5 instance. Concurrent ComputeHash calls on it are not synchronized here.
+		/// One shared MD5 instance. It is not thread-safe, so ComputeHash calls on it take a lock.
 		/// </summary>
 		private static MD5 md5 = MD5.Create();
 
@@ -26,7 +26,11 @@ namespace TorleTor.CommonUtil
 		/// </summary>
 		public static string HashString(Encoding encode, string sourceString)
 		{
-			byte[] array = md5.ComputeHash(encode.GetBytes(sourceString));
+			byte[] array;
+			lock (md5)
+			{
+				array = md5.ComputeHash(encode.GetBytes(sourceString));
+			}
 			StringBuilder stringBuilder = new StringBuilder();
 			for (int i = 0; i < array.Length; i++)
 			{

@@ -32,8 +32,13 @@ namespace TorleTor.PathTool
 						{
 							Directory.CreateDirectory(text2);
 						}
-						// Recursion reaches subfolders before this folder's own files are copied.
-						CopyFun(text, text2, overwrite, arrExtenion);
+						// Recursion reaches subfolders before this folder's own files are copied; its
+						// error ends the whole copy.
+						string error = CopyFun(text, text2, overwrite, arrExtenion);
+						if (error != "")
+						{
+							return error;
+						}
 					}
 				}
 				string[] files = Directory.GetFiles(sourceFolderName);

@@ -88,9 +88,12 @@ namespace TorleTor.RevitTool
                 proc.StartInfo.FileName = "\"" + strProjPath + "\"";
 
                 var strRevit = RevitTool.GetRevitProductInfo(openRevitVersion);
-                // GetRevitProductInfo can return null here, which would throw if the running
-                // release is missing from the installed list.
-                proc.StartInfo.WorkingDirectory = strRevit.InstallLocation;
+                // GetRevitProductInfo returns null when the running release is missing from the
+                // installed list; the working directory is then left as it is.
+                if (strRevit != null)
+                {
+                    proc.StartInfo.WorkingDirectory = strRevit.InstallLocation;
+                }
                 proc.Start();
             }
             else
@@ -422,13 +425,20 @@ namespace TorleTor.RevitTool
             {
                 if (process.ProcessName.ToLower() == "revit")
                 {
-                    // MainModule can throw for processes the caller cannot inspect, such as
-                    // another user's or a different-bitness process.
-                    var fileVersionInfo = process.MainModule.FileVersionInfo;
+                    // MainModule throws for processes the caller cannot inspect, such as another
+                    // user's or a different-bitness process; those are skipped.
+                    FileVersionInfo fileVersionInfo;
+                    try
+                    {
+                        fileVersionInfo = process.MainModule.FileVersionInfo;
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
                     string strRevitVersion = fileVersionInfo.ProductMajorPart.ToString();
-                    // ProductMajorPart is compared as a substring of the requested version, so a
-                    // major number like "19" must appear in the string the caller passes.
-                    if (revitVersion.Contains(strRevitVersion))
+                    // ProductMajorPart is the release's last two digits, so major 19 is Revit 2019.
+                    if (revitVersion == "20" + strRevitVersion)
                     {
                         return process;
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Xml;
 using TorleTor.CommonUtil;
@@ -68,13 +69,16 @@ namespace BackEnd.Tests.TorleTorTests
             Assert.Equal(-1, 1.0.Compare(2.0));
             Assert.Equal(1, 0.5.GetSign(0.1));
             Assert.Equal(0, (-0.05).GetSign(0.1));
-            Assert.Equal(new[] { 3, -2, -1001 }, new[] { 2.5.Round(), (-2.5).Round(), (-1000.5).Round() });
+            Assert.Equal(new[] { 3, -3, -3, -1001 }, new[] { 2.5.Round(), (-2.5).Round(), (-2.7).Round(), (-1000.5).Round() });
         }
 
         [Fact]
         public void Md5AndLocalIp()
         {
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HWMD5.HashString("abc"));
+            // Threads hashing at the same time each get the right digest.
+            string text = new string('a', 4000), digest = HWMD5.HashString(text);
+            Assert.All(Enumerable.Range(0, 5000).AsParallel().Select(i => HWMD5.HashString(text)), h => Assert.Equal(digest, h));
             Assert.True(IPAddress.TryParse(NetUtil.getLocalIP(), out _));
         }
 

@@ -39,6 +39,8 @@ namespace BackEnd.Tests.TorleTorTests
                 Directory.CreateDirectory(dst);
                 Assert.Equal("", FolderHelper.CopyFun(src, dst, false, new[] { ".txt" }));
                 Assert.True(File.Exists(Path.Combine(dst, "sub", "a.txt")));
+                // An existing file in a subfolder also ends the copy with its message.
+                Assert.NotEqual("", FolderHelper.CopyFun(src, dst, false, new[] { ".txt" }));
                 Assert.False(File.Exists(Path.Combine(dst, "b.log")));
                 Assert.Equal("", FolderHelper.CopyFun(src, dst, true));
                 Assert.True(File.Exists(Path.Combine(dst, "b.log")));

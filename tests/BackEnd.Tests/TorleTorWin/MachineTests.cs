@@ -48,7 +48,7 @@ namespace BackEnd.Tests.TorleTorWin
         }
 
         [Fact]
-        public void DpiAwarenessAsksWmiForTheSystemName()
+        public void DpiAwarenessAsksWmiForTheSystemVersion()
         {
             using (var machine = Machine("CPU A"))
             {
@@ -57,7 +57,7 @@ namespace BackEnd.Tests.TorleTorWin
                 {
                     Win32Utils.SetProcessDpiAwareness();
                     // Windows 10 goes on to Shcore.dll (the win32 stand-in here).
-                    machine.File(Path.Combine("etc", "os-release"), "PRETTY_NAME=\"Microsoft Windows 10 Pro\"\n");
+                    machine.File(Path.Combine("proc", "sys", "kernel", "osrelease"), "10.0.19045\n");
                     Win32Utils.SetProcessDpiAwareness();
                 }
                 finally

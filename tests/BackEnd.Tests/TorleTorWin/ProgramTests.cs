@@ -75,7 +75,17 @@ namespace BackEnd.Tests.TorleTorWin
                     byte[] data = Encoding.Unicode.GetBytes("Format: 2019\r\n");
                     stream.Write(data, 0, data.Length);
                 }
-                Assert.True(OpenRevitFile.OpenProjFileDirectly(model));
+                // A Revit of another release (one with no file version) is running: 2019's opens the file.
+                File.Copy("/bin/sleep", Path.Combine(dir.Path, "revit"));
+                Process other = Process.Start(Path.Combine(dir.Path, "revit"), "30");
+                try
+                {
+                    Assert.True(OpenRevitFile.OpenProjFileDirectly(model));
+                }
+                finally
+                {
+                    other.Kill();
+                }
                 Assert.True(WaitFor(revitLog));
                 Assert.True(OpenRevitFile.OpenRevit("2019"));
                 Assert.True(WaitFor(revitLog, 2));
