@@ -26,16 +26,18 @@ namespace TorleTor.CommonUtil
 		/// </summary>
 		private static string runcmd(string command)
 		{
-			Process process = new Process();
-			process.StartInfo.FileName = "cmd.exe";
-			process.StartInfo.Arguments = "/c " + command;
-			process.StartInfo.UseShellExecute = false;
-			process.StartInfo.RedirectStandardInput = true;
-			process.StartInfo.RedirectStandardOutput = true;
-			process.StartInfo.RedirectStandardError = true;
-			process.StartInfo.CreateNoWindow = true;
-			process.Start();
-			return process.StandardOutput.ReadToEnd();
+			using (Process process = new Process())
+			{
+				process.StartInfo.FileName = "cmd.exe";
+				process.StartInfo.Arguments = "/c " + command;
+				process.StartInfo.UseShellExecute = false;
+				process.StartInfo.RedirectStandardInput = true;
+				process.StartInfo.RedirectStandardOutput = true;
+				process.StartInfo.RedirectStandardError = true;
+				process.StartInfo.CreateNoWindow = true;
+				process.Start();
+				return process.StandardOutput.ReadToEnd();
+			}
 		}
 	}
 }

@@ -59,11 +59,11 @@ namespace TorleTor.CommonUtil
 	{
 		/// <summary>
 		/// Reads only attributes declared on the field itself (inherit false). Falls back to the
-		/// member name.
+		/// member name, also for a combined or undefined value, which has no field.
 		/// </summary>
 		public static string GetDescriptionByName<T>(this T enumItemName)
 		{
-			DescriptionAttribute[] array = (DescriptionAttribute[])enumItemName.GetType().GetField(enumItemName.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), inherit: false);
+			DescriptionAttribute[] array = (DescriptionAttribute[])enumItemName.GetType().GetField(enumItemName.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), inherit: false);
 			if (array != null && array.Length != 0)
 			{
 				return array[0].Description;

@@ -28,18 +28,20 @@ namespace TorleTor.Internet
 		/// </summary>
 		public static bool IsInternetConnect_ByPingURLs(List<string> urls)
 		{
-			Ping ping = new Ping();
-			foreach (string item in urls)
+			using (Ping ping = new Ping())
 			{
-				try
+				foreach (string item in urls)
 				{
-					if (ping.Send(item).Status == IPStatus.Success)
+					try
 					{
-						return true;
+						if (ping.Send(item).Status == IPStatus.Success)
+						{
+							return true;
+						}
 					}
-				}
-				catch
-				{
+					catch
+					{
+					}
 				}
 			}
 			return false;

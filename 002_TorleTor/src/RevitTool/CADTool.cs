@@ -82,9 +82,7 @@ namespace TorleTor.RevitTool
 
             cadInfos32.AddRange(cadInfos64);
 
-           // OrderBy returns a new sequence and its result is discarded here, so the list keeps
-           // registry order: the first root's entries, then the second's.
-           cadInfos32.OrderBy(o => o.Item2);
+           cadInfos32 = cadInfos32.OrderBy(o => o.Item2).ToList();
            return cadInfos32;
          }
 
