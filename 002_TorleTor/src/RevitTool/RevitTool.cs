@@ -423,25 +423,23 @@ namespace TorleTor.RevitTool
         {
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.ToLower() == "revit")
+                try
                 {
-                    // MainModule throws for processes the caller cannot inspect, such as another
-                    // user's or a different-bitness process; those are skipped.
-                    FileVersionInfo fileVersionInfo;
-                    try
+                    if (process.ProcessName.ToLower() == "revit")
                     {
-                        fileVersionInfo = process.MainModule.FileVersionInfo;
+                        var fileVersionInfo = process.MainModule.FileVersionInfo;
+                        string strRevitVersion = fileVersionInfo.ProductMajorPart.ToString();
+                        // ProductMajorPart is the release's last two digits, so major 19 is Revit 2019.
+                        if (revitVersion == "20" + strRevitVersion)
+                        {
+                            return process;
+                        }
                     }
-                    catch (Exception)
-                    {
-                        continue;
-                    }
-                    string strRevitVersion = fileVersionInfo.ProductMajorPart.ToString();
-                    // ProductMajorPart is the release's last two digits, so major 19 is Revit 2019.
-                    if (revitVersion == "20" + strRevitVersion)
-                    {
-                        return process;
-                    }
+                }
+                catch (Exception)
+                {
+                    // A process the caller cannot inspect (another user's, a different-bitness one,
+                    // or one that has exited meanwhile) throws here and is skipped.
                 }
             }
             return null;
