@@ -43,12 +43,12 @@ namespace TorleTor.CommonUtil
 		}
 
 		/// <summary>
-		/// Adds 0.5 and truncates toward zero above -1000, so 2.5 gives 3, but -2.5 gives -2 and
-		/// -2.7 gives -2. At -1000 and below it subtracts 0.5, so -1000.5 gives -1001.
+		/// Rounds half away from zero: adds 0.5 to a positive value and subtracts 0.5 from a negative
+		/// one before truncating, so 2.5 gives 3, -2.5 gives -3 and -2.7 gives -3.
 		/// </summary>
 		public static int Round(this double value)
 		{
-			if (value > -1000.0)
+			if (value > 0.0)
 			{
 				return (int)(value + 0.5);
 			}
@@ -59,11 +59,11 @@ namespace TorleTor.CommonUtil
 	{
 		/// <summary>
 		/// Reads only attributes declared on the field itself (inherit false). Falls back to the
-		/// member name.
+		/// member name, also for a combined or undefined value, which has no field.
 		/// </summary>
 		public static string GetDescriptionByName<T>(this T enumItemName)
 		{
-			DescriptionAttribute[] array = (DescriptionAttribute[])enumItemName.GetType().GetField(enumItemName.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), inherit: false);
+			DescriptionAttribute[] array = (DescriptionAttribute[])enumItemName.GetType().GetField(enumItemName.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), inherit: false);
 			if (array != null && array.Length != 0)
 			{
 				return array[0].Description;

@@ -88,9 +88,12 @@ namespace TorleTor.RevitTool
                 proc.StartInfo.FileName = "\"" + strProjPath + "\"";
 
                 var strRevit = RevitTool.GetRevitProductInfo(openRevitVersion);
-                // GetRevitProductInfo can return null here, which would throw if the running
-                // release is missing from the installed list.
-                proc.StartInfo.WorkingDirectory = strRevit.InstallLocation;
+                // GetRevitProductInfo returns null when the running release is missing from the
+                // installed list; the working directory is then left as it is.
+                if (strRevit != null)
+                {
+                    proc.StartInfo.WorkingDirectory = strRevit.InstallLocation;
+                }
                 proc.Start();
             }
             else
@@ -420,18 +423,23 @@ namespace TorleTor.RevitTool
         {
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.ToLower() == "revit")
+                try
                 {
-                    // MainModule can throw for processes the caller cannot inspect, such as
-                    // another user's or a different-bitness process.
-                    var fileVersionInfo = process.MainModule.FileVersionInfo;
-                    string strRevitVersion = fileVersionInfo.ProductMajorPart.ToString();
-                    // ProductMajorPart is compared as a substring of the requested version, so a
-                    // major number like "19" must appear in the string the caller passes.
-                    if (revitVersion.Contains(strRevitVersion))
+                    if (process.ProcessName.ToLower() == "revit")
                     {
-                        return process;
+                        var fileVersionInfo = process.MainModule.FileVersionInfo;
+                        string strRevitVersion = fileVersionInfo.ProductMajorPart.ToString();
+                        // ProductMajorPart is the release's last two digits, so major 19 is Revit 2019.
+                        if (revitVersion == "20" + strRevitVersion)
+                        {
+                            return process;
+                        }
                     }
+                }
+                catch (Exception)
+                {
+                    // A process the caller cannot inspect (another user's, a different-bitness one,
+                    // or one that has exited meanwhile) throws here and is skipped.
                 }
             }
             return null;
