@@ -507,9 +507,10 @@ namespace JalviRix
                         }
                         catch (Exception copyEx)
                         {
-                            // A failed copy is only logged. The task is still queued, and its
-                            // fingerprint is taken from whatever copy file is present.
+                            // A failed copy is logged and passed on to the catch below, so no task
+                            // is queued with a missing or partial copy.
                             logger.Warn("拷同步文件副本失败：", copyEx);
+                            throw;
                         }
                     });
                     // localFile.Length reads the size of the original file at this moment, not the
@@ -937,9 +938,9 @@ namespace JalviRix
             //判断是否存在此名称的文件，有则命名为1个与时间相关联的其他名称的文件
             if (fileInfo2SaveAs.Exists == true || fileInfo2SaveAs.Name.Equals(syncedFileInfo.Name))
             {
-                // Every occurrence of the target's extension text is removed from its name. The
-                // extension added back is the source file's, not the target's.
-                fullName2SaveAs = System.IO.Path.Combine(fileInfo2SaveAs.DirectoryName, fileInfo2SaveAs.Name.Replace(fileInfo2SaveAs.Extension, "") + "_" + timeStr + syncedFileExtension);
+                // The target's extension, if any, is removed from its name. The extension added
+                // back is the source file's, not the target's.
+                fullName2SaveAs = System.IO.Path.Combine(fileInfo2SaveAs.DirectoryName, System.IO.Path.GetFileNameWithoutExtension(fileInfo2SaveAs.Name) + "_" + timeStr + syncedFileExtension);
             }
 
             //如果目标文件存在，则首先去掉只读和隐藏属性

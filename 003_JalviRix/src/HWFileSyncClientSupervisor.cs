@@ -146,7 +146,7 @@ namespace JalviRix
                 HWFileSyncGlobalSetting.SyncRoot = syncRoot;
                 // The SyncRoot and LocalFileConfigRoot setters throw if the directory is missing
                 // or already set. Such errors are logged in the new domain by the catch below and
-                // do not reach StartupNewOneClient.
+                // passed on through DoCallBack, so StartupNewOneClient fails.
                 HWFileSyncGlobalSetting.LocalFileConfigRoot = localFileConfigRoot;
                 HWFileSyncGlobalSetting.ConnectionTimeout = connectionTimeout;
                 HWFileSyncGlobalSetting.MaxErrorRetry = maxErrorRetry;
@@ -159,6 +159,7 @@ namespace JalviRix
             catch (Exception ex)
             {
                 logger.Error("初始化文件同步全局设置发生异常：", ex);
+                throw;
             }
         }
 

@@ -103,6 +103,7 @@ namespace JalviRixExample
     /// 用法：JalviRixExample.exe &lt;serverUrl&gt; sync &lt;syncRoot&gt; &lt;configRoot&gt; &lt;uid&gt; &lt;fileId&gt; &lt;filename&gt; &lt;step&gt;...
     /// 步骤：check init open:edit|readonly edit:&lt;offset&gt; up waitup down export:&lt;version&gt;:&lt;dir&gt; cancelup canceldown
     /// saveas:&lt;path&gt; attach:&lt;name&gt; cleanup hold lock badstart sleep:&lt;ms&gt;
+    /// file:&lt;fileId&gt;:&lt;filename&gt; badroot readonly
     /// </summary>
     public static class SyncExample
     {
@@ -195,6 +196,20 @@ namespace JalviRixExample
                         break;
                     case "sleep":
                         Thread.Sleep(int.Parse(s[1]));
+                        break;
+                    case "file":
+                        // 之后的步骤换成另一个同步文件
+                        string[] f = s[1].Split(new[] { ':' }, 2);
+                        fileId = f[0];
+                        filename = f[1];
+                        break;
+                    case "badroot":
+                        // 同步根目录不存在时启动不了
+                        HWFileSyncClient noRoot;
+                        Console.WriteLine("badroot: " + HWFileSyncClientSupervisor.StartupNewOneClient(out noRoot, "badroot-" + uid, new SyncBusinessHandler(server), Path.Combine(syncRoot, "missing"), configRoot));
+                        break;
+                    case "readonly":
+                        Console.WriteLine("readonly: " + File.GetAttributes(path).HasFlag(FileAttributes.ReadOnly));
                         break;
                 }
                 if (held == null && (s[0] == "down" || s[0] == "up" || s[0] == "waitup"))

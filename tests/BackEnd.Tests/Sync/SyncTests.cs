@@ -133,5 +133,23 @@ namespace BackEnd.Tests.Sync
             Assert.Contains("locked: True True", b);
             Assert.Contains("callback: down failed FAULT", b.Substring(b.IndexOf("locked:")));
         }
+
+        [Fact]
+        public void TextChunksMissingRootAndAStopDuringAChange()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "C", "f2"));
+            File.WriteAllText(Path.Combine(dir, "C", "f2", "NOTE.TXT"), "a short note");
+            string c = Host("C", "badroot", "file:f2:NOTE.TXT", "init", "up");
+            // A sync root that does not exist starts no client.
+            Assert.Contains("badroot: False", c);
+            // A text file goes in 1 MB chunks like a model: a short note is one chunk.
+            Assert.Contains("callback: up ok", c);
+            Assert.NotNull(Bucket("/fc/idx0/v1.rws"));
+            Assert.Null(Bucket("/fc/idx1/v1.rws"));
+            // Closing the file while its change is being copied stops the watcher for good and leaves the file read-only: the later edit is not sent.
+            string a = Host("A", "init", "up", "open:edit", "edit:1500000", "sleep:200", "cleanup", "sleep:6000", "readonly", "edit:2500000", "sleep:10000", "check");
+            Assert.Contains("readonly: True", a);
+            Assert.Contains("local version: True 2", a);
+        }
     }
 }

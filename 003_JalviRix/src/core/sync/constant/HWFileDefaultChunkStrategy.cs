@@ -16,7 +16,7 @@ namespace JalviRix.core.sync.constant
 		/// MiB. Returned by reference, so callers share and can modify this one dictionary.
 		/// </summary>
 		static Dictionary<string, long> DefaultChunkSizeMap = new Dictionary<string, long>(){
-			{".rvt", 1048576}, {".dwg", 1048576},{".txt", 2}
+			{".rvt", 1048576}, {".dwg", 1048576},{".txt", 1048576}
 		};
 
 		public static Dictionary<string, long> Get()

@@ -115,21 +115,24 @@ namespace JalviRix.core.sync.factory
 
             try
             {
-                // Reads the queue without Locker4DownChangeQueue, while workers may be dequeuing
-                // at the same time. An enumeration fault is caught and reported as not waiting.
+                // Reads the queue under Locker4DownChangeQueue, the lock the workers dequeue
+                // under.
                 string tKey = fileId + "#" + uid;
-                if (Queue4DownChange.Count() <= 0)
+                lock (Locker4DownChangeQueue)
                 {
-                    isSucc = false;
-                }
-                else if (Queue4DownChange.Where(item => item.Key.Equals(tKey)).Count() >= 1) //队列中有此文件在待下载队列里。
-                {
-                    isWaiting = true;
-                    isSucc = true;
-                }
-                else
-                {
-                    isSucc = false;
+                    if (Queue4DownChange.Count() <= 0)
+                    {
+                        isSucc = false;
+                    }
+                    else if (Queue4DownChange.Where(item => item.Key.Equals(tKey)).Count() >= 1) //队列中有此文件在待下载队列里。
+                    {
+                        isWaiting = true;
+                        isSucc = true;
+                    }
+                    else
+                    {
+                        isSucc = false;
+                    }
                 }
             }
             catch (Exception ex)

@@ -333,7 +333,7 @@ namespace JalviRix.core.sync.factory
 		/// <summary>
 		/// Returns the shared lock object for fileId#uid, creating it on first use. The map value
 		/// is the key string itself. TryAdd may fail only if another thread added the key first,
-		/// and that case returns false rather than retrying.
+		/// and that case reads back the lock the other thread added.
 		/// </summary>
 		private static bool GetFilelocker4Queue(string fileId, string uid, out string filelocker4Queue, out string msg)
 		{
@@ -344,7 +344,7 @@ namespace JalviRix.core.sync.factory
 			filelocker4Queue = null;
             if (!Filelocker4QueueMap.ContainsKey(key))
             {
-                if (!Filelocker4QueueMap.TryAdd(key, key))
+                if (!Filelocker4QueueMap.TryAdd(key, key) && !Filelocker4QueueMap.ContainsKey(key))
                 {
                     bool ok = false;
                     msg = "添加到文件队列锁字典失败。";

@@ -26,6 +26,9 @@ namespace JalviRix.core.sync.factory
         //用来存放文件对应的监视器集合，key为文件完整路径，value为FileSystemWatcher，但是value一旦设置成null，代表暂停监视；否则value有对应的监控器示例
         private static ConcurrentDictionary<string, FileSystemWatcher> localSyncFileWatcherMap = new ConcurrentDictionary<string, FileSystemWatcher>();
 
+        //被StopWatcher停止的监视器的key：OnChanged结束时不再恢复它们的监视，也不再取消文件的只读，直到CreateWatcher重新监视
+        private static ConcurrentDictionary<string, bool> stoppedWatcherKeyMap = new ConcurrentDictionary<string, bool>();
+
         private static object locker4CheckFileLatestAutoPreAddUploadTaskTime = new object();
         //毫秒值
         private static ConcurrentDictionary<string, int> fileLatestAutoPreAddUploadTaskTimeMap = new ConcurrentDictionary<string, int>();//上次自动添加上传任务的的毫秒值
@@ -73,6 +76,7 @@ namespace JalviRix.core.sync.factory
                     FileSystemWatcher tWatcher = localSyncFileWatcherMap[tKey];
                     msg = "*用户【" + uid + "】，文件【" + tLocalFullpath + "】已经存在监视器，监视状态："+tWatcher.EnableRaisingEvents;
                     logger.Warn(msg);
+                    stoppedWatcherKeyMap.TryRemove(tKey, out _);
                     if (tWatcher.EnableRaisingEvents == false)
                     {
                         tWatcher.EnableRaisingEvents = true;
@@ -96,6 +100,7 @@ namespace JalviRix.core.sync.factory
                         FileSystemWatcher tWatcher = localSyncFileWatcherMap[tKey];
                         msg = "#用户【" + uid + "】，文件【" + tLocalFullpath + "】已经存在监视器，不用再次添加监视器。";
                         logger.Warn(msg);
+                        stoppedWatcherKeyMap.TryRemove(tKey, out _);
                         if (tWatcher.EnableRaisingEvents == false)
                         {
                             tWatcher.EnableRaisingEvents = true;
@@ -171,6 +176,8 @@ namespace JalviRix.core.sync.factory
                 {
                     //判断监视器的监视状态
                     var tWatcher = localSyncFileWatcherMap[tWatcherKey];
+                    // 先记下停止，再停止监视，这样正在执行的OnChanged看到监视器停了时一定也能看到这个记录
+                    stoppedWatcherKeyMap[tWatcherKey] = true;
                     if (tWatcher.EnableRaisingEvents)//处于监视状态时
                     {
                         // The watcher is disabled rather than disposed because other code still
@@ -442,7 +449,7 @@ namespace JalviRix.core.sync.factory
                 {
                     try
                     {
-                        if (tWatcher.EnableRaisingEvents == false)
+                        if (tWatcher.EnableRaisingEvents == false && !stoppedWatcherKeyMap.ContainsKey(tWatcherKey))
                         {
                             tWatcher.EnableRaisingEvents = true;
                             logger.Debug("检测到文件监视器没有进行监视，重新设置成监视！");
@@ -458,8 +465,8 @@ namespace JalviRix.core.sync.factory
                     }
                 }
 
-                //把本地的文件取消只读（文件在拷贝的时候，被设置成只读，所以需要及时还原只读属性，这样可以保证同步文件的自动更新）
-                if (!String.IsNullOrEmpty(tLocalFile) && File.Exists(tLocalFile))
+                //把本地的文件取消只读（文件在拷贝的时候，被设置成只读，所以需要及时还原只读属性，这样可以保证同步文件的自动更新）；监视器已被停止（文件已关闭）时保持只读
+                if (!String.IsNullOrEmpty(tLocalFile) && File.Exists(tLocalFile) && !stoppedWatcherKeyMap.ContainsKey(tWatcherKey))
                 {
                     JalviRix.common.HWFileUtil.UnReadOnly(tLocalFile);
                     logger.Debug("#本地同步文件【" + tLocalFile + "】取消只读成功！");

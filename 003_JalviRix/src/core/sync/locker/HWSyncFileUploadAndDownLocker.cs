@@ -32,7 +32,7 @@ namespace JalviRix.core.sync.locker
             // same fileId.
             if (!SyncFileUploadAndDownLockerMap.ContainsKey(fileId))
             {
-                if (!SyncFileUploadAndDownLockerMap.TryAdd(fileId, fileId))
+                if (!SyncFileUploadAndDownLockerMap.TryAdd(fileId, fileId) && !SyncFileUploadAndDownLockerMap.ContainsKey(fileId))
                 {
 
                     msg = "添加到文件上传下载锁字典失败。";
