@@ -160,6 +160,7 @@ namespace JalviRix
             catch (Exception ex)
             {
                 result = false;
+                msg = ex.Message;
                 logger.Error("设置打开模式发生异常：", ex);
             }
             logger.Debug("【SetLocalFileOpenModel】调用完成");

@@ -42,6 +42,7 @@ namespace JalviRix
 
             fileSyncClientProxy = null;
             bool startSucess = false;
+            AppDomain newAppDomain = null;
             try
             {
                 if (string.IsNullOrEmpty(friendlyAppName) || string.IsNullOrEmpty(syncRoot) || string.IsNullOrEmpty(localFileConfigRoot) || fileSyncBusinessHandler == null)
@@ -65,7 +66,7 @@ namespace JalviRix
 
                 // Each client gets its own domain so that the static HWFileSyncGlobalSetting
                 // values exist once per client instead of once per process.
-                AppDomain newAppDomain = AppDomain.CreateDomain(friendlyAppName);
+                newAppDomain = AppDomain.CreateDomain(friendlyAppName);
                 // Callbacks from the new domain run here and find it by its name.
                 AppDomainHelper.Register(friendlyAppName, newAppDomain);
                 // These keys must match the GetData names read in
@@ -99,10 +100,14 @@ namespace JalviRix
             }
             catch (Exception ex)
             {
-                // Any validation or start failure lands here, is only logged, and the method
-                // returns false.
+                // Any validation or start failure lands here, is logged, and the method returns
+                // false. A domain already created for the failed start is unloaded.
                 logger.Error("加载启动运行在独立应用程序池的北辰文件同步客户端发生异常：", ex);
                 startSucess = false;
+                if (newAppDomain != null)
+                {
+                    AppDomain.Unload(newAppDomain);
+                }
             }
 
             return startSucess;

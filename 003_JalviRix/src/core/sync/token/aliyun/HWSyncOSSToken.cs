@@ -236,6 +236,7 @@ namespace JalviRix.core.sync.token.aliyun
             catch (Exception e)
             {
                 success = false;
+                msg = e.Message;
                 logger.Error("转换Nordwin OSS令牌码到json字符串发生异常：", e);
             }
             return success;
