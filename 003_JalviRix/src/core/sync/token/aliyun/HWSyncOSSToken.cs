@@ -110,7 +110,7 @@ namespace JalviRix.core.sync.token.aliyun
 
         static HWSyncOSSTokenUtil()
         {
-            KeyValuePair<string, string> kv = RSAUtil4CS.createRSAKey4DotNet(1024);
+            KeyValuePair<string, string> kv = RSAUtil4CS.createRSAKey4DotNet(2048);
             HWSyncOSSTokenUtil.ClientXmlPublicKey = kv.Key;
             HWSyncOSSTokenUtil.ClientXmlPrivateKey = kv.Value;
 
