@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using TorleTor;
 using HWInstallProcess;
 using Application = System.Windows.Application;
-using Brush = System.Windows.Media.Brush;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Image = System.Windows.Controls.Image;
@@ -85,7 +84,6 @@ namespace HWClientInstall
             var imgBitmap = new BitmapImage(new Uri(ResourceInfo.Ins.imgTitlePath, UriKind.Relative));
             productPic.Source = imgBitmap;
             TextBoxPath.Text = InstallProgram._destPathDic;
-            Brush brush = new BitmapCacheBrush();
 
             var forward = new BitmapImage(new Uri(ResourceInfo.Ins.imgBackgroundPath, UriKind.Relative));
             ImgBackground.Source = forward;
@@ -174,9 +172,8 @@ namespace HWClientInstall
             {
                 System.Diagnostics.Process.Start("http://www.vendor.example/relevant/user_agreement");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string error = ex.Message;
             }
         }
 

@@ -295,9 +295,8 @@ namespace HWClientInstall
                 {
                     ApplyPatch(smallVersion);
                 }
-                catch(Exception e)
+                catch(Exception)
                 {
-                    string v = e.Message;
                     Thread.Sleep(5000);
                     if (iTryTime == 3)
                     {

@@ -43,9 +43,8 @@ namespace HWClientInstall
                     sw.Close();
                 }
             }
-            catch(Exception e)
+            catch(Exception)
             {
-                var v = e.Message;
             }
         }
     }

@@ -169,9 +169,8 @@ namespace HWClientInstall
                             System.IO.Directory.Delete(rootPath, true);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var errmsg = ex.Message;
                     }
                 }
             }
@@ -185,9 +184,8 @@ namespace HWClientInstall
                     {
                         HWInstallProcess.HWInstallTool.DeleteOldAddin(addinName);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var errmsg = ex.Message;
                     }
 
                 }
@@ -196,17 +194,15 @@ namespace HWClientInstall
                 {
                     HWInstallProcess.HWInstallTool.DeleteProgramMenu(productId);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errmsg = ex.Message;
                 }
                 try
                 {
                     HWInstallProcess.HWInstallTool.DeleteDesktopShortCut(productId);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errmsg = ex.Message;
                 }
             }
         }
