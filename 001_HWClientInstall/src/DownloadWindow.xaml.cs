@@ -53,7 +53,7 @@ namespace HWClientInstall
             {
                 return;
             }
-            double downLoadPrecentagePrecise = (double)downloadSize / (double)downloadTotalSize;
+            double downLoadPrecentagePrecise = (double)downloadSize / downloadTotalSize;
             this.rectProcess.Width = ProgressWidth * downLoadPrecentagePrecise;
             var downLoadPercent = (int)(downLoadPrecentagePrecise * 100);
             this.downStatus.Text = string.Concat("已下载：", downLoadPercent.ToString(), "% （", speed, "）");

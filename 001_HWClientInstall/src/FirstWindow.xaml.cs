@@ -182,7 +182,7 @@ namespace HWClientInstall
             CheckBox box = sender as CheckBox;
             // A null IsChecked counts as unchecked, so the install button is only enabled while
             // the agreement box is ticked.
-            if (box.IsChecked.GetValueOrDefault() && box.IsChecked != null)
+            if (box.IsChecked == true)
             {
                 fastBtn.IsEnabled = true;
             }
@@ -248,7 +248,7 @@ namespace HWClientInstall
 
                 if (box.Visibility == Visibility.Visible)
                 {
-                    if (!box.IsChecked.GetValueOrDefault() && box.IsChecked != null && int.TryParse(box.Tag.ToString(), out int iProductId2))
+                    if (box.IsChecked == false && int.TryParse(box.Tag.ToString(), out int iProductId2))
                     {
                         _checkFalseProductIds.Add(iProductId2);
                     }

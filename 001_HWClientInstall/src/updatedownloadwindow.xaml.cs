@@ -59,7 +59,7 @@ namespace HWClientInstall
             double processWidth = 0;
 
             //下载进度对比（下载大小/整个文件大小）
-            downLoadPrecentagePrecise = (double)downloadSize / (double)downloadTotalSize;
+            downLoadPrecentagePrecise = (double)downloadSize / downloadTotalSize;
             //进度条长度运算
             processWidth = ProgressWidth * downLoadPrecentagePrecise;
 
@@ -104,7 +104,7 @@ namespace HWClientInstall
         /// </summary>
         private void windowClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (!(this.DialogResult ??  false) && this.DialogResult != null)
+            if (this.DialogResult == false)
             {
                 var result = MessageBox.Show("确定要取消下载？", "提示", MessageBoxButton.OKCancel);
                 if (result != MessageBoxResult.OK)
