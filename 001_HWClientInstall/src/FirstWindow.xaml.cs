@@ -85,8 +85,8 @@ namespace HWClientInstall
             productPic.Source = imgBitmap;
             TextBoxPath.Text = InstallProgram._destPathDic;
 
-            var forward = new BitmapImage(new Uri(ResourceInfo.Ins.imgBackgroundPath, UriKind.Relative));
-            ImgBackground.Source = forward;
+            var background = new BitmapImage(new Uri(ResourceInfo.Ins.imgBackgroundPath, UriKind.Relative));
+            ImgBackground.Source = background;
             // ShowAllProducts is async void and returns at its first await, so InitView runs
             // before the version request has finished.
             ShowAllProducts();

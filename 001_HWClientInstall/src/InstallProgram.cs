@@ -93,13 +93,13 @@ namespace HWClientInstall
 
                 //向服务器请求安装成功。
                 HWHardwareCodeUtil.DisableFips();
-                SoftPublishVersionRestProxy hwy = new SoftPublishVersionRestProxy();
+                SoftPublishVersionRestProxy proxy = new SoftPublishVersionRestProxy();
                 string hardwareCode = HWHardwareCodeUtil.getHardwareCode();
                 // Sends one report per product that remains. If one report throws, the outer catch
                 // skips the rest.
                 foreach (InstallVersionInfo info in _allInstallInfos)
                 {
-                    hwy.reportInstallClient(info._iProductId, info._newVersion._versionName,hardwareCode);
+                    proxy.reportInstallClient(info._iProductId, info._newVersion._versionName,hardwareCode);
                 }
 
             }
@@ -228,11 +228,11 @@ namespace HWClientInstall
                 usW.ShowDialog();
                 //向服务器请求升级成功。
                 HWHardwareCodeUtil.DisableFips();
-                SoftPublishVersionRestProxy hwy = new SoftPublishVersionRestProxy();
+                SoftPublishVersionRestProxy proxy = new SoftPublishVersionRestProxy();
                 string hardwareCode = HWHardwareCodeUtil.getHardwareCode();
                 foreach (InstallVersionInfo info in _allInstallInfos)
                 {
-                    hwy.reportUpdateClient(info._iProductId, userid,info._newVersion._versionName, hardwareCode);
+                    proxy.reportUpdateClient(info._iProductId, userid,info._newVersion._versionName, hardwareCode);
                 }
             }
             catch (Exception e1)

@@ -30,7 +30,7 @@ namespace HWClientInstall
         /// </summary>
         private int _uninstallProductId = -1;
         private List<UninstallProduct> _allUninstallProducts = new List<UninstallProduct>();
-        private UninstallProduct _buildMasterCP;
+        private UninstallProduct _buildMasterProduct;
 
         public UninstallWindow()
         {
@@ -113,7 +113,7 @@ namespace HWClientInstall
                     {
                         if (info.Key == BuildMasterProductId)
                         {
-                            _buildMasterCP = new UninstallProduct(info.Key, info.Value.Item1, uninstallVersions);
+                            _buildMasterProduct = new UninstallProduct(info.Key, info.Value.Item1, uninstallVersions);
                         }
                         else
                         {
@@ -221,9 +221,9 @@ namespace HWClientInstall
             // listed product is checked.
             if (this._uninstallProductId == -1
                 && UninstallProduct.IsAllSelect(this.AllUninstallProducts)
-                && this._buildMasterCP != null)
+                && this._buildMasterProduct != null)
             {
-                this._allUninstallProducts.Add(this._buildMasterCP);
+                this._allUninstallProducts.Add(this._buildMasterProduct);
             }
 
             for (int i = 0; i < this.AllUninstallProducts.Count; i++)

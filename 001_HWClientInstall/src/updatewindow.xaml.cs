@@ -34,13 +34,13 @@ namespace HWClientInstall
 
         private void updateBtn_Click(object sender, RoutedEventArgs e)
         {
-            var newVersino= InstallProgram._allInstallInfos.ElementAt(0)._newVersion._versionName;
-            if (_maxVersionCanUse != "" && newVersino != "")
+            var newVersionName= InstallProgram._allInstallInfos.ElementAt(0)._newVersion._versionName;
+            if (_maxVersionCanUse != "" && newVersionName != "")
             {
-                var iMaxVersion = GetVersionNum(_maxVersionCanUse);
-                var iNewVersion = GetVersionNum(newVersino);
+                var maxVersion = GetVersionNum(_maxVersionCanUse);
+                var newVersion = GetVersionNum(newVersionName);
                 // An equal version is allowed to update.
-                if (iMaxVersion < iNewVersion)
+                if (maxVersion < newVersion)
                 {
                     HWClientInstall.Update.CannotUpdate winC = new Update.CannotUpdate();
                     winC.ShowDialog();
@@ -67,8 +67,7 @@ namespace HWClientInstall
             int.TryParse(versinItems[1], out iNum2);
             int.TryParse(versinItems[2], out iNum3);
 
-            var num = new Version(iNum1, iNum2, iNum3);
-            return num;
+            return new Version(iNum1, iNum2, iNum3);
         }
 
         private void cancelBtn_Click(object sender, RoutedEventArgs e)
