@@ -1,4 +1,3 @@
-using TorleTor.Reflection;
 using System;
 using System.ComponentModel;
 using System.Reflection;
@@ -14,7 +13,7 @@ namespace TorleTor.CommonUtil
 		public static string GetEnumDescription(Enum item)
 		{
 			Type type = item.GetType();
-			DescriptionAttribute descriptionAttribute = (DescriptionAttribute)HWReflectionProxy.GetCustomAttribute(HWReflectionProxy.GetField(type, Enum.GetName(type, item)), typeof(DescriptionAttribute));
+			DescriptionAttribute descriptionAttribute = (DescriptionAttribute)Attribute.GetCustomAttribute(type.GetField(Enum.GetName(type, item)), typeof(DescriptionAttribute));
 			if (descriptionAttribute != null)
 			{
 				return descriptionAttribute.Description;

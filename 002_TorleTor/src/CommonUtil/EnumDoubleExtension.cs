@@ -1,4 +1,3 @@
-using TorleTor.Reflection;
 using System;
 using System.ComponentModel;
 using System.Reflection;
@@ -14,7 +13,7 @@ namespace TorleTor.CommonUtil
 		public static double GetEnumDoubleValue(Enum item)
 		{
 			Type type = item.GetType();
-			DoubleAttribute doubleAttribute = (DoubleAttribute)HWReflectionProxy.GetCustomAttribute(HWReflectionProxy.GetField(type, Enum.GetName(type, item)), typeof(DoubleAttribute));
+			DoubleAttribute doubleAttribute = (DoubleAttribute)Attribute.GetCustomAttribute(type.GetField(Enum.GetName(type, item)), typeof(DoubleAttribute));
 			if (doubleAttribute != null)
 			{
 				return doubleAttribute.DoubleValue;

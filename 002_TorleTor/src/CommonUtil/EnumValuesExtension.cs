@@ -1,4 +1,3 @@
-using TorleTor.Reflection;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -43,7 +42,7 @@ namespace TorleTor.CommonUtil
 			var dic = new Dictionary<Enum, string>();
 			foreach (Enum item in Enum.GetValues(EnumType))
 			{
-				DescriptionAttribute attribute = (DescriptionAttribute)HWReflectionProxy.GetCustomAttribute(HWReflectionProxy.GetField(EnumType, Enum.GetName(EnumType, item)), typeof(DescriptionAttribute));
+				DescriptionAttribute attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(EnumType.GetField(Enum.GetName(EnumType, item)), typeof(DescriptionAttribute));
 				// Every member needs a Description attribute; otherwise attribute is null here and
 				// this throws. Aliased values share one key, and the last one seen wins.
 				dic[item] = attribute.Description;

@@ -1,4 +1,3 @@
-using TorleTor.Reflection;
 using log4net;
 using Microsoft.Win32;
 using System;
@@ -18,7 +17,7 @@ namespace TorleTor.CommonUtil
 	[Obfuscation(Exclude = true, ApplyToMembers = true)]
 	public class HWHardwareCodeUtil
 	{
-		private static ILog log = LogManager.GetLogger(HWReflectionProxy.GetCurrentMethodDeclaringType());
+		private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 
 		private static string _hardInfo;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Reflection;
 using System.Security.Principal;
-using TorleTor.Reflection;
 
 namespace TorleTor.PathTool
 {
@@ -116,7 +115,7 @@ namespace TorleTor.PathTool
             {
                 // Resolved on first use and cached. A later SetDllLocation call changes this, but
                 // it does not reset the root path already derived from it.
-                _dllLocation = HWReflectionProxy.GetExecutingAssemblyLocation();
+                _dllLocation = Assembly.GetExecutingAssembly().Location;
             }
             return _dllLocation;
 
