@@ -232,7 +232,6 @@ namespace TorleTor
         {
             try
             {
-                Body body = doc.FirstSection.ChildNodes.ToArray().ToList()[0] as Body;
                 foreach (Bookmark mark in doc.Range.Bookmarks)
                 {
                     // The name match is exact and case-sensitive. The builder is moved to the

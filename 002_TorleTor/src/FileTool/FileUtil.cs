@@ -19,8 +19,7 @@ namespace TorleTor.FileTool
 				{
 					if (fileSystemInfo is DirectoryInfo)
 					{
-						DirectoryInfo directoryInfo2 = new DirectoryInfo(fileSystemInfo.FullName);
-						directoryInfo2.Delete(true);
+						new DirectoryInfo(fileSystemInfo.FullName).Delete(true);
 					}
 					else
 					{

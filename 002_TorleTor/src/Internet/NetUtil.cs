@@ -18,8 +18,7 @@ namespace TorleTor.Internet
 				IPAddress[] addressList = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
 				if (addressList != null && addressList.Length != 0)
 				{
-					IPAddress[] array = addressList;
-					foreach (IPAddress iPAddress in array)
+					foreach (IPAddress iPAddress in addressList)
 					{
 						if (iPAddress.AddressFamily == AddressFamily.InterNetwork)
 						{

@@ -30,8 +30,7 @@ namespace TorleTor.LogTool
 				}
 				if (_rootPath != null && _rootPath != "")
 				{
-					DateTime now = DateTime.Now;
-					string text = now.ToString("yyyy-MM-dd HH:mm:ss fff");
+					string text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff");
 					StreamWriter streamWriter = new StreamWriter(Path.Combine(_rootPath, "ExceptionLog.log"), true);
 					streamWriter.WriteLine($"[{text}] {str}");
 					streamWriter.WriteLine();

@@ -20,8 +20,7 @@ namespace TorleTor.PathTool
 				string[] directories = Directory.GetDirectories(sourceFolderName);
 				if (directories != null && directories.Length != 0)
 				{
-					string[] array = directories;
-					foreach (string text in array)
+					foreach (string text in directories)
 					{
 						// The last segment after the platform's separator is the subfolder name, so
 						// "C:\\a\\b" (or "/a/b") becomes "b".
@@ -44,8 +43,7 @@ namespace TorleTor.PathTool
 				string[] files = Directory.GetFiles(sourceFolderName);
 				if (files != null && files.Length != 0)
 				{
-					string[] array3 = files;
-					foreach (string text3 in array3)
+					foreach (string text3 in files)
 					{
 						// Extensions are lower-cased with the dot, so arrExtenion entries must
 						// look like ".txt" to match.

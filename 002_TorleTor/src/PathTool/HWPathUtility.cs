@@ -165,8 +165,7 @@ namespace TorleTor.PathTool
             if (_fatherDicName == null)
             {
                 //当前代码所在目录
-                string curDir = new DirectoryInfo(Path.GetDirectoryName(GetDllLocation())).Name;
-                _fatherDicName = curDir;
+                _fatherDicName = new DirectoryInfo(Path.GetDirectoryName(GetDllLocation())).Name;
             }
             return _fatherDicName;
         }
@@ -260,7 +259,7 @@ namespace TorleTor.PathTool
         {
             // CreateDirectory does nothing if the folder exists, so the rights are still applied
             // to an existing folder.
-            DirectoryInfo dir = Directory.CreateDirectory(dirPath);
+            Directory.CreateDirectory(dirPath);
             AddSecurityControll2Folder(dirPath);
         }
 

@@ -73,14 +73,11 @@ namespace TorleTor.RevitTool
                 cadInfos32.AddRange(cd32Infos);
             }
 
-            List<Tuple<string, string>> cadInfos64 = new List<Tuple<string, string>>();
             List<Tuple<string, string>> cd64Infos = GetAllInstalledCADs(@"SOFTWARE\Wow6432Node\Autodesk\AutoCAD");
             if (cd64Infos != null && cd64Infos.Count > 0)
             {
-                cadInfos64.AddRange(cd64Infos);
+                cadInfos32.AddRange(cd64Infos);
             }
-
-            cadInfos32.AddRange(cadInfos64);
 
            cadInfos32 = cadInfos32.OrderBy(o => o.Item2).ToList();
            return cadInfos32;

@@ -108,7 +108,7 @@ namespace TorleTor.RevitTool
 
                     //如果文件路径里面有空格，一定要用括号；
                     string strCmdParam = "\"" + strProjPath + "\"";
-                    Process proc1 = Process.Start(strRevitExe, strCmdParam);
+                    Process.Start(strRevitExe, strCmdParam);
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace TorleTor.RevitTool
                     var parentHwnd = Process.GetCurrentProcess().MainWindowHandle;
                     // Setting Owner ties the WPF dialog to the host's main window so that it stays
                     // in front of it.
-                    var form = new System.Windows.Interop.WindowInteropHelper(window) { Owner = parentHwnd };
+                    new System.Windows.Interop.WindowInteropHelper(window) { Owner = parentHwnd };
                     window.ShowDialog();
                     // The call recurses with the chosen version, so the file is opened only when
                     // the user confirms a non-empty choice.
@@ -173,7 +173,6 @@ namespace TorleTor.RevitTool
         //获取打开Revit文件进程，方便用户通过ExitCode判断，文件是否打开成功
         public static bool OpenProjFileGetProcess(string strProjPath, string openRevitVersion, out Process outProcess)
         {
-            outProcess = null;
             // outProcess is never null on return; on failure it holds a Process that was never
             // started.
             outProcess = new Process();
@@ -222,7 +221,7 @@ namespace TorleTor.RevitTool
 
                 var window = new SelectRevitVersion(availableVersion);
                 var parentHwnd = Process.GetCurrentProcess().MainWindowHandle;
-                var form = new System.Windows.Interop.WindowInteropHelper(window) { Owner = parentHwnd };
+                new System.Windows.Interop.WindowInteropHelper(window) { Owner = parentHwnd };
                 window.ShowDialog();
                 return window.DialogResult == true && !string.IsNullOrEmpty(window._selectVersion)
                     && OpenProjFileGetProcess(strProjPath, window._selectVersion, out outProcess);
@@ -397,9 +396,8 @@ namespace TorleTor.RevitTool
                 File.Move(strfile, strfile);
                 return false;
             }
-            catch (Exception exp)
+            catch (Exception)
             {
-                var tmp = exp.Message;
                 return true;
             }
         }
@@ -449,33 +447,32 @@ namespace TorleTor.RevitTool
         //把int 转成x小时x分钟x秒 这样的字符串
         public static string GetTimeString(int time)
         {
-            int timecost = time;
             // For example, 3725 gives 1小时2分钟5秒, and 125 gives 2分钟5秒. Negative input falls through
             // to the seconds branch.
-            int hours = timecost / 3600;
+            int hours = time / 3600;
             string strSeconds = "";
             string strMinutes = "";
             if (hours > 0)
             {
                 string strHours = hours.ToString() + "小时";
-                int iMinutes = (timecost % 3600) / 60;
+                int iMinutes = (time % 3600) / 60;
                 strMinutes = iMinutes.ToString() + "分钟";
-                int iSeconds = (timecost % 3600) % 60;
+                int iSeconds = (time % 3600) % 60;
                 strSeconds = iSeconds.ToString() + "秒";
                 return strHours + strMinutes + strSeconds;
             }
             else
             {
-                int minutes = timecost / 60;
+                int minutes = time / 60;
                 if (minutes > 0)
                 {
                     strMinutes = minutes.ToString() + "分钟";
-                    strSeconds = (timecost % 60).ToString() + "秒";
+                    strSeconds = (time % 60).ToString() + "秒";
                     return strMinutes + strSeconds;
                 }
                 else
                 {
-                    return timecost.ToString() + "秒";
+                    return time.ToString() + "秒";
                 }
             }
         }
@@ -523,7 +520,7 @@ namespace TorleTor.RevitTool
                     strFileFullPath = fl.FullName;
                 }
             }
-            return strFileFullPath; ;
+            return strFileFullPath;
         }
 
         //删除最新的备份文件

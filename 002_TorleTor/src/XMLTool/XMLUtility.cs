@@ -121,9 +121,8 @@ namespace TorleTor.XMLTool
             {
                 doc.Load(fileFullName);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                string exMsg = ex.Message;
                 return "";
             }
 
@@ -153,9 +152,8 @@ namespace TorleTor.XMLTool
             {
                 doc.Load(fileFullName);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                string exMsg = ex.Message;
                 return false;
             }
 
