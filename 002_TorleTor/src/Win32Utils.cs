@@ -39,10 +39,10 @@ namespace TorleTor
         {
             SelectQuery query = new SelectQuery("SELECT Version FROM Win32_OperatingSystem");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-            string name = searcher.Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Version")).FirstOrDefault()?.ToString();
+            string strVersion = searcher.Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Version")).FirstOrDefault()?.ToString();
             // Shcore.dll's SetProcessDpiAwareness exists from Windows 8.1 (version 6.3) on.
             Version version;
-            if (Version.TryParse(name, out version) && version >= new Version(6, 3))
+            if (Version.TryParse(strVersion, out version) && version >= new Version(6, 3))
             {
                 // Awareness can be set only once per process, so this must run before any window
                 // is created. The return code is ignored.

@@ -12,35 +12,35 @@ namespace TorleTor.Internet
 		/// </summary>
 		public static string getLocalIP()
 		{
-			string text = "";
+			string localIP = "";
 			try
 			{
 				IPAddress[] addressList = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
 				if (addressList != null && addressList.Length != 0)
 				{
-					foreach (IPAddress iPAddress in addressList)
+					foreach (IPAddress address in addressList)
 					{
-						if (iPAddress.AddressFamily == AddressFamily.InterNetwork)
+						if (address.AddressFamily == AddressFamily.InterNetwork)
 						{
-							text = iPAddress.ToString();
+							localIP = address.ToString();
 							break;
 						}
 					}
-					if (text.Equals(""))
+					if (localIP.Equals(""))
 					{
-						text = addressList[0].ToString();
+						localIP = addressList[0].ToString();
 					}
 				}
 				else
 				{
-					text = "";
+					localIP = "";
 				}
-				return text;
+				return localIP;
 			}
 			catch (System.Exception)
 			{
-				text = "";
-				return text;
+				localIP = "";
+				return localIP;
 			}
 		}
 	}

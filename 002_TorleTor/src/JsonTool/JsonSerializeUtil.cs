@@ -55,10 +55,10 @@ namespace TorleTor.JsonTool
 		public static T InitConfigFile<T>(string fileName, bool isNew = true) where T : class,new()
 		{
 			string configDirectory = HWPathUtility.GetConfigDirectory();
-			configDirectory = Path.Combine(configDirectory, fileName);
-			if (File.Exists(configDirectory))
+			string configFile = Path.Combine(configDirectory, fileName);
+			if (File.Exists(configFile))
 			{
-				return DeserializeObjectFromFile<T>(configDirectory);
+				return DeserializeObjectFromFile<T>(configFile);
 			}
 			return isNew ? Activator.CreateInstance<T>() : null;
 		}

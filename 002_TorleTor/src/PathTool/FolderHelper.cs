@@ -20,20 +20,20 @@ namespace TorleTor.PathTool
 				string[] directories = Directory.GetDirectories(sourceFolderName);
 				if (directories != null && directories.Length != 0)
 				{
-					foreach (string text in directories)
+					foreach (string directory in directories)
 					{
 						// The last segment after the platform's separator is the subfolder name, so
 						// "C:\\a\\b" (or "/a/b") becomes "b".
-						string[] array2 = text.Split(Path.DirectorySeparatorChar);
-						string fileName = array2[array2.Length - 1];
-						string text2 = Path.Combine(destFolderName, fileName);
-						if (!Directory.Exists(text2))
+						string[] segments = directory.Split(Path.DirectorySeparatorChar);
+						string folderName = segments[segments.Length - 1];
+						string destSubFolder = Path.Combine(destFolderName, folderName);
+						if (!Directory.Exists(destSubFolder))
 						{
-							Directory.CreateDirectory(text2);
+							Directory.CreateDirectory(destSubFolder);
 						}
 						// Recursion reaches subfolders before this folder's own files are copied; its
 						// error ends the whole copy.
-						string error = CopyFun(text, text2, overwrite, arrExtenion);
+						string error = CopyFun(directory, destSubFolder, overwrite, arrExtenion);
 						if (error != "")
 						{
 							return error;
@@ -43,17 +43,17 @@ namespace TorleTor.PathTool
 				string[] files = Directory.GetFiles(sourceFolderName);
 				if (files != null && files.Length != 0)
 				{
-					foreach (string text3 in files)
+					foreach (string file in files)
 					{
 						// Extensions are lower-cased with the dot, so arrExtenion entries must
 						// look like ".txt" to match.
-						string text4 = Path.GetExtension(text3).ToLower();
-						if (arrExtenion == null || arrExtenion.Contains(text4))
+						string extension = Path.GetExtension(file).ToLower();
+						if (arrExtenion == null || arrExtenion.Contains(extension))
 						{
-							string fileName2 = Path.GetFileName(text3);
+							string fileName = Path.GetFileName(file);
 							// With overwrite false, an existing target file throws and ends the
 							// whole copy.
-							File.Copy(text3, Path.Combine(destFolderName, fileName2), overwrite);
+							File.Copy(file, Path.Combine(destFolderName, fileName), overwrite);
 						}
 					}
 				}

@@ -87,9 +87,9 @@ namespace TorleTor.PathTool
         //公共配置文件目录，可以由多个产品共用
         public static string GetCommonConfigDir()
         {
-            string s_programdataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             // This folder sits under ProgramData, so it is shared across users and products.
-            return Path.Combine(s_programdataPath, "GaltaRiaProgram", "commonConfig");
+            return Path.Combine(programDataPath, "GaltaRiaProgram", "commonConfig");
         }
         //同名账号可重名登录不同的企业的信息，这里用公共配置文件来表示登录信息
         public static string GetCommonLoginIniDir()
@@ -323,13 +323,13 @@ namespace TorleTor.PathTool
                     }
                 }
 
-                foreach (string fromdir1 in Directory.GetDirectories(fromDir))
+                foreach (string fromSubDir in Directory.GetDirectories(fromDir))
                 {
-                    string dirName = Path.GetFileName(fromdir1);
-                    string toDir1 = Path.Combine(toDir, dirName);
+                    string dirName = Path.GetFileName(fromSubDir);
+                    string toSubDir = Path.Combine(toDir, dirName);
 
                     // The copy recurses depth-first over the whole tree.
-                    CopyDir(fromdir1, toDir1, bOverwrite);
+                    CopyDir(fromSubDir, toSubDir, bOverwrite);
                 }
             }
             catch (Exception)

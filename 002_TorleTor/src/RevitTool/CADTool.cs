@@ -64,23 +64,23 @@ namespace TorleTor.RevitTool
         //获得所有安装的CAD列表
         public static List<Tuple<string,string>> GetAllInstalledCADs()
         {
-            List<Tuple<string, string>> cadInfos32 = new List<Tuple<string, string>>();
+            List<Tuple<string, string>> cadInfos = new List<Tuple<string, string>>();
             // Both registry roots are scanned and the results are joined, so a product registered
             // in both views appears twice.
-            List<Tuple<string, string>> cd32Infos = GetAllInstalledCADs(@"SOFTWARE\Autodesk\AutoCAD");
-            if (cd32Infos!=null && cd32Infos.Count>0)
+            List<Tuple<string, string>> nativeInfos = GetAllInstalledCADs(@"SOFTWARE\Autodesk\AutoCAD");
+            if (nativeInfos!=null && nativeInfos.Count>0)
             {
-                cadInfos32.AddRange(cd32Infos);
+                cadInfos.AddRange(nativeInfos);
             }
 
-            List<Tuple<string, string>> cd64Infos = GetAllInstalledCADs(@"SOFTWARE\Wow6432Node\Autodesk\AutoCAD");
-            if (cd64Infos != null && cd64Infos.Count > 0)
+            List<Tuple<string, string>> wow6432NodeInfos = GetAllInstalledCADs(@"SOFTWARE\Wow6432Node\Autodesk\AutoCAD");
+            if (wow6432NodeInfos != null && wow6432NodeInfos.Count > 0)
             {
-                cadInfos32.AddRange(cd64Infos);
+                cadInfos.AddRange(wow6432NodeInfos);
             }
 
-           cadInfos32 = cadInfos32.OrderBy(o => o.Item2).ToList();
-           return cadInfos32;
+           cadInfos = cadInfos.OrderBy(o => o.Item2).ToList();
+           return cadInfos;
          }
 
         //获得指定产品的版本列表
@@ -164,16 +164,16 @@ namespace TorleTor.RevitTool
         //获取当前运行所在的cad进程
         public static List<Process> GetAllRunningCAD()
         {
-            List<Process> al = new List<Process>();
+            List<Process> processes = new List<Process>();
             foreach (Process process in Process.GetProcesses())
             {
                 // The name is compared after ToLower, so "ACAD" and "acad" both match.
                 if (process.ProcessName.ToLower() == "acad")
                 {
-                    al.Add(process);
+                    processes.Add(process);
                 }
             }
-            return al;
+            return processes;
         }
 
         //R476CAD版本和各大平台匹配

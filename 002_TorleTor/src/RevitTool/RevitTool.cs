@@ -87,12 +87,12 @@ namespace TorleTor.RevitTool
                 // association; the working directory is that release's install folder.
                 proc.StartInfo.FileName = "\"" + strProjPath + "\"";
 
-                var strRevit = RevitTool.GetRevitProductInfo(openRevitVersion);
+                var revitProductInfo = RevitTool.GetRevitProductInfo(openRevitVersion);
                 // GetRevitProductInfo returns null when the running release is missing from the
                 // installed list; the working directory is then left as it is.
-                if (strRevit != null)
+                if (revitProductInfo != null)
                 {
-                    proc.StartInfo.WorkingDirectory = strRevit.InstallLocation;
+                    proc.StartInfo.WorkingDirectory = revitProductInfo.InstallLocation;
                 }
                 proc.Start();
             }
@@ -405,15 +405,15 @@ namespace TorleTor.RevitTool
         //获取当前运行所在的Revit进程
         public static List<Process> GetAllRunningRevit()
         {
-            List<Process> al = new List<Process>();
+            List<Process> processes = new List<Process>();
             foreach (Process process in Process.GetProcesses())
             {
                 if (process.ProcessName.ToLower() == "revit")
                 {
-                    al.Add(process);
+                    processes.Add(process);
                 }
             }
-            return al;
+            return processes;
         }
 
         //获取当前进程
@@ -487,13 +487,13 @@ namespace TorleTor.RevitTool
             {
                 return "";
             }
-            string strDIr = Path.GetDirectoryName(fileFullName);
+            string strDir = Path.GetDirectoryName(fileFullName);
             string strPureFileName = Path.GetFileNameWithoutExtension(fileFullName);
             string strExt = Path.GetExtension(fileFullName);
-            DirectoryInfo rootFolder = new DirectoryInfo(strDIr);
+            DirectoryInfo rootFolder = new DirectoryInfo(strDir);
             FileInfo[] fileInfos = rootFolder.GetFiles("*" + strExt);
 
-            string strFileNoExtMinNum = "";
+            string strFileNoExtMaxNum = "";
             string strFileFullPath = "";
             foreach (FileInfo fl in fileInfos)
             {
@@ -514,9 +514,9 @@ namespace TorleTor.RevitTool
                 }
                 strFileName = strFileName.Substring(0, iend);
                 //如果去掉.rvt后剩下4个字符；那一定是文件备份名称，找到最新备份文件
-                if (strFileName.Length == 4 && (strFileNoExtMinNum.CompareTo(strFileName) < 0))
+                if (strFileName.Length == 4 && (strFileNoExtMaxNum.CompareTo(strFileName) < 0))
                 {
-                    strFileNoExtMinNum = strFileName;
+                    strFileNoExtMaxNum = strFileName;
                     strFileFullPath = fl.FullName;
                 }
             }

@@ -81,25 +81,25 @@ namespace TorleTor.XMLTool
             xmlNode.Attributes.Append(att);
         }
 
-        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, double strValue, XmlElement xmlNode)
+        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, double dValue, XmlElement xmlNode)
         {
             XmlAttribute att = xmlDoc.CreateAttribute(strKey);
-            att.Value = strValue.ToString();
+            att.Value = dValue.ToString();
             xmlNode.Attributes.Append(att);
         }
 
-        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, bool strValue, XmlElement xmlNode)
+        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, bool bValue, XmlElement xmlNode)
         {
             XmlAttribute att = xmlDoc.CreateAttribute(strKey);
             // Written in lower case, and read back case-insensitively by GetAttributeValue.
-            att.Value = strValue ? "true" : "false";
+            att.Value = bValue ? "true" : "false";
             xmlNode.Attributes.Append(att);
         }
 
-        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, int strValue, XmlElement xmlNode)
+        public static void AddXmlAttribute(XmlDocument xmlDoc, string strKey, int nValue, XmlElement xmlNode)
         {
             XmlAttribute att = xmlDoc.CreateAttribute(strKey);
-            att.Value = strValue.ToString();
+            att.Value = nValue.ToString();
             xmlNode.Attributes.Append(att);
         }
 
