@@ -40,7 +40,7 @@ namespace JalviRix
             var request = HWRestExecutor.initRestRequest(serverDomainName, resource4URI, placeholders4URI);
             //设置请求方式
             request.Method = Method.GET;
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace JalviRix
             request.Method = Method.GET;
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
             }
             else
             {
@@ -119,7 +119,7 @@ namespace JalviRix
             var request = HWRestExecutor.initRestRequest(serverDomainName, resource4URI, placeholders4URI);
             //设置请求方式
             request.Method = Method.DELETE;
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace JalviRix
             request.Method = Method.DELETE;
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
             }
             else
             {
@@ -219,7 +219,7 @@ namespace JalviRix
                 request.AddParameter("application/json;charset=UTF-8", encryptRequestBody, ParameterType.RequestBody);
             }
 
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace JalviRix
 
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
             }
             else
             {
@@ -342,7 +342,7 @@ namespace JalviRix
                 request.AddParameter("application/json;charset=UTF-8", encryptRequestBody, ParameterType.RequestBody);
             }
 
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
         }
 
         /// <summary>
@@ -383,7 +383,7 @@ namespace JalviRix
 
             if (netParam == null)
             {
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
             }
             else
             {
@@ -441,7 +441,7 @@ namespace JalviRix
         /// <returns></returns>
         public T Execute<T>(string serverDomainName, RestRequest request) where T : new()
         {
-            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000, 2, null);
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request);
         }
 
         /// <summary>

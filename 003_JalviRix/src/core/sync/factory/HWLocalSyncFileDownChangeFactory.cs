@@ -1,5 +1,6 @@
 using JalviRix.core.sync.bean;
 using JalviRix.core.sync.callback;
+using JalviRix.core.sync.constant;
 using JalviRix.core.sync.factory.task;
 using JalviRix.core.sync.handler;
 using log4net;
@@ -169,7 +170,7 @@ namespace JalviRix.core.sync.factory
                 HasStartedDownChangeThreads = true;
 
                 // Fixed pool of three workers, so at most three downloads run at the same time.
-                for (int i = 0; i < 3; i++)//设定固定个数的线程执行下载更新任务。
+                for (int i = 0; i < HWFileSyncConfig.ThreadAmount4DownChange; i++)//设定固定个数的线程执行下载更新任务。
                 {
                     new Thread(() =>
                     {//启动下载更新线程
@@ -188,7 +189,7 @@ namespace JalviRix.core.sync.factory
                                         // Waits at most 60000 ms, which is 60 s, and releases the
                                         // lock while waiting. The queue is re-checked after waking
                                         // because a pulse can also come from a refused add.
-                                        Monitor.Wait(Locker4DownChangeQueue, 60000);//等待；释放Locker4DownChangeQueue的监视权                                                                                                    
+                                        Monitor.Wait(Locker4DownChangeQueue, HWFileSyncConfig.DownChangeTaskMaxWaitTime4Seconds * 1000);//等待；释放Locker4DownChangeQueue的监视权                                                                                                    
 
                                         //等待给定的秒数后,再判断队列中还有没有任务，如果有再执行
                                         if (Queue4DownChange.Count() != 0)//醒来时Queue中有任务.

@@ -274,7 +274,7 @@ namespace JalviRix.core.sync.factory
                             // 12000 after a last add at tick 9000 gives 3000 ms, which is under
                             // 5000, so the event is dropped.
                             int tDiff = Environment.TickCount - tLastTime;
-                            int tSetMinIntervalMS = 5000;
+                            int tSetMinIntervalMS = JalviRix.core.sync.constant.HWFileSyncConfig.MinAutoAddSyncUploadTaskInterval4Seconds * 1000;
                             if (tDiff < tSetMinIntervalMS)
                             {
                                 logger.Warn("***距离上次自动添加上传同步任务的时间间隔为【" + tDiff + "】毫秒，短于最短自动添加上传任务间隔【" + tSetMinIntervalMS + "】毫秒，抛弃掉当次上传任务。");
@@ -373,7 +373,7 @@ namespace JalviRix.core.sync.factory
                 bool copied = false;
                 // Up to 20 attempts, each followed by a pause of the same delay. With the default
                 // that is about 2 seconds of retrying in total.
-                int tCopyRetryCount = 20;
+                int tCopyRetryCount = JalviRix.core.sync.constant.HWFileSyncConfig.MaxRetryTimes4CopyLocalSyncFile2AddUploadChangeTask;
                 while (!copied && tCopyRetryCount > 0)
                 {
                     try

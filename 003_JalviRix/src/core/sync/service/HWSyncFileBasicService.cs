@@ -785,13 +785,13 @@ namespace JalviRix.core.sync.service
 
                 // At most 5 attachments per file and uid; a sixth name fails the whole call and
                 // the earlier list is kept.
-                if (filename.Length > 5)
+                if (filename.Length > HWSyncAttachmentSetting.MaxAmount)
                 {
-                    throw new Exception("需要同步的附件个数不能超过【" + 5 + "】个！");
+                    throw new Exception("需要同步的附件个数不能超过【" + HWSyncAttachmentSetting.MaxAmount + "】个！");
                 }
 
                 string syncFileFullName = GetLocalSyncFileStorageFullPath(fileId,uid);
-                string attachRoot = Path.Combine(Path.GetDirectoryName(syncFileFullName), "attach");
+                string attachRoot = Path.Combine(Path.GetDirectoryName(syncFileFullName), HWSyncAttachmentSetting.RelativeRoot);
 
                 //如果本地附件目录不存在，则创建之。
                 if (!Directory.Exists(attachRoot) && !string.IsNullOrEmpty(attachRoot))
@@ -899,7 +899,7 @@ namespace JalviRix.core.sync.service
                 string syncFileFullName = GetLocalSyncFileStorageFullPath(fileId, uid);
                 // Same layout as in SetSyncAttachments: an "attach" folder next to the synced
                 // file, so both methods must build it the same way.
-                root = Path.Combine(Path.GetDirectoryName(syncFileFullName), "attach");
+                root = Path.Combine(Path.GetDirectoryName(syncFileFullName), HWSyncAttachmentSetting.RelativeRoot);
 
                 //如果本地附件目录不存在，则创建之。
                 if (!Directory.Exists(root) && !string.IsNullOrEmpty(root))

@@ -8,6 +8,7 @@ using JalviRix.bean;
 using JalviRix.common;
 using JalviRix.core.sync.bean;
 using JalviRix.core.sync.callback;
+using JalviRix.core.sync.constant;
 using JalviRix.core.sync.dao.client;
 using JalviRix.core.sync.dao.client.impl;
 using JalviRix.core.sync.dao.server;
@@ -447,7 +448,7 @@ namespace JalviRix.core.sync.service
                     // Cleanup errors are logged and never change the return value.
                     if (!string.IsNullOrEmpty(localFileFullnameCopy4Down) &&
                         File.Exists(localFileFullnameCopy4Down) &&
-                        localFileFullnameCopy4Down.Contains("down_"))
+                        localFileFullnameCopy4Down.Contains(HWSyncFileUtil.CopyFilenamePrefix4Down))
                     {
                         HWFileUtil.UnReadOnly(localFileFullnameCopy4Down);
                         HWFileUtil.UnHide(localFileFullnameCopy4Down);
@@ -793,7 +794,7 @@ namespace JalviRix.core.sync.service
                 {
                     if (!string.IsNullOrEmpty(localFileFullnameCopy4Down) &&
                         File.Exists(localFileFullnameCopy4Down) &&
-                        localFileFullnameCopy4Down.Contains("down_"))
+                        localFileFullnameCopy4Down.Contains(HWSyncFileUtil.CopyFilenamePrefix4Down))
                     {
                         HWFileUtil.UnReadOnly(localFileFullnameCopy4Down);
                         HWFileUtil.UnHide(localFileFullnameCopy4Down);
@@ -864,12 +865,12 @@ namespace JalviRix.core.sync.service
                 // The server's token lifetime must exceed the 8-minute renewal margin. A token of
                 // 8 minutes or less would already sit inside the margin, so every chunk would
                 // request a new token.
-                if (tokenApply4AllChunkDown.lifeCycle4Minutes <= 8)
+                if (tokenApply4AllChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
                     b出错 = false;
                     msg =
                         "服务器上返回的令牌有效期【" + tokenApply4AllChunkDown.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" +
-                        8 + "分钟】大才行！";
+                        HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                     logger.Error(msg);
                     result.success = b出错;
                     result.msg = msg;
@@ -921,10 +922,10 @@ namespace JalviRix.core.sync.service
 
                             //如果打算向服务器下载一块的时间已经小于最短的重新获取令牌的间隔时间或者已经发生了过期关闭操作，那么重新申请获取令牌
                             if ((tokenLifeCycle4Milliseconds4ThisChunkCycle <
-                                 (8 * 60 * 1000)))
+                                 (HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes * 60 * 1000)))
                             {
                                 logger.Warn("令牌在【" + tokenLifeCycle4Milliseconds4ThisChunkCycle + "】毫秒后就要过期，这个时间小于配置的重新获取分钟数【" +
-                                                     8 + "】，需要重新申请令牌。");
+                                                     HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，需要重新申请令牌。");
 
                                 
                                 tokenApply4AllChunkDown = applyFileChunkDownToken(fileId, chunkVersions_2Down, HWSyncOSSTokenUtil.ClientPublicKey);
@@ -939,12 +940,12 @@ namespace JalviRix.core.sync.service
                                     return result;
                                 }
 
-                                if (tokenApply4AllChunkDown.lifeCycle4Minutes <= 8)
+                                if (tokenApply4AllChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                                 {
                                     b出错 = false;
                                     msg =
                                         "服务器上返回的令牌有效期【" + tokenApply4AllChunkDown.lifeCycle4Minutes +
-                                        "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + 8 + "分钟】大才行！";
+                                        "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                                     logger.Error(msg);
                                     result.success = b出错;
                                     result.msg = msg;
@@ -958,7 +959,7 @@ namespace JalviRix.core.sync.service
                             {
                                 logger.Info("令牌还需要【" + tokenLifeCycle4Milliseconds4ThisChunkCycle +
                                             "】毫秒才过期，大于最小配置的过期重新获取分钟数【" +
-                                            8 + "】，不用重新申请令牌。");
+                                            HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，不用重新申请令牌。");
                             }
 
 
@@ -1246,11 +1247,11 @@ namespace JalviRix.core.sync.service
 
                 // Same rule as the full download: the lifetime must be above the 8-minute renewal
                 // margin, otherwise each changed chunk would trigger a new token request.
-                if (tokenApply4ChunkDown.lifeCycle4Minutes <= 8)
+                if (tokenApply4ChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
                     b出错 = false;
                     msg =
-                        $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{8}分钟】大才行！";
+                        $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}分钟】大才行！";
                     logger.Error(msg);
                     result.success = b出错;
                     result.msg = msg;
@@ -1296,12 +1297,12 @@ namespace JalviRix.core.sync.service
 
                             //如果打算向服务器下载一块的时间已经小于最短的重新获取令牌的间隔时间或者已经发生了过期关闭操作，那么重新申请获取令牌
                             if ((tokenLifeCycle4Milliseconds4ThisChunkCycle <
-                                 (8 * 60 * 1000)))
+                                 (HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes * 60 * 1000)))
                             {
                                 // The renewed token is requested for the same list of changed
                                 // chunk versions, so it covers exactly the chunks still being
                                 // fetched in this loop.
-                                logger.Warn($"令牌在【{tokenLifeCycle4Milliseconds4ThisChunkCycle}】毫秒后就要过期，这个时间小于配置的重新获取分钟数【{8}】，需要重新申请令牌。");
+                                logger.Warn($"令牌在【{tokenLifeCycle4Milliseconds4ThisChunkCycle}】毫秒后就要过期，这个时间小于配置的重新获取分钟数【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}】，需要重新申请令牌。");
                                 tokenApply4ChunkDown = applyFileChunkDownToken(fileId, chunkVersions_2Down, HWSyncOSSTokenUtil.ClientPublicKey);
                                 if (!tokenApply4ChunkDown.success)
                                 {
@@ -1313,11 +1314,11 @@ namespace JalviRix.core.sync.service
                                     return result;
                                 }
 
-                                if (tokenApply4ChunkDown.lifeCycle4Minutes <= 8)
+                                if (tokenApply4ChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                                 {
                                     b出错 = false;
                                     msg =
-                                        $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{8}分钟】大才行！";
+                                        $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}分钟】大才行！";
                                     logger.Error(msg);
                                     result.success = b出错;
                                     result.msg = msg;
@@ -1329,7 +1330,7 @@ namespace JalviRix.core.sync.service
                             }
                             else
                             {
-                                logger.Info($"令牌还需要【{tokenLifeCycle4Milliseconds4ThisChunkCycle}】毫秒才过期，大于最小配置的过期重新获取分钟数【{8}】，不用重新申请令牌。");
+                                logger.Info($"令牌还需要【{tokenLifeCycle4Milliseconds4ThisChunkCycle}】毫秒才过期，大于最小配置的过期重新获取分钟数【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}】，不用重新申请令牌。");
 
                             }
 

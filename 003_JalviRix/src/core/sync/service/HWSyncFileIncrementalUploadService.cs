@@ -115,12 +115,12 @@ namespace JalviRix.core.sync.service
 
                 //检查当前文件大小是否在支持之列，超过了单个文件支持上传的最大阀值则不予处理
                 FileInfo fi = new FileInfo(lfp);
-                // 2147483648 bytes is 2048 MB, matching the size named in the message. Larger
+                // The limit is 2048 MB, the size named in the message. Larger
                 // files are refused before any lock is taken.
-                if (fi.Length > 2147483648L)
+                if (fi.Length > HWFileSyncConfig.SingleFileMaxSize4MB * 1024 * 1024)
                 {
                     uok = false;
-                    msg = "待增量上传的文件【" + fi.Name + "】大小超过单个文件最大阀值【" + 2048L + "】MB，不能上传更新到服务器！";
+                    msg = "待增量上传的文件【" + fi.Name + "】大小超过单个文件最大阀值【" + HWFileSyncConfig.SingleFileMaxSize4MB + "】MB，不能上传更新到服务器！";
                     logger.Error(msg);
                     uploadCallback.DoAfterFailed.Invoke(fileId, uid, HWFailureLevel.FAULT, msg, HWFileSyncFault.Unknown);
 
@@ -653,7 +653,7 @@ namespace JalviRix.core.sync.service
                     }
 
                     //删除副本文件
-                    if (!string.IsNullOrEmpty(localFileFullNameCopy4Upload) && File.Exists(localFileFullNameCopy4Upload) && localFileFullNameCopy4Upload.Contains("up_"))
+                    if (!string.IsNullOrEmpty(localFileFullNameCopy4Upload) && File.Exists(localFileFullNameCopy4Upload) && localFileFullNameCopy4Upload.Contains(HWSyncFileUtil.CopyFilenamePrefix4Upload))
                     {
                         //只读不允许删除,删除的时候先设置成可写，再删除
                         
@@ -836,10 +836,10 @@ namespace JalviRix.core.sync.service
                 }
                 // Any token lifetime of 8 minutes or less is refused, because the renewal
                 // threshold above would then renew before every chunk.
-                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= 8)
+                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
                     r = false;
-                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + 8 + "分钟】大才行！";
+                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                     result.success = r;
                     result.msg = msg;
                     result.serverFileVersion = serverFileVersion;
@@ -898,9 +898,9 @@ namespace JalviRix.core.sync.service
                             // must last more than 8 minutes, so a fresh token is never renewed at
                             // once. For example, a 30-minute token is replaced after about 22
                             // minutes of uploading.
-                            if (waitTime < 8 * 60 * 1000)
+                            if (waitTime < HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes * 60 * 1000)
                             {
-                                logger.Warn("令牌在【" + waitTime + "】毫秒后就要过期，这个时间小于配置的重新获取分钟数【" + 8 + "】，需要重新申请令牌。");
+                                logger.Warn("令牌在【" + waitTime + "】毫秒后就要过期，这个时间小于配置的重新获取分钟数【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，需要重新申请令牌。");
                                 // A renewed token is requested for the full chunk list, because
                                 // the first version uploads every chunk.
                                 multipartUploadTokenApplyResult = ApplyChunkUploadToken(fileId, newChunksIndexAndVersionList, HWSyncOSSTokenUtil.ClientPublicKey);
@@ -913,10 +913,10 @@ namespace JalviRix.core.sync.service
                                     result.serverFileVersion = serverFileVersion;
                                     return result;
                                 }
-                                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= 8)
+                                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                                 {
                                     r = false;
-                                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + 8 + "分钟】大才行！";
+                                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                                     result.success = r;
                                     result.msg = msg;
                                     result.serverFileVersion = serverFileVersion;
@@ -927,7 +927,7 @@ namespace JalviRix.core.sync.service
                             }
                             else
                             {
-                                logger.Info("令牌还需要【" + waitTime + "】毫秒才过期，大于最小配置的过期重新获取分钟数【" + 8 + "】，不用重新申请令牌。");
+                                logger.Info("令牌还需要【" + waitTime + "】毫秒才过期，大于最小配置的过期重新获取分钟数【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，不用重新申请令牌。");
                             }
 
 
@@ -948,7 +948,7 @@ namespace JalviRix.core.sync.service
 
                             //每隔6分钟，刷新一次全局上传锁
                             //以便确定一次差不多再改成上传，到下一次上传这段时间之前，再次刷新一下锁，保证锁的时间戳在更新
-                            if ((Environment.TickCount - lastUploadSeverLockTime) >= 6 * 60 * 1000)
+                            if ((Environment.TickCount - lastUploadSeverLockTime) >= HWFileSyncConfig.RefreshGlobalUploadLockInterval4Minutes * 60 * 1000)
                             {
                                 //首先全量上传锁
                                 try
@@ -1385,10 +1385,10 @@ namespace JalviRix.core.sync.service
                     result.serverFileVersion = serverFileVersion;
                     return result;
                 }
-                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= 8)
+                if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
                     r = false;
-                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + 8 + "分钟】大才行！";
+                    msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                     result.success = r;
                     result.msg = msg;
                     result.serverFileVersion = serverFileVersion;
@@ -1448,10 +1448,10 @@ namespace JalviRix.core.sync.service
 
                         long waitTime = tokenExpriedTime - Environment.TickCount;
 
-                        if (waitTime < 8 * 60 * 1000)
+                        if (waitTime < HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes * 60 * 1000)
                         {
 
-                            logger.Warn("令牌在【" + waitTime + "】毫秒后就要过期，这个时间小于配置的重新获取分钟数【" + 8 + "】，需要重新申请令牌。");
+                            logger.Warn("令牌在【" + waitTime + "】毫秒后就要过期，这个时间小于配置的重新获取分钟数【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，需要重新申请令牌。");
                             // A renewed token covers the same list of changed chunk indexes and
                             // versions as the first token.
                             multipartUploadTokenApplyResult = ApplyChunkUploadToken(fileId, differenceLocalChunkNewVersions, HWSyncOSSTokenUtil.ClientPublicKey);
@@ -1464,10 +1464,10 @@ namespace JalviRix.core.sync.service
                                 result.serverFileVersion = serverFileVersion;
                                 return result;
                             }
-                            if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= 8)
+                            if (multipartUploadTokenApplyResult.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                             {
                                 r = false;
-                                msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + 8 + "分钟】大才行！";
+                                msg = "服务器上返回的令牌有效期【" + multipartUploadTokenApplyResult.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                                 result.success = r;
                                 result.msg = msg;
                                 result.serverFileVersion = serverFileVersion;
@@ -1478,7 +1478,7 @@ namespace JalviRix.core.sync.service
                         }
                         else
                         {
-                            logger.Info("令牌还需要【" + waitTime + "】毫秒才过期，大于最小配置的过期重新获取分钟数【" + 8 + "】，不用重新申请令牌。");
+                            logger.Info("令牌还需要【" + waitTime + "】毫秒才过期，大于最小配置的过期重新获取分钟数【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "】，不用重新申请令牌。");
                         }
 
 
@@ -1499,7 +1499,7 @@ namespace JalviRix.core.sync.service
 
                         //每隔6分钟，刷新一次全局上传锁
                         //以便确定一次差不多再改成上传，到下一次上传这段时间之前，再次刷新一下锁，保证锁的时间戳在更新
-                        if ((Environment.TickCount - lastUploadSeverLockTime) >= 6 * 60 * 1000)
+                        if ((Environment.TickCount - lastUploadSeverLockTime) >= HWFileSyncConfig.RefreshGlobalUploadLockInterval4Minutes * 60 * 1000)
                         {
                             //首先全量上传锁
                             try

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.IO;
 using JalviRix.common;
+using JalviRix.core.sync.constant;
 using log4net;
 
 namespace JalviRix.core.sync.util
@@ -167,7 +168,7 @@ namespace JalviRix.core.sync.util
                     // Only copies last accessed more than 6 whole days ago go; at 6 days 23 hours,
                     // Days is still 6 and the file stays. Copies still in use keep a recent access
                     // time.
-                    if (DateTime.UtcNow.Subtract(lastAccessTime).Days > 6)
+                    if (DateTime.UtcNow.Subtract(lastAccessTime).Days > HWFileSyncConfig.TempFileCopyLifeCycle4Day)
                     {
                         // Same prefix check as DeleteLocalSyncTmpFileCopy, but on the bare file
                         // name, so other files in the folder are kept.
@@ -178,7 +179,7 @@ namespace JalviRix.core.sync.util
                             HWFileUtil.UnReadOnly(fi.FullName);
                             HWFileUtil.UnHide(fi.FullName);
                             File.Delete(fi.FullName);
-                            logger.Warn("文件【" + fi.FullName + "】的最后访问时间距离现在已经超过了最大的同步文件临时拷贝副本的有效期天数【" + 6 + "】，自动删除掉。");
+                            logger.Warn("文件【" + fi.FullName + "】的最后访问时间距离现在已经超过了最大的同步文件临时拷贝副本的有效期天数【" + HWFileSyncConfig.TempFileCopyLifeCycle4Day + "】，自动删除掉。");
                         }
                     }
                 }

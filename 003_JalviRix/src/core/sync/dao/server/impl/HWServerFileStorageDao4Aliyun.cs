@@ -15,6 +15,7 @@ using log4net.Config;
 
 using JalviRix.common;
 using JalviRix.core.sync.bean;
+using JalviRix.core.sync.constant;
 using JalviRix.core.sync.token.aliyun;
 using JalviRix.bean;
 using JalviRix.core.common;
@@ -542,9 +543,9 @@ namespace JalviRix.core.sync.dao.server.impl
                     return commonResult;
                 }
                 FileInfo fileInfo = new FileInfo(fileFullName);
-                if (fileInfo.Length > 2097152L)
+                if (fileInfo.Length > HWSyncAttachmentSetting.MaxSingleFileSize)
                 {
-                    msg = "上传附件失败：附件【" + fileFullName + "】大小为【" + fileInfo.Length + "】，超过了附件最大的大小阀值【" + 2097152L + "】！";
+                    msg = "上传附件失败：附件【" + fileFullName + "】大小为【" + fileInfo.Length + "】，超过了附件最大的大小阀值【" + HWSyncAttachmentSetting.MaxSingleFileSize + "】！";
                     isSuccess = false;
                     logger.Warn(msg);
                     commonResult.success = isSuccess;
@@ -565,7 +566,7 @@ namespace JalviRix.core.sync.dao.server.impl
                     string callbackBody4URL = token.cbb4url;
                     Dictionary<string, string> userMetadatas = token.userMetadatas;
 
-                    string objectKey = HWSyncOSSTokenUtil.CombineFileKey(rootKey, new string[] { "attach", fileFullName.Replace(attachmentRoot, "").Replace("\\", "/") });
+                    string objectKey = HWSyncOSSTokenUtil.CombineFileKey(rootKey, new string[] { HWSyncAttachmentSetting.RelativeRoot, fileFullName.Replace(attachmentRoot, "").Replace("\\", "/") });
                     CheckOSSEndPoint(ossep);
                     OssClient client = new OssClient(ossep, accessKeyId, accessKeySecret, securityToken, BuildCommonClientConfiguration());
                     logger.Debug("阿里云实现【AddServerAttachment】使用的【endpoint】为：" + ossep);
