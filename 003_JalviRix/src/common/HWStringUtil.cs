@@ -23,8 +23,6 @@ namespace JalviRix.common
             Regex regexFindPlaceholder = new Regex("\\" + startPattern4Placeholder + ".*?" + "\\" + endPattern4Placeholder);
             MatchCollection matchResults = regexFindPlaceholder.Matches(text);
 
-            int count = matchResults.Count;
-
             ISet<string> placeholders = new HashSet<string>();
             foreach (Match match in matchResults)
             {

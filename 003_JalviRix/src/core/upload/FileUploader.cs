@@ -109,7 +109,7 @@ namespace JalviRix.core.upload
                 return;
             }
 
-            CallRet callRet = client.PutFile(upToken, fname, key);
+            client.PutFile(upToken, fname, key);
         }
 
         private static void showNotifyErr(object sender, PutNotifyErrorEvent e){

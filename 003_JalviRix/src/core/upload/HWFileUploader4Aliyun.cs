@@ -162,7 +162,6 @@ namespace JalviRix.core.upload
                         callbackResponseMsg = HWFileUploader4Aliyun.GetCallbackResponse(result);
                         logger.Debug("上传回调响应内容为：" +  callbackResponseMsg);
                     }
-					String etag = result.ETag;			
                 }
                 // Reached only after PutObject has returned. This report replaces whatever
                 // completion state the transfer events set.

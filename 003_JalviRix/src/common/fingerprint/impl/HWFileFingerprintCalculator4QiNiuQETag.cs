@@ -51,7 +51,7 @@ namespace JalviRix.common.fingerprint.impl
                     // characters with no padding.
                     byte[] newSha1NeedEncoded = new byte[lengthOfSha1 + 1];
                     Array.Copy(sha1, 0, newSha1NeedEncoded, 1, lengthOfSha1);
-                    newSha1NeedEncoded[0] = (byte)0x16; //0x16表示hash长度小于4M的数据块的sha1值
+                    newSha1NeedEncoded[0] = 0x16; //0x16表示hash长度小于4M的数据块的sha1值
                     qETag = urlSafeBase64Encode(newSha1NeedEncoded);
                 }
                 else
@@ -96,7 +96,7 @@ namespace JalviRix.common.fingerprint.impl
 
                     Array.Copy(sha1ForSplitedFiles, 0, newSha1NeedEncoded, 1, sha1ForSplitedFiles.Length);
 
-                    newSha1NeedEncoded[0] = (byte)0x96; //0x96表示hash长度大于4M的数据块，先sha1，然后对每块的sha1拼接后的字符串再sha1
+                    newSha1NeedEncoded[0] = 0x96; //0x96表示hash长度大于4M的数据块，先sha1，然后对每块的sha1拼接后的字符串再sha1
                     qETag = urlSafeBase64Encode(newSha1NeedEncoded);
                 }
                 // The stream is nulled after closing so that finally does not close it a second
@@ -144,7 +144,7 @@ namespace JalviRix.common.fingerprint.impl
                     int lengthOfSha1 = sha1.Length;
                     byte[] newSha1NeedEncoded = new byte[lengthOfSha1 + 1];
                     Array.Copy(sha1, 0, newSha1NeedEncoded, 1, lengthOfSha1);
-                    newSha1NeedEncoded[0] = (byte)0x16; //0x16表示hash长度小于4M的数据块的sha1值
+                    newSha1NeedEncoded[0] = 0x16; //0x16表示hash长度小于4M的数据块的sha1值
                     qETag = urlSafeBase64Encode(newSha1NeedEncoded);
                 }
                 else
@@ -178,7 +178,7 @@ namespace JalviRix.common.fingerprint.impl
 
                     Array.Copy(sha1ForSplitedFiles, 0, newSha1NeedEncoded, 1, sha1ForSplitedFiles.Length);
 
-                    newSha1NeedEncoded[0] = (byte)0x96; //0x96表示hash长度大于4M的数据块，先sha1，然后对每块的sha1拼接后的字符串再sha1
+                    newSha1NeedEncoded[0] = 0x96; //0x96表示hash长度大于4M的数据块，先sha1，然后对每块的sha1拼接后的字符串再sha1
                     qETag = urlSafeBase64Encode(newSha1NeedEncoded);
                 }
                 file.Close();

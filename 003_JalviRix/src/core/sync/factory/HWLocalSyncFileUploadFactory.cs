@@ -293,7 +293,6 @@ namespace JalviRix.core.sync.factory
 								string fileId1 = localSyncFileTask4Upload.fileId;
 								string uid1 = localSyncFileTask4Upload.uid;
 								HWFileUploadChangeHandler fileUploadChangeHandler = localSyncFileTask4Upload.fileUploadChangeHandler;
-								var doAfterSuccess = fileUploadChangeHandler.uploadCallback;
 								string localSyncFileCopyFullName = localSyncFileTask4Upload.localSyncFileCopyFullName;
 
                                 // 执行增量上传

@@ -1140,7 +1140,7 @@ namespace JalviRix.core.sync.service
 
                     //增加长度
                     //目的，当第一次增量更新的时候，客户端副本中还没有服务器最新的文件的长度，直接读取针对新增的部分会报错流的长度不够
-                    fs.SetLength((long) serverFileVersion2Down.size);
+                    fs.SetLength(serverFileVersion2Down.size);
 
                     for (var i = 0; i < totalChunk; ++i)
                     {

@@ -174,8 +174,6 @@ namespace JalviRix.core.sync.service
                     uok = false;
 
                     //貌似已经锁定 了，提示用户
-                    HWSyncFileUploadLockerInfo lockerInfo = applyOneUploadLockerResult.lockerInfo;
-
                     var errorReason = applyOneUploadLockerResult.message;
                     var fs = HWFailureLevel.FAULT;
                     // A failure without a server message is reported as a network problem at WARN
@@ -879,7 +877,7 @@ namespace JalviRix.core.sync.service
                              * */
                             string chunkCurrentFingerPrint = localFileFingerprintCalculator.Calculate(newClientFilechunkBytes, 0, realReadCount);
 
-                            HWChunk currentNewChunk = chunkDic[(long)i];
+                            HWChunk currentNewChunk = chunkDic[i];
                             currentNewChunk.cfp = chunkCurrentFingerPrint;
 
 
