@@ -1070,9 +1070,9 @@ namespace JalviRix
             HWUploadCallback uploadCallback = new HWUploadCallback();
             // The failure callback goes through IFileSyncCallback, so the business handler must
             // implement that interface as well. Otherwise the cast throws when the delegate runs.
-            uploadCallback.DoAfterFailed = new HWFileSyncCallback.DoAfterFailedUpload(delegate (string fileId, string uid, HWFailureLevel failureLevel, string message, HWFileSyncFault applicationException)
+            uploadCallback.DoAfterFailed = new HWFileSyncCallback.DoAfterFailedUpload(delegate (string fileId, string uid, HWFailureLevel failureLevel, string message, HWFileSyncFault fileSyncFault)
             {
-                CallbackObj4UploadFailed callbackObj4UploadFailed = new CallbackObj4UploadFailed(fileId, uid, failureLevel, message, applicationException,
+                CallbackObj4UploadFailed callbackObj4UploadFailed = new CallbackObj4UploadFailed(fileId, uid, failureLevel, message, fileSyncFault,
                 new HWFileSyncCallback.DoAfterFailedUpload(((IFileSyncCallback)fileSyncBusinessHandler).DoAfterFailedUpload));
                 // Success and failure callbacks return nothing, so no slot is read after
                 // DoCallBack.

@@ -60,7 +60,7 @@ namespace JalviRix.core.sync.service
 
             HWClientFileVesion clientFileVesion = null;
             var msg = "";
-            var b出错 = false;
+            var funResult = false;
             var storageType = "";
             var localFileFullnameCopy4Down = "";
 
@@ -68,7 +68,7 @@ namespace JalviRix.core.sync.service
             long targetVersion2Down = 0;
 
             // TickCount is in milliseconds. The elapsed time is logged only on the success path.
-            var time1 = Environment.TickCount;
+            var tStart = Environment.TickCount;
 
             try
             {
@@ -79,10 +79,10 @@ namespace JalviRix.core.sync.service
                    !syncFileBasicService.GetLocalSyncFileMeta(fileId, uid, out var localSyncFileMeta,
                        out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
@@ -111,20 +111,20 @@ namespace JalviRix.core.sync.service
                 }
                 catch (Exception e)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = e.Message;
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 if (
                     !HWSyncFileUploadAndDownLocker.GetLocker(fileId, out locker,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error("获取文件上传下载锁失败");
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 // Monitor.Enter follows GetLocker with nothing in between. The finally block
@@ -140,11 +140,11 @@ namespace JalviRix.core.sync.service
                     syncFileDownTokenMaker.ApplySFVLRGetToken(fileId, HWSyncOSSTokenUtil.ClientPublicKey);
                 if (!tokenApply4GetLatestReference.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4GetLatestReference.error;
                     logger.Error("ApplySFVLRGetToken：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 var tokenCode = tokenApply4GetLatestReference.tokenCode;
@@ -157,51 +157,51 @@ namespace JalviRix.core.sync.service
                     !HWSyncFileCDNStrategyCache.GetCDNStatus(TorleTor.CommonUtil.HWHardwareCodeUtil.getHardwareCode(), syncFileDownTokenMaker.GetCDNStatus, out cdnStatus,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error("GetCDNStatus：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 //向服务器端直接请求下载数据（由服务器端来调度选择存储服务器CDN/Minio等和文件切块策略）
                 if (!serverFileStorageDao.GetServerFileVersionLatestReference(tokenCode, cdnStatus.enabled,
                     out latestSFVReference, out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error("GetServerFileVersionLatestReference：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
                 //步骤二：如果服务器获取到的版本不能为空，说明服务器上的版本存在（否则就是不存在云盘上，特殊情况告诉用户出错了）
                 if (latestSFVReference == null)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = "程序错误：服务器上还不存在该文件，不能下载。";
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
-                var version2Down = latestSFVReference.version;
+                var latestVersion = latestSFVReference.version;
 
                 //先验证一下期待的文件版本号是否比服务器上最大的版本号还大，如果是则抛出异常
-                if (targetVersion2Down > version2Down)
-                    throw new Exception("待下载的版本号【" + targetVersion2Down + "】值无效，比服务器上最大的版本号【" + version2Down +
+                if (targetVersion2Down > latestVersion)
+                    throw new Exception("待下载的版本号【" + targetVersion2Down + "】值无效，比服务器上最大的版本号【" + latestVersion +
                                         "】还大了！");
 
                 if (targetVersion2Down == 0)
-                    targetVersion2Down = version2Down;
+                    targetVersion2Down = latestVersion;
                 //step 2： 读取本地的文件版本配置文件(如果文件存在，那么就获取以前版本记录，可以和服务器版本进行对比看看需要做什么处理，如果文件不存在直接下载
                 if (
                     !clientFileVesionDao.Read2ObjectFromFile(fileId, uid, out clientFileVesion,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error("Read2ObjectFromFile：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 //每一次下载都需要重新拿token！
@@ -210,11 +210,11 @@ namespace JalviRix.core.sync.service
                         HWSyncOSSTokenUtil.ClientPublicKey);
                 if (!tokenApply4ChunkDown.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4ChunkDown.error;
                     logger.Error("ApplySFVDownToken：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 HWServerFileVersion serverFileVersion2Down = null;
@@ -222,11 +222,11 @@ namespace JalviRix.core.sync.service
                     tokenApply4ChunkDown.tokenCode, cdnStatus.enabled,null,null,cancel);
                 if (!result.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = result.msg;
                     logger.Error("GetServerFileVersion：" + msg);
                     downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 serverFileVersion2Down = result.serverFileVersion;
@@ -246,10 +246,10 @@ namespace JalviRix.core.sync.service
                     msg = result4AllChunksDown.msg;
                     if (!result4AllChunksDown.success)
                     {
-                        b出错 = false;
+                        funResult = false;
                         logger.Error("DownServerFileByAllChunks：" + msg);
                         downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                        return b出错;
+                        return funResult;
                     }
 
                     //然后覆盖本地文件并设置相应的属性
@@ -257,12 +257,12 @@ namespace JalviRix.core.sync.service
                         !CoverLocalFileAndUpdateClientFileVersionAfterDown(fileId, uid, serverFileVersion2Down,
                             localFileFullnameOriginal, localFileFullnameCopy4Down, out msg))
                     {
-                        b出错 = false;
+                        funResult = false;
                         downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
                         logger.Error("CoverLocalFileAndUpdateClientFileVersionAfterDown：" + msg);
-                        return b出错;
+                        return funResult;
                     }
-                    b出错 = true;
+                    funResult = true;
 
 
                     //告知下载进度完成情况
@@ -278,22 +278,22 @@ namespace JalviRix.core.sync.service
                     // does, the record and the server disagree and no download is attempted.
                     if (clientFileVesion.sfv.version > serverFileVersion2Down.version)
                     {
-                        b出错 = false;
+                        funResult = false;
                         msg = "严重错误，本地文件版本不能比服务器版本还大！";
                         logger.Error(msg);
                         downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                        return b出错;
+                        return funResult;
                     }
 
 
                     //如果本地文件被别的程序占用了（比如文本编辑器等），那么不允许更新下载
                     if (HWFileUtil.IsFileLocked(new FileInfo(localFileFullnameOriginal)))
                     {
-                        b出错 = false;
+                        funResult = false;
                         msg = "文件【" + localFileFullnameOriginal + "】被占用，禁止操作！";
                         logger.Error(msg);
                         downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                        return b出错;
+                        return funResult;
                     }
 
 
@@ -325,11 +325,11 @@ namespace JalviRix.core.sync.service
                     {
                         if (!giveUpLocalChange)
                         {
-                            b出错 = false;
+                            funResult = false;
                             msg = "本地文件有修改，不能更新覆盖本地文件。如果要覆盖更新本地文件，更新下载参数【giveUpLocalChange】需要设置为true。";
                             logger.Error(msg);
                             downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
                     }
 
@@ -350,10 +350,10 @@ namespace JalviRix.core.sync.service
                             out chunkVersions_2Down,
                             out chunkMap_2Down, out totalSize_2Down, out msg))
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error("CompareDifference4Down：" + msg);
                             downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
 
                         // Progress here counts only changed bytes. For example, two changed
@@ -370,10 +370,10 @@ namespace JalviRix.core.sync.service
 
                         if (!result4ChangesChunksDown.success)
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error("DownServerFileByChangeChunks：" + msg);
                             downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
 
                         //然后覆盖本地文件并设置相应的属性
@@ -381,14 +381,14 @@ namespace JalviRix.core.sync.service
                             !CoverLocalFileAndUpdateClientFileVersionAfterDown(fileId, uid, serverFileVersion2Down,
                                 localFileFullnameOriginal, localFileFullnameCopy4Down, out msg))
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error("CoverLocalFileAndUpdateClientFileVersionAfterDown：" + msg);
 
                             downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
 
                         }
-                        b出错 = true;
+                        funResult = true;
 
 
                         //告知下载进度完成情况
@@ -411,33 +411,33 @@ namespace JalviRix.core.sync.service
                         if (!clientFileVesionDao.Save2File(fileId, uid, newClientFileVesion,
                                 out msg))
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error("Save2File：" + msg);
                             downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
 
-                        b出错 = true;
+                        funResult = true;
                     }
                 }
 
 
-                var time2 = System.Environment.TickCount;
-                logger.Info("下载【" + localFileFullnameOriginal + "】耗时【" + (time2 - time1) + "】毫秒");
+                var tEnd = System.Environment.TickCount;
+                logger.Info("下载【" + localFileFullnameOriginal + "】耗时【" + (tEnd - tStart) + "】毫秒");
 
-                b出错 = true;
+                funResult = true;
 
                 downCallback.DoAfterSuccess(fileId, uid, targetVersion2Down);
 
-                return b出错;
+                return funResult;
             }
             catch (Exception e)
             {
                 logger.Error("增量更新下载发生错误：", e);
                 msg = "增量更新下载发生错误：" + e.Message;
-                b出错 = false;
+                funResult = false;
                 downCallback.DoAfterFailed(fileId, uid, targetVersion2Down, HWFailureLevel.FAULT, msg);
-                return b出错;
+                return funResult;
             }
             finally
             {
@@ -496,7 +496,7 @@ namespace JalviRix.core.sync.service
 
             HWClientFileVesion clientFileVesion = null;
             var msg = "";
-            var b出错 = false;
+            var funResult = false;
             var storageType = "";
             var localFileFullnameCopy4Down = "";
             var localFileFullnameOriginal = "";
@@ -517,10 +517,10 @@ namespace JalviRix.core.sync.service
                     !syncFileBasicService.GetLocalSyncFileMeta(fileId, uid,
                         out var localSyncFileMeta, out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
@@ -539,10 +539,10 @@ namespace JalviRix.core.sync.service
                     !HWSyncFileUploadAndDownLocker.GetLocker(fileId, out locker,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error("获取文件上传下载锁失败");
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 Monitor.Enter(locker);
@@ -555,11 +555,11 @@ namespace JalviRix.core.sync.service
                     syncFileDownTokenMaker.ApplySFVLRGetToken(fileId, HWSyncOSSTokenUtil.ClientPublicKey);
                 if (!tokenApply4GetLatestReference.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4GetLatestReference.error;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 var tokenCode = tokenApply4GetLatestReference.tokenCode;
@@ -571,52 +571,52 @@ namespace JalviRix.core.sync.service
                     !HWSyncFileCDNStrategyCache.GetCDNStatus(TorleTor.CommonUtil.HWHardwareCodeUtil.getHardwareCode(), syncFileDownTokenMaker.GetCDNStatus, out cdnStatus,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
                 if (!serverFileStorageDao.GetServerFileVersionLatestReference(tokenCode, cdnStatus.enabled,
                     out latestSFVReference, out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
                 //步骤二：如果服务器获取到的版本不能为空，说明服务器上的版本存在（否则就是不存在的，特殊情况告诉用户出错了）
                 if (latestSFVReference == null)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = "程序错误：服务器上还不存在该文件，不能下载。";
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
-                var version2Down = latestSFVReference.version;
+                var latestVersion = latestSFVReference.version;
 
                
-                if (version2Export > version2Down)
-                    throw new Exception("待下载的版本号【" + version2Export + "】值无效，比服务器上最大的版本号【" + version2Down +
+                if (version2Export > latestVersion)
+                    throw new Exception("待下载的版本号【" + version2Export + "】值无效，比服务器上最大的版本号【" + latestVersion +
                                         "】还大了！");
 
                 // A version2Export of 0 is replaced with the server's newest version, so the
                 // exported file name carries the real version number.
                 if(version2Export==0)
-                    version2Export = version2Down;
+                    version2Export = latestVersion;
                 
                 if (
                     !clientFileVesionDao.Read2ObjectFromFile(fileId, uid, out clientFileVesion,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
 
@@ -627,11 +627,11 @@ namespace JalviRix.core.sync.service
                         HWSyncOSSTokenUtil.ClientPublicKey);
                 if (!tokenApply4ChunkDown.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4ChunkDown.error;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 HWServerFileVersion serverFileVersion2Down = null;
@@ -640,11 +640,11 @@ namespace JalviRix.core.sync.service
                
                 if (!result.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = result.msg;
                     logger.Error(msg);
                     downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                    return b出错;
+                    return funResult;
                 }
 
                 serverFileVersion2Down = result.serverFileVersion;
@@ -665,16 +665,16 @@ namespace JalviRix.core.sync.service
                     msg = result4AllChunksDown.msg;
                     if (!result4AllChunksDown.success)
                     {
-                        b出错 = false;
+                        funResult = false;
                         logger.Error(msg);
                         downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                        return b出错;
+                        return funResult;
                     }
 
                     //然后导出指定的文件版本
                     Copy2ServerFileExportDir(version2Export, localFileFullnameOriginal,
                         localFileFullnameCopy4Down, localStoreDirectory);
-                    b出错 = true;
+                    funResult = true;
                    
                     //告知下载进度完成情况
                     syncFileSumInfo.transferredBytes = syncFileSumInfo.totalBytes;
@@ -718,10 +718,10 @@ namespace JalviRix.core.sync.service
                             out chunkVersions_2Down,
                             out chunkMap_2Down, out totalSize_2Down, out msg))
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error(msg);
                             downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
 
                         syncFileSumInfo = new HWSyncFileSumInfo(fileId, uid, totalSize_2Down);
@@ -735,16 +735,16 @@ namespace JalviRix.core.sync.service
 
                         if (!result4ChangesChunksDown.success)
                         {
-                            b出错 = false;
+                            funResult = false;
                             logger.Error(msg);
                             downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                            return b出错;
+                            return funResult;
                         }
 
                         //然后导出指定的文件版本
                         Copy2ServerFileExportDir(version2Export, localFileFullnameOriginal,
                             localFileFullnameCopy4Down, localStoreDirectory);
-                        b出错 = true;
+                        funResult = true;
 
                       
                         //告知下载进度完成情况
@@ -765,7 +765,7 @@ namespace JalviRix.core.sync.service
                         logger.Debug("本地文件和服务器上的文件指纹一样，无需重新下载。");
 
 
-                        b出错 = true;
+                        funResult = true;
 
                     }
                 }
@@ -774,19 +774,19 @@ namespace JalviRix.core.sync.service
                 var tEnd = Environment.TickCount;
                 logger.Info("下载【" + localFileFullnameOriginal + "】耗时【" + (tEnd - tStart) + "】毫秒");
 
-                b出错 = true;
+                funResult = true;
 
                 downCallback.DoAfterSuccess(fileId, uid, version2Export);
                  
-                return b出错;
+                return funResult;
             }
             catch (Exception e)
             {
                 logger.Error("增量更新下载发生错误：", e);
                 msg = "增量更新下载发生错误：" + e.Message;
-                b出错 = false;
+                funResult = false;
                 downCallback.DoAfterFailed(fileId, uid, version2Export, HWFailureLevel.FAULT, msg);
-                return b出错;
+                return funResult;
             }
             finally
             {
@@ -827,9 +827,9 @@ namespace JalviRix.core.sync.service
             HWSyncFileTokenDelegate.ApplyFileChunkDownToken applyFileChunkDownToken,string localFileFullnameCopy4Down, IFileFingerprintCalculator fingerprintCalculator, 
             HWSyncFileSumInfo syncFileSumInfo,IProgress<HWSyncFileSumInfo> progress, CancellationToken cancel)
         {
-            // The result is filled only from b出错 and msg. Every exit path sets result.success
+            // The result is filled only from funResult and msg. Every exit path sets result.success
             // explicitly, and any exception becomes a failed result rather than propagating.
-            var b出错 = false;
+            var funResult = false;
             var msg = "";
 
 
@@ -854,10 +854,10 @@ namespace JalviRix.core.sync.service
 
                 if (!tokenApply4AllChunkDown.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4AllChunkDown.error;
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -867,12 +867,12 @@ namespace JalviRix.core.sync.service
                 // request a new token.
                 if (tokenApply4AllChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg =
                         "服务器上返回的令牌有效期【" + tokenApply4AllChunkDown.lifeCycle4Minutes + "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" +
                         HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -932,22 +932,22 @@ namespace JalviRix.core.sync.service
                                 
                                 if (!tokenApply4AllChunkDown.success)
                                 {
-                                    b出错 = false;
+                                    funResult = false;
                                     msg = tokenApply4AllChunkDown.error;
                                     logger.Error(msg);
-                                    result.success = b出错;
+                                    result.success = funResult;
                                     result.msg = msg;
                                     return result;
                                 }
 
                                 if (tokenApply4AllChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                                 {
-                                    b出错 = false;
+                                    funResult = false;
                                     msg =
                                         "服务器上返回的令牌有效期【" + tokenApply4AllChunkDown.lifeCycle4Minutes +
                                         "分钟】必须比客户端配置的最短重新获取令牌的间隔时间【" + HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes + "分钟】大才行！";
                                     logger.Error(msg);
-                                    result.success = b出错;
+                                    result.success = funResult;
                                     result.msg = msg;
                                     return result;
                                 }
@@ -970,10 +970,10 @@ namespace JalviRix.core.sync.service
 
                             if (!result4ServerFileChunk.success)
                             {
-                                b出错 = false;
+                                funResult = false;
                                 msg = result4ServerFileChunk.msg;
                                 logger.Error(msg);
-                                result.success = b出错;
+                                result.success = funResult;
                                 result.msg = msg;
                                 return result;
                             }
@@ -1008,10 +1008,10 @@ namespace JalviRix.core.sync.service
                             if (!chunkFingerprint.Equals(serverChunkFingerPrint))
                             {
                                 //写本地临时文件操作之前先进行块校验，校验不通过则不覆盖原始文件，返回错误
-                                b出错 = false;
+                                funResult = false;
                                 msg = "索引为【" + i + "】的块的指纹比较失败！";
                                 logger.Error(msg);
-                                result.success = b出错;
+                                result.success = funResult;
                                 result.msg = msg;
                                 return result;
                             }
@@ -1024,10 +1024,10 @@ namespace JalviRix.core.sync.service
                         }
                         catch (Exception e)
                         {
-                            b出错 = false;
+                            funResult = false;
                             msg = e.Message;
                             logger.Error(msg);
-                            result.success = b出错;
+                            result.success = funResult;
                             result.msg = msg;
                             return result;
                         }
@@ -1053,10 +1053,10 @@ namespace JalviRix.core.sync.service
                         .Equals(
                             serverFileVersion2Down.ffp))
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = "下载下来的文件的指纹和版本文件里的指纹不一样！";
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -1073,19 +1073,19 @@ namespace JalviRix.core.sync.service
 
                     }
                 }
-                b出错 = true;
+                funResult = true;
             }
             catch (Exception e)
             {
-                b出错 = false;
+                funResult = false;
                 msg = "全量下载文件发生异常：" + e.Message;
                 logger.Error("全量下载文件发生异常：", e);
-                result.success = b出错;
+                result.success = funResult;
                 result.msg = msg;
                 return result;
             }
 
-            result.success = b出错;
+            result.success = funResult;
             result.msg = msg;
             return result;
         }
@@ -1102,7 +1102,7 @@ namespace JalviRix.core.sync.service
             out long totalSize_2Down,
             out string msg)
         {
-            var b出错 = false;
+            var funResult = false;
             chunkVersions_2Down = null;
             chunkMap_2Down = null;
             totalSize_2Down = 0;
@@ -1189,16 +1189,16 @@ namespace JalviRix.core.sync.service
                     }
                 }
 
-                b出错 = true;
+                funResult = true;
             }
             catch (Exception e)
             {
                 msg = e.Message;
-                b出错 = false;
+                funResult = false;
                 logger.Error("比较变化发生错误：", e);
             }
 
-            return b出错;
+            return funResult;
         }
 
 
@@ -1210,7 +1210,7 @@ namespace JalviRix.core.sync.service
             List<KeyValuePair<long, long>> chunkVersions_2Down, Dictionary<long, HWChunk> chunkMap_2Down,
             HWSyncFileSumInfo syncFileSumInfo,IProgress<HWSyncFileSumInfo> progress, CancellationToken cancel)
         {
-            var b出错 = false;
+            var funResult = false;
             var msg = "";
             var result = new HWCommonResult();
             try
@@ -1226,9 +1226,9 @@ namespace JalviRix.core.sync.service
                 // the copy. The whole-file fingerprint check below is also skipped on this path.
                 if (chunkVersions_2Down.Count == 0 || chunkMap_2Down.Count == 0)
                 {
-                    b出错 = true;
+                    funResult = true;
                     logger.Info("所有块都没变化，无需下载更新。");
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -1237,10 +1237,10 @@ namespace JalviRix.core.sync.service
 
                 if (!tokenApply4ChunkDown.success)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = tokenApply4ChunkDown.error;
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -1249,11 +1249,11 @@ namespace JalviRix.core.sync.service
                 // margin, otherwise each changed chunk would trigger a new token request.
                 if (tokenApply4ChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg =
                         $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}分钟】大才行！";
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
@@ -1306,21 +1306,21 @@ namespace JalviRix.core.sync.service
                                 tokenApply4ChunkDown = applyFileChunkDownToken(fileId, chunkVersions_2Down, HWSyncOSSTokenUtil.ClientPublicKey);
                                 if (!tokenApply4ChunkDown.success)
                                 {
-                                    b出错 = false;
+                                    funResult = false;
                                     msg = tokenApply4ChunkDown.error;
                                     logger.Error(msg);
-                                    result.success = b出错;
+                                    result.success = funResult;
                                     result.msg = msg;
                                     return result;
                                 }
 
                                 if (tokenApply4ChunkDown.lifeCycle4Minutes <= HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes)
                                 {
-                                    b出错 = false;
+                                    funResult = false;
                                     msg =
                                         $"服务器上返回的令牌有效期【{tokenApply4ChunkDown.lifeCycle4Minutes}分钟】必须比客户端配置的最短重新获取令牌的间隔时间【{HWFileSyncConfig.AgainGetChunkTokenBeforeExpired4Minutes}分钟】大才行！";
                                     logger.Error(msg);
-                                    result.success = b出错;
+                                    result.success = funResult;
                                     result.msg = msg;
                                     return result;
                                 }
@@ -1345,10 +1345,10 @@ namespace JalviRix.core.sync.service
 
                             if (!result4ServerFileChunk.success)
                             {
-                                b出错 = false;
+                                funResult = false;
                                 msg = result4ServerFileChunk.msg;
                                 logger.Error(msg);
-                                result.success = b出错;
+                                result.success = funResult;
                                 result.msg = msg;
                                 return result;
                             }
@@ -1369,11 +1369,11 @@ namespace JalviRix.core.sync.service
                             if (!chunkFingerprint.Equals(chunkMap_2Down[i].cfp))
                             {
                                 //写本地临时文件操作之前先进行块校验，校验不通过则不覆盖原始文件，返回错误
-                                b出错 = false;
+                                funResult = false;
 
                                 msg = "索引为【" + i + "】的块的指纹比较失败！";
                                 logger.Error(msg);
-                                result.success = b出错;
+                                result.success = funResult;
                                 result.msg = msg;
                                 return result;
                             }
@@ -1390,10 +1390,10 @@ namespace JalviRix.core.sync.service
                         }
                         catch (Exception e)
                         {
-                            b出错 = false;
+                            funResult = false;
                             msg = e.Message;
                             logger.Error(msg);
-                            result.success = b出错;
+                            result.success = funResult;
                             result.msg = msg;
                             return result;
                         }
@@ -1417,28 +1417,28 @@ namespace JalviRix.core.sync.service
                         .Equals(
                             serverFileVersion2Down.ffp))
                 {
-                    b出错 = false;
+                    funResult = false;
                     msg = "下载下来的文件的指纹和版本文件里的指纹不一样！！";
                     logger.Error(msg);
-                    result.success = b出错;
+                    result.success = funResult;
                     result.msg = msg;
                     return result;
                 }
 
 
-                b出错 = true;
+                funResult = true;
             }
             catch (Exception e)
             {
-                b出错 = false;
+                funResult = false;
                 msg = "增量下载文件发生异常：" + e.Message;
                 logger.Error("增量下载文件发生异常：", e);
-                result.success = b出错;
+                result.success = funResult;
                 result.msg = msg;
                 return result;
             }
 
-            result.success = b出错;
+            result.success = funResult;
             result.msg = msg;
             return result;
         }
@@ -1457,7 +1457,7 @@ namespace JalviRix.core.sync.service
             HWServerFileVersion serverFileVersion2Down, string localFileFullName, string serverFileFullnameDownCopy,
             out string msg)
         {
-            var b出错 = false;
+            var funResult = false;
             msg = "";
 
             try
@@ -1490,23 +1490,23 @@ namespace JalviRix.core.sync.service
                 if (!clientFileVesionDao.Save2File(fileId, uid, newClientFileVesion,
                         out msg))
                 {
-                    b出错 = false;
+                    funResult = false;
                     logger.Error(msg);
-                    return b出错;
+                    return funResult;
                 }
 
-                b出错 = true;
+                funResult = true;
             }
             catch (Exception e)
             {
-                b出错 = false;
+                funResult = false;
                 msg = e.Message;
                 logger.Error("更新客户端版本信息失败：", e);
-                return b出错;
+                return funResult;
             }
 
 
-            return b出错;
+            return funResult;
         }
 
         private void Copy2ServerFileExportDir(long version2Export, string localFileFullName, string serverFileFullnameDownCopy, string localStoreDirectory)

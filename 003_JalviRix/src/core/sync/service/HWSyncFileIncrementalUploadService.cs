@@ -56,7 +56,7 @@ namespace JalviRix.core.sync.service
             //上传进度
             HWSyncFileSumInfo syncFileSumInfo = null;
             //本地文件内锁对象名
-            string lkn = null;
+            string locker = null;
             //本次操作结果临时变量
             string msg = "";
             //操作结果
@@ -128,7 +128,7 @@ namespace JalviRix.core.sync.service
                 }
 
                 //申请本地文件内锁对象
-                if (!HWSyncFileUploadAndDownLocker.GetLocker(fileId, out lkn, out msg))
+                if (!HWSyncFileUploadAndDownLocker.GetLocker(fileId, out locker, out msg))
                 {
                     uok = false;
                     logger.Error("获取文件上传下载锁失败");
@@ -137,7 +137,7 @@ namespace JalviRix.core.sync.service
                 }
 
                 //进入本地文件内锁
-                Monitor.Enter(lkn);
+                Monitor.Enter(locker);
                 logger.Debug("进入本地文件更新锁区域！");
 
                 //从本地加载文件版本信息
@@ -167,7 +167,7 @@ namespace JalviRix.core.sync.service
                 var applyOneUploadLockerResult = fileUploadChangeHandler.globalUploadLockerManager.ApplyUploadLocker(fileId, uid, hwc, ip);
                 logger.Debug("-------------申请全局上传锁：完成---------------");
                 //申请全局上传锁成功
-                var acquireLock = applyOneUploadLockerResult.serverTime;
+                var nowTime4Server = applyOneUploadLockerResult.serverTime;
 
                 if (!applyOneUploadLockerResult.success)
                 {
@@ -175,18 +175,18 @@ namespace JalviRix.core.sync.service
 
                     //貌似已经锁定 了，提示用户
                     var errorReason = applyOneUploadLockerResult.message;
-                    var fs = HWFailureLevel.FAULT;
+                    var failureLevel = HWFailureLevel.FAULT;
                     // A failure without a server message is reported as a network problem at WARN
                     // level. A failure with a message is reported as FAULT.
                     if (string.IsNullOrEmpty(errorReason))
                     {
                         errorReason = "网络错误，请检查网络。";
-                        fs = HWFailureLevel.WARN;
+                        failureLevel = HWFailureLevel.WARN;
                     }
 
                     msg = errorReason;
                     logger.Error(msg);
-                    uploadCallback.DoAfterFailed.Invoke(fileId, uid, fs, msg, HWFileSyncFault.Unknown);
+                    uploadCallback.DoAfterFailed.Invoke(fileId, uid, failureLevel, msg, HWFileSyncFault.Unknown);
 
                     return uok;
                 }
@@ -344,13 +344,13 @@ namespace JalviRix.core.sync.service
                     syncFileSumInfo = new HWSyncFileSumInfo(fileId, uid, new FileInfo(localFileFullNameCopy4Upload).Length);
 
 
-                    Result4MakeServerFileVersionAndUploadChunk r4mAUc1 = MakeFirstServerFileVersionAndUploadChunk(fileId, uid, ApplyChunkUploadToken, latestChunkSize, localFileFullNameCopy4Upload, acquireLock, refreshUploaLocker, syncFileSumInfo, progress, cancel);
+                    Result4MakeServerFileVersionAndUploadChunk firstVersionResult = MakeFirstServerFileVersionAndUploadChunk(fileId, uid, ApplyChunkUploadToken, latestChunkSize, localFileFullNameCopy4Upload, nowTime4Server, refreshUploaLocker, syncFileSumInfo, progress, cancel);
 
                     //生成第一个服务器版本都推送成功了
-                    if (r4mAUc1.success)
+                    if (firstVersionResult.success)
                     {
                         //把它设一服务器最新的服务器版本
-                        newLatestServerFileVersion = r4mAUc1.serverFileVersion;
+                        newLatestServerFileVersion = firstVersionResult.serverFileVersion;
                         /* 
                          * 注意：在该处不能给latestServerFileVersionLatestReference赋值，
                          * 因为如果改了，后面的处理逻辑就进行跳过了性创建服务器版本和上传服务器版本的操作，正确的做法是直接本地版本变量和服务器版本变量进行赋值
@@ -382,7 +382,7 @@ namespace JalviRix.core.sync.service
                     else
                     {
                         uok = false;
-                        msg = r4mAUc1.msg;
+                        msg = firstVersionResult.msg;
 
                         logger.Error("生成第一个服务器版本且上传块操作失败：" + msg);
 
@@ -438,7 +438,7 @@ namespace JalviRix.core.sync.service
                     // file size.
                     syncFileSumInfo = new HWSyncFileSumInfo(fileId, uid, differenceFileSize);
 
-                    Result4MakeServerFileVersionAndUploadChunk newServerFileVesionResult = MakeNewServerFileVersionAndUploadChunk(fileId, uid, clientFileVesion, ApplyChunkUploadToken, latestChunkSize, localFileFullNameCopy4Upload, acquireLock, differenceLocalChunkNewVersions, allChunks, refreshUploaLocker,syncFileSumInfo,progress,cancel);
+                    Result4MakeServerFileVersionAndUploadChunk newServerFileVesionResult = MakeNewServerFileVersionAndUploadChunk(fileId, uid, clientFileVesion, ApplyChunkUploadToken, latestChunkSize, localFileFullNameCopy4Upload, nowTime4Server, differenceLocalChunkNewVersions, allChunks, refreshUploaLocker,syncFileSumInfo,progress,cancel);
 
                     newLatestServerFileVersion = newServerFileVesionResult.serverFileVersion;
                     msg = newServerFileVesionResult.msg;
@@ -670,9 +670,9 @@ namespace JalviRix.core.sync.service
                 {
                     // The per-file lock exits in a nested finally, so it is released even when
                     // cleanup throws.
-                    if (!string.IsNullOrEmpty(lkn))
+                    if (!string.IsNullOrEmpty(locker))
                     {
-                        Monitor.Exit(lkn);
+                        Monitor.Exit(locker);
                         logger.Debug("释放本地文件更新锁完成！");
                     }
                 }
@@ -1403,9 +1403,9 @@ namespace JalviRix.core.sync.service
                 Dictionary<long, HWChunk> chunkDic = new Dictionary<long, HWChunk>();
                 // The map is keyed by chunk index so each entry in the difference list can find
                 // its chunk object.
-                foreach (HWChunk hb in newTotalChunks)
+                foreach (HWChunk chunk in newTotalChunks)
                 {
-                    chunkDic[hb.idx] = hb;
+                    chunkDic[chunk.idx] = chunk;
                 }
 
                 using (FileStream clientFileUploadfs = new FileStream(localFileFullNameCopy4Upload, FileMode.Open))
@@ -1615,7 +1615,7 @@ namespace JalviRix.core.sync.service
             string[] attachmentPaths = null;
 
 
-            string errorTag = null;
+            string attachmentRoot = null;
 
             string msg = "";
 
@@ -1623,7 +1623,7 @@ namespace JalviRix.core.sync.service
             {
                 // Both the attachment list and the attachment root must load. Otherwise, every
                 // attachment is skipped.
-                if (syncFileBasicService.GetSyncAttachments(fileId, uid, out attachmentPaths, out msg) && syncFileBasicService.GetSyncAttachmentRoot(fileId, uid, out errorTag, out msg))
+                if (syncFileBasicService.GetSyncAttachments(fileId, uid, out attachmentPaths, out msg) && syncFileBasicService.GetSyncAttachmentRoot(fileId, uid, out attachmentRoot, out msg))
                 {
                     if (attachmentPaths != null && attachmentPaths.Length > 0)
                     {
@@ -1636,19 +1636,19 @@ namespace JalviRix.core.sync.service
                              * */
 
 
-                            var uri = (attachmentPath.Replace(errorTag, "")).Replace("\\", "/");
+                            var uri = (attachmentPath.Replace(attachmentRoot, "")).Replace("\\", "/");
                             // The key is the path relative to the root, with forward slashes. For
                             // example, a root of "C:\a" and a path of "C:\a\img\x.png" give
                             // "\img\x.png", which becomes "/img/x.png".
-                            HWAttachUploadTokenApplyResult applyAuTr = applyAttachmentUploadToken(fileId, uri, HWSyncOSSTokenUtil.ClientPublicKey);
+                            HWAttachUploadTokenApplyResult attachUploadTokenApplyResult = applyAttachmentUploadToken(fileId, uri, HWSyncOSSTokenUtil.ClientPublicKey);
 
-                            if (applyAuTr.success)
+                            if (attachUploadTokenApplyResult.success)
                             {
-                                bool hasPublicAccess = applyAuTr.publicRead;
-                                var HWCommonResult = serverFileStorageDao.AddServerAttachment(attachmentPath, errorTag, applyAuTr.tokenCode, hasPublicAccess, syncFileSumInfo, progress, cancel);
-                                if (HWCommonResult.success)
+                                bool hasPublicAccess = attachUploadTokenApplyResult.publicRead;
+                                var addAttachmentResult = serverFileStorageDao.AddServerAttachment(attachmentPath, attachmentRoot, attachUploadTokenApplyResult.tokenCode, hasPublicAccess, syncFileSumInfo, progress, cancel);
+                                if (addAttachmentResult.success)
                                 {
-                                    msg = HWCommonResult.msg;
+                                    msg = addAttachmentResult.msg;
                                     logger.Info("```附件【" + uri + "】上传实现返回成功！");
                                 }
                                 else
@@ -1658,7 +1658,7 @@ namespace JalviRix.core.sync.service
                             }
                             else
                             {
-                                msg = applyAuTr.error;
+                                msg = attachUploadTokenApplyResult.error;
 
                                 logger.Warn("附件上传token申请失败，原因：" + msg);
                             }
