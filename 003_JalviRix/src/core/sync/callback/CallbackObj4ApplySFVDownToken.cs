@@ -29,10 +29,10 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = applySFVDownToken.Invoke(fileId,version, pubKey);
+            var result = applySFVDownToken.Invoke(fileId,version, pubKey);
 
             // The caller reads the token from its own AppDomain data under CallbackReturnObjID.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

@@ -31,11 +31,11 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = applySFVLRGetToken.Invoke(fileId, pubKey);
+            var result = applySFVLRGetToken.Invoke(fileId, pubKey);
 
             // Token result travels back through SetData. The requester reads it from its own
             // domain using CallbackReturnObjID.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

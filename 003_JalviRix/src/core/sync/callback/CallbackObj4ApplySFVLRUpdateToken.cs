@@ -31,10 +31,10 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = applySFVLRUpdateToken.Invoke(fileId, pubKey);
+            var result = applySFVLRUpdateToken.Invoke(fileId, pubKey);
 
             // The caller picks up the token from its own AppDomain data under CallbackReturnObjID.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

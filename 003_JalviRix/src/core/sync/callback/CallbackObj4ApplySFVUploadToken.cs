@@ -32,11 +32,11 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = applySFVUploadToken.Invoke(fileId, version, pubKey);
+            var result = applySFVUploadToken.Invoke(fileId, version, pubKey);
 
             // Result is left in the owner domain's data slots. The caller must read it with
             // CallbackReturnObjID.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

@@ -47,12 +47,12 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = applyUploadLocker.Invoke(fileId, uid, hardwareCode,clientIP);
+            var result = applyUploadLocker.Invoke(fileId, uid, hardwareCode,clientIP);
 
 
             // The caller in the owning domain reads the result with GetData using
             // CallbackReturnObjID, so it must remember that ID before triggering callback().
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
     }
 }

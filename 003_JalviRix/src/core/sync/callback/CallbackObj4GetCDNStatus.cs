@@ -30,11 +30,11 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = getCDNStatus.Invoke(hardwareCode);
+            var result = getCDNStatus.Invoke(hardwareCode);
 
             // The owner domain reads the status from its data slot under CallbackReturnObjID after
             // the callback has run.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string hardwareCode { get; set; }

@@ -32,11 +32,11 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = refreshUploadLocker.Invoke(fileId, uid, hardwareCode);
+            var result = refreshUploadLocker.Invoke(fileId, uid, hardwareCode);
 
             // The result is handed back through AppDomain SetData/GetData. The caller must read it
             // with CallbackReturnObjID after callback() returns.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

@@ -32,11 +32,11 @@ namespace JalviRix.core.sync.callback
         public void callback()
         {
             // 这里需要把调用结果返回到远程域对象里去，通过指定key把结果返回到远程域里去
-            var msg = releaseUploadLocker.Invoke(fileId, uid, hardwareCode);
+            var result = releaseUploadLocker.Invoke(fileId, uid, hardwareCode);
 
             // The delegate's result is passed back by key. The caller retrieves it from its own
             // AppDomain data with CallbackReturnObjID.
-            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, msg);
+            AppDomainHelper.GetAppDomain(ownerAppName).SetData(CallbackReturnObjID, result);
         }
 
         private string fileId { get; set; }

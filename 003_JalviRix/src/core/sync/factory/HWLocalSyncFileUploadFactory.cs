@@ -94,7 +94,7 @@ namespace JalviRix.core.sync.factory
 						UploadTaskQueueMap[key] = queue;
 					}
                     // 组装任务的key,考虑前后两次任务的本地文件副本指纹可能不一致
-                    var localSyncFileCopyFingerprint = localSyncFileUploadTask.fileId + '#'
+                    var taskKey = localSyncFileUploadTask.fileId + '#'
                         + localSyncFileUploadTask.uid + '#' + localSyncFileUploadTask.localSyncFileCopyFingerprint;
                     // 检查队列中是否已经有文件上传任务
                     int count = queue.Count; //线程安全
@@ -124,9 +124,9 @@ namespace JalviRix.core.sync.factory
                             // The dedup key includes the copy fingerprint. A new change to the
                             // same file and version is therefore still queued, and only a
                             // byte-identical copy is dropped.
-                            if(item.Key.Equals(localSyncFileCopyFingerprint))
+                            if(item.Key.Equals(taskKey))
                             {
-                                msg = "在队列中发现了任务key【" + localSyncFileCopyFingerprint + "】完全一样的任务，无需重复添加上传任务，该任务是在【"
+                                msg = "在队列中发现了任务key【" + taskKey + "】完全一样的任务，无需重复添加上传任务，该任务是在【"
                                     + (Environment.TickCount - item.Value.addTime)+"】毫秒前添加到队列中的。";
                                 logger.Warn(msg);
                                 ok = true;
@@ -142,14 +142,14 @@ namespace JalviRix.core.sync.factory
 					}
 
 					// 封装文件上传任务并添加到任务队列里
-                    var task = new KeyValuePair<string, HWLocalSyncFileTask4Upload>(localSyncFileCopyFingerprint, localSyncFileUploadTask);
+                    var task = new KeyValuePair<string, HWLocalSyncFileTask4Upload>(taskKey, localSyncFileUploadTask);
 					// Enqueue and PulseAll happen inside the same lock. A worker that checked
 					// Count as 0 is either already in Wait and gets the pulse, or checks again
 					// after this enqueue.
 					queue.Enqueue(task);
 
 
-					msg = "成功把任务【" + localSyncFileCopyFingerprint + "】添加到队列中。";
+					msg = "成功把任务【" + taskKey + "】添加到队列中。";
 					logger.Debug(msg);
 
 					// 一旦添加任务成功，就通知文件上传线程来处理任务
@@ -229,14 +229,14 @@ namespace JalviRix.core.sync.factory
 				System.Threading.ThreadStart threadStart = () =>
 				{
 					long exc_count = 0L;
-					long exc_count1 = 1L;
+					long loop_count = 1L;
                     logger.Info("第一次执行【"+ key+"】线程任务！");
 					// The worker never exits, and the thread stays registered in
 					// UploadTaskThreadMap for the life of the AppDomain. A key therefore never
 					// gets a second worker.
 					while (true) {
 						try {
-                            logger.Info("循环执行上传任务，现在是第【" + exc_count1 +"】次执行循环。");
+                            logger.Info("循环执行上传任务，现在是第【" + loop_count +"】次执行循环。");
 							HWLocalSyncFileTask4Upload localSyncFileTask4Upload = null;
 
 							long tick_start = Environment.TickCount;
@@ -312,7 +312,7 @@ namespace JalviRix.core.sync.factory
                             // not end the per-key worker thread.
                             logger.Error("...上传任务线程发生异常：", e);
 						} finally {
-							exc_count1 += 1;
+							loop_count += 1;
 						}
 					}
 				};

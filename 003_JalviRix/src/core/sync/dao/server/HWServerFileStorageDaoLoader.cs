@@ -14,23 +14,23 @@ namespace JalviRix.core.sync.dao.server
 
         protected internal static IHWServerFileStorageDao GetServerFileStorageDao(String storageType)
         {
-            IHWServerFileStorageDao metaObj = null;
-            serverFileStorageDaoInstanceMap.TryGetValue(storageType, out metaObj);
-            if (metaObj == null)
+            IHWServerFileStorageDao serverFileStorageDao = null;
+            serverFileStorageDaoInstanceMap.TryGetValue(storageType, out serverFileStorageDao);
+            if (serverFileStorageDao == null)
             {
                 // The type name is built as "HWServerFileStorageDao4" plus storageType; an unknown
                 // type makes GetType return null and CreateInstance throw. storageType must not be
                 // null, because TryGetValue throws on a null key.
-                Type metaFactoryType = System.Type.GetType("JalviRix.core.sync.dao.server.impl.HWServerFileStorageDao4" + storageType);
-                metaObj = (IHWServerFileStorageDao)System.Activator.CreateInstance(metaFactoryType);
+                Type daoType = System.Type.GetType("JalviRix.core.sync.dao.server.impl.HWServerFileStorageDao4" + storageType);
+                serverFileStorageDao = (IHWServerFileStorageDao)System.Activator.CreateInstance(daoType);
                 // Two threads may each create an instance; the last write wins, and an earlier
                 // caller may keep using its own copy.
-                serverFileStorageDaoInstanceMap.AddOrUpdate(storageType, metaObj, delegate(String k, IHWServerFileStorageDao v)
+                serverFileStorageDaoInstanceMap.AddOrUpdate(storageType, serverFileStorageDao, delegate(String k, IHWServerFileStorageDao v)
                 {
-                    return metaObj;
+                    return serverFileStorageDao;
                 });
             }
-            return metaObj;
+            return serverFileStorageDao;
         }
     }
 }

@@ -68,9 +68,9 @@ namespace JalviRix.core.sync.dao.server.impl
 
                     long newVersion = 0;
                     //解析symlink的目标key里的版本号
-                    string[] temp1 = symlinkTargetKey.Split(new char[] { '/' });
-                    int index = temp1.Length;
-                    newVersion = long.Parse(temp1[index - 1].Split(new char[] { '.' })[0].Substring(1));
+                    string[] targetKeyParts = symlinkTargetKey.Split(new char[] { '/' });
+                    int index = targetKeyParts.Length;
+                    newVersion = long.Parse(targetKeyParts[index - 1].Split(new char[] { '.' })[0].Substring(1));
                     serverFileVersionLatestReference.version = newVersion;
                     serverFileVersionLatestReference.fpCalculator = "JalviRix.common.fingerprint.impl.HWFileFingerprintCalculator4AliyunContentMD5";
 
