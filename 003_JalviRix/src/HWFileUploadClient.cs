@@ -61,10 +61,10 @@ namespace JalviRix
             }
 
             //==检测存储方式并创建相应的上传实例
-            HWFileStorageType k = HWFileStorageType.QiNiu;
+            HWFileStorageType fileStorageType = HWFileStorageType.QiNiu;
             try
             {
-                k = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
+                fileStorageType = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
             }
             catch (System.Exception ee)
             {
@@ -72,7 +72,7 @@ namespace JalviRix
                 throw ee;
             }
             logger.Info("--------------上传文件实现里获取到的文件存储类型参数取值为：【" + storageType + "】");
-            switch (k)
+            switch (fileStorageType)
             {
                 case HWFileStorageType.QiNiu:
                     //获取文件上传结果
@@ -122,12 +122,12 @@ namespace JalviRix
             }
 
             //==创建返回值对象
-            HWFileUploadResult r = null;
+            HWFileUploadResult uploadResult = null;
             //==检测存储方式并创建相应的上传实例
-            HWFileStorageType k = HWFileStorageType.QiNiu;
+            HWFileStorageType fileStorageType = HWFileStorageType.QiNiu;
             try
             {
-                k = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
+                fileStorageType = (HWFileStorageType)Enum.Parse(typeof(HWFileStorageType), storageType);
             }
             catch (System.Exception ee)
             {
@@ -135,26 +135,26 @@ namespace JalviRix
                 throw ee;
             }
             logger.Info("--------------上传文件实现里获取到的文件存储类型参数取值为：【" + storageType + "】");
-            switch (k)
+            switch (fileStorageType)
             {
                 case HWFileStorageType.QiNiu:
                     //获取文件上传结果
-                    r = HWFileUploader4QiNiuCloud.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
+                    uploadResult = HWFileUploader4QiNiuCloud.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
                     break;
                 case HWFileStorageType.GaltariaLocal:
                     //获取文件上传结果
-                    r= HWFileUploader4GaltariaCloud.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
+                    uploadResult= HWFileUploader4GaltariaCloud.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
                     break;
                 case HWFileStorageType.Aliyun:
                     //获取文件上传结果
-                    r= HWFileUploader4Aliyun.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
+                    uploadResult= HWFileUploader4Aliyun.GetInstance().Upload(upToken, key, fileFullPath, progress, cancel);
                     break;
                 default:
                     string noHandler = "不支持的存储方式！";
                     logger.Error(noHandler);
                     throw new Exception(noHandler);
             }
-            return r;
+            return uploadResult;
         }
 
         /// <summary>

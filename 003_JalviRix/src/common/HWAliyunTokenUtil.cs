@@ -19,7 +19,7 @@ namespace JalviRix.common
         /// <returns></returns>
         public static bool Decode(string aliyunTokenStr, out HWOSSUploadToken token)
         {
-            bool flag = false;
+            bool success = false;
             token = null;
 
             try
@@ -36,28 +36,28 @@ namespace JalviRix.common
 
                 // An exception in any step is logged and turned into a false return, with token
                 // left null.
-                flag = true;
+                success = true;
             }
             catch (Exception e)
             {
-                flag = false;
+                success = false;
 
                 logger.Error("阿里云token解码异常：", e);
             }
-            return flag;
+            return success;
         }
 
-        private static string Base64Decode(Encoding encodeType, string result)
+        private static string Base64Decode(Encoding encodeType, string base64Str)
         {
             string decode = string.Empty;
-            byte[] bytes = Convert.FromBase64String(result);
+            byte[] bytes = Convert.FromBase64String(base64Str);
             try
             {
                 decode = encodeType.GetString(bytes);
             }
             catch
             {
-                decode = result;
+                decode = base64Str;
             }
             return decode;
         }

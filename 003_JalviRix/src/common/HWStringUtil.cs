@@ -47,13 +47,13 @@ namespace JalviRix.common
         public static string getMD5String(Encoding encode, string sourceString)
         {
             MD5 md5 = MD5.Create();
-            byte[] encryptedString = md5.ComputeHash(encode.GetBytes(sourceString));
+            byte[] hashBytes = md5.ComputeHash(encode.GetBytes(sourceString));
 
             StringBuilder builder = new StringBuilder();
-            for (int i = 0; i < encryptedString.Length; i++)
+            for (int i = 0; i < hashBytes.Length; i++)
             {
                 // Lowercase hex with two characters per byte: 32 characters for the 16-byte MD5.
-                builder.Append(encryptedString[i].ToString("x2"));
+                builder.Append(hashBytes[i].ToString("x2"));
             }
             return builder.ToString();
         }

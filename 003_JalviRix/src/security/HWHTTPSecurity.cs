@@ -94,9 +94,9 @@ namespace JalviRix.security
             {
                 throw new System.Exception("HWHTTPSecurity异常：无效参数");
             }
-            string arr_partsResp0 = URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_partsResp[1]);
+            string base64Sign = URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_partsResp[1]);
             //==服务器端验证响应体签名(SHA256+RSA)
-            if (!RSAUtil4CS.verifySign(serverXmlPublicKey, arr_partsResp[0], arr_partsResp0))
+            if (!RSAUtil4CS.verifySign(serverXmlPublicKey, arr_partsResp[0], base64Sign))
             {
                 throw new System.Exception("HWHTTPSecurity异常：非法操作，响应体签名校验失败！");
             }
@@ -105,14 +105,14 @@ namespace JalviRix.security
             //加密(16位AES密钥)；加密(加密前的响应体)。
             string[] arr_parts = arr_partsResp[0].Split('=');
             //RSA解密：16位AES密钥
-            string rskStrMD5Digest4ClientA = RSAUtil4CS.decrypt(clientXmlPrivateKey, URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_parts[0].Substring(14)));
+            string aesKey4ResponseBody = RSAUtil4CS.decrypt(clientXmlPrivateKey, URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_parts[0].Substring(14)));
             //==服务器端解密响应体 -第二步
             //X-S-RCode经Base64解码后以“#”分隔：时间戳#签名
             string[] arr_parts2 = Encoding.UTF8.GetString(Convert.FromBase64String(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(responseHeaderVal4X_S_RCode))).Split('#');
             string requestTime4X_S_RCode = arr_parts2[0];
             string md5ClientSecuritySignature = arr_parts2[1];
 
-            if (!HWStringUtil.getMD5String(Encoding.UTF8, rskStrMD5Digest4ClientA + requestTime4X_S_RCode).Equals(md5ClientSecuritySignature))
+            if (!HWStringUtil.getMD5String(Encoding.UTF8, aesKey4ResponseBody + requestTime4X_S_RCode).Equals(md5ClientSecuritySignature))
             {
                 throw new System.Exception("HWHTTPSecurity异常：非法操作，X-S-RCode签名校验失败！");
             }
@@ -122,8 +122,8 @@ namespace JalviRix.security
                 throw new System.Exception("HWHTTPSecurity异常：非法操作，请求和响应不匹配！");
             }
             //使用解密后的16位AES密钥解析arr_parts[1]
-            string identifyingCodeStrA = AESUitl4CS.decrypt(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_parts[1]), rskStrMD5Digest4ClientA, rskStrMD5Digest4ClientA).Trim();
-            return identifyingCodeStrA;
+            string decryptedResponseBody = AESUitl4CS.decrypt(URLSafeBase64Util.decodeBase64SafeUrl2Base64String(arr_parts[1]), aesKey4ResponseBody, aesKey4ResponseBody).Trim();
+            return decryptedResponseBody;
         }
 
         #endregion

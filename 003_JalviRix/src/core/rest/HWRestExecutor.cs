@@ -105,7 +105,7 @@ namespace JalviRix.core.rest
 
             //第一次尝试需要真正与服务器通信
             //如果第一次是通信成功的，那么后续就是无效的通信了，及时退出
-            bool needRealConnect2Host = false;
+            bool hasRealConnected2Host = false;
 
             //设置附件请求头信息
             if (requestHeaders != null && requestHeaders.Count > 0)
@@ -123,7 +123,7 @@ namespace JalviRix.core.rest
             for (int times = 0; times <= requestRetryTimes; times++)
             {
                 //3.判断网络是否正常
-                if (!needRealConnect2Host)
+                if (!hasRealConnected2Host)
                 {
                     //4.执行请求，【注意】对于.Net的请求，如果网络没有正常工作没有任何反馈
                     //一定要确保网络正常，也可以通过捕获IO异常修改应用权限，来考虑无网络状态修改样式
@@ -217,7 +217,7 @@ namespace JalviRix.core.rest
                     var t2s = DateTime.Now - t1;
                     log.Info("【"+request.Resource+"】请求成功，耗时【" + t2s.TotalMilliseconds + "】毫秒。");
 
-                    needRealConnect2Host = true;
+                    hasRealConnected2Host = true;
 
                     break;
                 }
@@ -443,21 +443,21 @@ namespace JalviRix.core.rest
         private static RestClient getSingletonRestClient(String serverDomainName)
         {
             //这行代码不能放到if else的最后面，否则，只要if成立，Request就是每次new的
-            RestClient request = null;
+            RestClient restClient = null;
 
             serverDomainName = handlerServerDomainName(serverDomainName);
 
             if (!restClientMap.ContainsKey(serverDomainName))
             {
-                request = new RestClient(serverDomainProtocolMap[serverDomainName] + @"://" + serverDomainName);
-                request.CookieContainer = new CookieContainer();
+                restClient = new RestClient(serverDomainProtocolMap[serverDomainName] + @"://" + serverDomainName);
+                restClient.CookieContainer = new CookieContainer();
 
                 //设置User-Agent
-                request.UserAgent = USER_AGENT;
+                restClient.UserAgent = USER_AGENT;
 
                 try
                 {
-                    restClientMap.TryAdd(serverDomainName, request);
+                    restClientMap.TryAdd(serverDomainName, restClient);
                 }
                 catch (Exception e)
                 {
@@ -465,12 +465,12 @@ namespace JalviRix.core.rest
                 }
             }
 
-            request = restClientMap[serverDomainName];
+            restClient = restClientMap[serverDomainName];
 
-            log.Info("【" + serverDomainName + "】对应的单例RestClient的超时设置为【请求超时：" + request.Timeout + "毫秒，响应超时：" + request.ReadWriteTimeout + "毫秒】");
+            log.Info("【" + serverDomainName + "】对应的单例RestClient的超时设置为【请求超时：" + restClient.Timeout + "毫秒，响应超时：" + restClient.ReadWriteTimeout + "毫秒】");
             log.Info("restClientMap中RestClient的个数为：" + restClientMap.Count);
 
-            return request;
+            return restClient;
         }
 
         private static HWFaultException GetNetworkErrorException()

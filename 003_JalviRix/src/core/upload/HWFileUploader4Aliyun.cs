@@ -103,17 +103,17 @@ namespace JalviRix.core.upload
                 }
 
                 //4、初始化OSS客户端
-                string accessKeyId = token.ossep;
-                string akakid = token.akid;
-                string aksaks = token.aks;
-                string st = token.st;
-                string bk = token.bk;
-                bool n2ccmd5 = token.n2ccmd5;
-                string cburl = token.cburl;
-                string cbb4url = token.cbb4url;
+                string endpoint = token.ossep;
+                string accessKeyId = token.akid;
+                string accessKeySecret = token.aks;
+                string securityToken = token.st;
+                string bucketName = token.bk;
+                bool need2CheckContentMD5 = token.n2ccmd5;
+                string callbackUrl = token.cburl;
+                string callbackBody4URL = token.cbb4url;
                 Dictionary<string, string> userMetadatas = token.userMetadatas;
 
-                client = new OssClient(accessKeyId, akakid, aksaks, st);
+                client = new OssClient(endpoint, accessKeyId, accessKeySecret, securityToken);
                 //5、开始上传						
                 PutObjectResult result = null; //文件上传响应实例
                 long fileLength = 0;
@@ -133,11 +133,11 @@ namespace JalviRix.core.upload
                 //5.2 将进度报告器和实际的进度计算适配起来
                 HWIOProgressCalculator ioProgressCalculator = new HWIOProgressCalculator(fileLength);
                 //5.3 构建文件上传请求云资源描述信息
-                ObjectMetadata metadata = BuildUploadMetadata(n2ccmd5, fileContentMD5, cburl, cbb4url, userMetadatas);
+                ObjectMetadata metadata = BuildUploadMetadata(need2CheckContentMD5, fileContentMD5, callbackUrl, callbackBody4URL, userMetadatas);
                 //5.4 开始上传
                 using (var inStream = File.Open(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    var putObjectRequest = new PutObjectRequest(bk, key, inStream, metadata);
+                    var putObjectRequest = new PutObjectRequest(bucketName, key, inStream, metadata);
                     // Cancellation is only seen when the SDK raises a transfer event. Progress is
                     // reported before the cancel check, so the report just before the cancel one
                     // may already say finished at 100%.
@@ -157,7 +157,7 @@ namespace JalviRix.core.upload
                     string callbackResponseMsg = "";
                     // This must match the condition in BuildUploadMetadata: the response holds
                     // callback output only when both callback headers were sent.
-                    if (!string.IsNullOrEmpty(cburl) && !string.IsNullOrEmpty(cbb4url))
+                    if (!string.IsNullOrEmpty(callbackUrl) && !string.IsNullOrEmpty(callbackBody4URL))
                     {
                         callbackResponseMsg = HWFileUploader4Aliyun.GetCallbackResponse(result);
                         logger.Debug("上传回调响应内容为：" +  callbackResponseMsg);

@@ -201,8 +201,8 @@ namespace JalviRix.security.rsa
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(xmlPublicKey);
             BigInteger m = new BigInteger(1, Convert.FromBase64String(xmlDoc.DocumentElement.GetElementsByTagName("Modulus")[0].InnerText));
-            BigInteger p = new BigInteger(1, Convert.FromBase64String(xmlDoc.DocumentElement.GetElementsByTagName("Exponent")[0].InnerText));
-            RsaKeyParameters pub = new RsaKeyParameters(false, m, p);
+            BigInteger exp = new BigInteger(1, Convert.FromBase64String(xmlDoc.DocumentElement.GetElementsByTagName("Exponent")[0].InnerText));
+            RsaKeyParameters pub = new RsaKeyParameters(false, m, exp);
             return Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pub).ToAsn1Object().GetDerEncoded());
         }
     }

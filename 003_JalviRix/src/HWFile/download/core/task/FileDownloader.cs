@@ -123,7 +123,7 @@ namespace HWFile.download.core.task {
 
             log.Debug("开始执行下载任务:" + fileBasicInfo.Filename + " 当前的线程ID为：" + System.Threading.Thread.CurrentThread.ManagedThreadId);
 
-            String downLoadedFile4CalcFinger = null;
+            String downloadedFileFingerprint = null;
 
             FileDownResult fileDownResult = new FileDownResult();
             fileDownResult.fileBasicInfo = fileBasicInfo;
@@ -147,8 +147,8 @@ namespace HWFile.download.core.task {
                     // A file of the expected size counts as complete only if its fingerprint also
                     // matches. In that case no request is sent.
                     if (fi.Length == fileBasicInfo.FileSize) {
-                        downLoadedFile4CalcFinger = fileFingerprintCalculator.Calculate(localPath2SaveFile);
-                        if (fileBasicInfo.FileHash.Equals(downLoadedFile4CalcFinger)) {
+                        downloadedFileFingerprint = fileFingerprintCalculator.Calculate(localPath2SaveFile);
+                        if (fileBasicInfo.FileHash.Equals(downloadedFileFingerprint)) {
                             //推送消息（文件已下载完成） 
                             log.Info("文件存在，且已经是完整下载好了的文件，则直接触发完成下载事件,下载方法直接返回，不再继续执行。");
                             fileDownResult.fileSize4HasDownloaded = fileBasicInfo.FileSize;
@@ -254,11 +254,11 @@ namespace HWFile.download.core.task {
 
                 #endregion
 
-                bool interrupt = true;
+                bool hasMoreData = true;
 
                 log.Debug("开始从服务器上接收文件数据...");
 
-                while (interrupt) {
+                while (hasMoreData) {
 
                     // Read returns 0 only at the end of the response. That zero-length pass still
                     // writes nothing and refreshes progress once more before the loop stops.
@@ -266,7 +266,7 @@ namespace HWFile.download.core.task {
 
                     currentLength4Downloaded += currentBytesRead4TransferData;
 
-                    interrupt = (currentBytesRead4TransferData > 0);
+                    hasMoreData = (currentBytesRead4TransferData > 0);
 
                     ioProgressCalculator.RefreshTransferredBytes(currentLength4Downloaded);
 
@@ -302,10 +302,10 @@ namespace HWFile.download.core.task {
                 respWebStream.Close();//防止文件保护机制       
 
                 //下载完成后计算指纹
-                downLoadedFile4CalcFinger = fileFingerprintCalculator.Calculate(localPath2SaveFile);
-                log.Debug(fileBasicInfo.Filename + "文件下载完成，指纹为：" + downLoadedFile4CalcFinger);
+                downloadedFileFingerprint = fileFingerprintCalculator.Calculate(localPath2SaveFile);
+                log.Debug(fileBasicInfo.Filename + "文件下载完成，指纹为：" + downloadedFileFingerprint);
 
-                if (downLoadedFile4CalcFinger.Equals(fileBasicInfo.FileHash)) {
+                if (downloadedFileFingerprint.Equals(fileBasicInfo.FileHash)) {
                     //完成下载
                     fileDownResult.fileSize4HasDownloaded = fileBasicInfo.FileSize;
                     if (progress != null) {
